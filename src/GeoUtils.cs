@@ -116,7 +116,7 @@ namespace StreetDataInsight
             }
 
             // Pre-swap to X = longitude, Y = latitude per the always-swapped convention.
-            var w = CoordinateSwapUtils.SwapXY(values, swap: true);
+            var w = CoordinateSwapUtils.SwapXY(values, removeElevation: true);
             point = new Point3d(w[0], w[1], 0);
             return true;
         }

@@ -1,0 +1,44 @@
+// Stand-in for Grasshopper's object attributes (Grasshopper.Kernel.Attributes), written from StreetDataInsight's
+// callers: the box an object occupies on the canvas and its selection state.
+using System.Drawing;
+
+namespace Grasshopper.Kernel
+{
+    public interface IGH_Attributes
+    {
+        IGH_DocumentObject DocObject { get; }
+        bool Selected { get; set; }
+        RectangleF Bounds { get; set; }
+        PointF Pivot { get; set; }
+        void ExpireLayout();
+        void PerformLayout();
+    }
+}
+
+namespace Grasshopper.Kernel.Attributes
+{
+    public abstract class GH_Attributes<T> : IGH_Attributes where T : IGH_DocumentObject
+    {
+        protected GH_Attributes(T owner) { Owner = owner; }
+
+        public T Owner { get; }
+        public IGH_DocumentObject DocObject => Owner;
+        public bool Selected { get; set; }
+        public RectangleF Bounds { get; set; }
+        public PointF Pivot { get; set; }
+
+        public virtual void ExpireLayout() { }
+        public void PerformLayout() => Layout();
+        protected virtual void Layout() { }
+    }
+
+    public class GH_ObjectAttributes : GH_Attributes<IGH_DocumentObject>
+    {
+        public GH_ObjectAttributes(IGH_DocumentObject owner) : base(owner) { }
+    }
+
+    public class GH_ComponentAttributes : GH_Attributes<IGH_Component>
+    {
+        public GH_ComponentAttributes(IGH_Component owner) : base(owner) { }
+    }
+}

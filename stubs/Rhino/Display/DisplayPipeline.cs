@@ -1,0 +1,33 @@
+// Stand-in for RhinoCommon (Rhino 3D's API), written from StreetDataInsight's callers. Holds DisplayPipeline (records what is drawn), PointStyle, RhinoViewport.
+using System.Collections.Generic;
+using System.Drawing;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+
+namespace Rhino.Display
+{
+    public enum PointStyle { X, Cross }
+
+    /// <summary>Draws nothing; each Draw* call appends its method name to Drawn.</summary>
+    public class DisplayPipeline
+    {
+        public List<string> Drawn { get; } = new List<string>();
+        public RhinoViewport Viewport { get; } = new RhinoViewport();
+
+        public void DrawPoint(Point3d point, PointStyle style, int radius, Color color) => Drawn.Add("DrawPoint");
+
+        public void DrawPoint(Point3d point, PointStyle style, Color strokeColor, Color fillColor, float radius, float strokeWidth,
+            float secondarySize, float rotationRadians, bool diameterIsInPixels, bool autoScaleForDpi) => Drawn.Add("DrawPoint");
+
+        public void DrawPoints(IEnumerable<Point3d> points, PointStyle style, int radius, Color color) => Drawn.Add("DrawPoints");
+        public void DrawLine(Line line, Color color, int thickness) => Drawn.Add("DrawLine");
+        public void DrawPolyline(IEnumerable<Point3d> polyline, Color color, int thickness) => Drawn.Add("DrawPolyline");
+        public void DrawCurve(Curve curve, Color color, int thickness) => Drawn.Add("DrawCurve");
+        public void DrawConstructionPlane(ConstructionPlane constructionPlane) => Drawn.Add("DrawConstructionPlane");
+    }
+
+    /// <summary>A viewport, as IGH_PreviewArgs.Viewport names it; none of its members are called by the files this stand-in was written from.</summary>
+    public class RhinoViewport
+    {
+    }
+}
