@@ -126,6 +126,7 @@ namespace Grasshopper.Kernel.Data
         public IEnumerator<T> GetEnumerator() => AllData(false).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public override string ToString() => $"Tree (Branches: {PathCount}, Items: {DataCount})";
+        public List<T> get_DataList(GH_Path path) => get_Branch(path);
     }
 }
 
@@ -169,5 +170,12 @@ namespace Grasshopper
         public List<T> AllData() => data.Values.SelectMany(b => b).ToList();
         public void Clear() => data.Clear();
         public override string ToString() => $"Tree (Branches: {BranchCount}, Items: {DataCount})";
+
+        public void Insert(T data, GH_Path path, int index)
+        {
+            var branch = EnsurePath(path);
+            while (branch.Count <= index) branch.Add(default);
+            branch[index] = data;
+        }
     }
 }

@@ -24,6 +24,8 @@ namespace Rhino.Display
         public void DrawPolyline(IEnumerable<Point3d> polyline, Color color, int thickness) => Drawn.Add("DrawPolyline");
         public void DrawCurve(Curve curve, Color color, int thickness) => Drawn.Add("DrawCurve");
         public void DrawConstructionPlane(ConstructionPlane constructionPlane) => Drawn.Add("DrawConstructionPlane");
+        public void DrawPointCloud(PointCloud cloud, int size) => Drawn.Add("DrawPointCloud");
+        public void DrawDot(TextDot dot, Color fillColor, Color textColor, Color borderColor) => Drawn.Add("DrawDot");
     }
 
     /// <summary>A viewport, as IGH_PreviewArgs.Viewport names it; none of its members are called by the files this stand-in was written from.</summary>

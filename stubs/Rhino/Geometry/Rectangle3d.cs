@@ -38,5 +38,12 @@ namespace Rhino.Geometry
         /// <summary>The closed outline: five points, the first repeated at the end.</summary>
         public Polyline ToPolyline() => new Polyline(new[] { Corner(0), Corner(1), Corner(2), Corner(3), Corner(0) });
         public NurbsCurve ToNurbsCurve() => ToPolyline().ToNurbsCurve();
+
+        public Rectangle3d(Plane plane, Interval width, Interval height)
+        {
+            Plane = plane;
+            x = width;
+            y = height;
+        }
     }
 }
