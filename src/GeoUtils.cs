@@ -415,6 +415,7 @@ namespace StreetDataInsight
             var sorted = new List<Point3d>(points);
             sorted.Sort((a, b) =>
             {
+                if (a == b) return 0;
                 if (a == pivot) return -1;
                 if (b == pivot) return 1;
 

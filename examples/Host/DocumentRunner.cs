@@ -142,6 +142,16 @@ namespace StreetDataInsight.Host
 
         private string RunAction(GH_Component c, JObject action, string baseDir)
         {
+            if (action["menu"] != null)
+            {
+                var menu = new ContextMenuStrip();
+                c.AppendMenuItems(menu);
+                var item = menu.Items.OfType<ToolStripMenuItem>().FirstOrDefault(i => i.Text == (string)action["menu"])
+                    ?? throw new ArgumentException($"No menu item '{action["menu"]}' on {c.Name}.");
+                item.PerformClick();
+                WaitForScheduled();
+                return "";
+            }
             throw new NotSupportedException($"Action {action.ToString(Newtonsoft.Json.Formatting.None)} is not supported.");
         }
 

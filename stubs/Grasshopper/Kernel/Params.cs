@@ -142,7 +142,11 @@ namespace Grasshopper.Kernel
         public void SetPersistentData(params object[] values)
         {
             PersistentData.Clear();
-            foreach (var v in values) PersistentData.Append(Convert(v), new GH_Path(0));
+            foreach (var v in values)
+            {
+                var goo = Convert(v);
+                if (goo != null || v == null) PersistentData.Append(goo, new GH_Path(0));   // a value that can't be cast is not kept
+            }
         }
 
         public override void SetPersistentValue(object value)

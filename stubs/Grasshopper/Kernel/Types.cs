@@ -303,6 +303,7 @@ namespace Grasshopper.Kernel.Types
         public GH_Rectangle(Rectangle3d value) : base(value) { }
         public override bool IsValid => m_value.IsValid;
         public override BoundingBox Boundingbox => m_value.BoundingBox;
+        public override string ToString() => FormattableString.Invariant($"Rectangle (W:{m_value.Width:0.######} x H:{m_value.Height:0.######}) at {m_value.Plane.Origin}");
 
         public override bool CastFrom(object source)
         {
