@@ -152,6 +152,18 @@ namespace StreetDataInsight.Host
                 WaitForScheduled();
                 return "";
             }
+            if (action["inputs"] is JObject inputs)   // the user sets inputs after an earlier action (e.g. a menu added them)
+            {
+                foreach (var input in inputs.Properties())
+                {
+                    var p = Find(c.Params.Input, input.Name);
+                    p.RemoveAllSources();
+                    SetInput(p, input.Value);
+                }
+                c.ExpireSolution(true);
+                WaitForScheduled();
+                return "";
+            }
             throw new NotSupportedException($"Action {action.ToString(Newtonsoft.Json.Formatting.None)} is not supported.");
         }
 

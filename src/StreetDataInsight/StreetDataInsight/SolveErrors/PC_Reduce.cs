@@ -286,7 +286,6 @@ namespace StreetDataInsight
             ConcurrentBag<string> warnings)
         {
             DA.GetDataTree(1, out GH_Structure<GH_Boolean> patternTree);
-            patternTree.Simplify(GH_SimplificationMode.CollapseAllOverlaps);
 
             var items = EnumerateClouds(cloudTree, warnings);
             var results = new PointCloud[items.Count];
@@ -348,7 +347,6 @@ namespace StreetDataInsight
             ConcurrentBag<string> warnings)
         {
             DA.GetDataTree(1, out GH_Structure<GH_Integer> indexTree);
-            indexTree.Simplify(GH_SimplificationMode.CollapseAllOverlaps);
 
             var items = EnumerateClouds(cloudTree, warnings);
             var results = new PointCloud[items.Count];
