@@ -54,6 +54,7 @@ namespace StreetDataInsight.Host
         /// <summary>Runs a document and returns what the host prints. Relative file paths resolve against baseDir.</summary>
         public string Run(string json, string baseDir = null)
         {
+            this.baseDir = baseDir;
             var doc = JObject.Parse(json);
             var specs = (JArray)doc["components"];
             Instances.ActiveDocument = Document;
@@ -105,11 +106,21 @@ namespace StreetDataInsight.Host
             {
                 var branches = new List<KeyValuePair<GH_Path, List<object>>>();
                 foreach (var b in tree.Properties())
-                    branches.Add(new KeyValuePair<GH_Path, List<object>>(GH_Path.TryParse(b.Name, out var path) ? path : new GH_Path(0), ((JArray)b.Value).Select(ToValue).ToList()));
+                    branches.Add(new KeyValuePair<GH_Path, List<object>>(GH_Path.TryParse(b.Name, out var path) ? path : new GH_Path(0), ((JArray)b.Value).Select(ToValue).Select(Resolve).ToList()));
                 param.SetPersistentValue(branches);
                 return;
             }
-            param.SetPersistentValue(value is JArray a ? a.Select(ToValue).ToList() : ToValue(value));
+            param.SetPersistentValue(value is JArray a ? a.Select(ToValue).Select(Resolve).ToList() : Resolve(ToValue(value)));
+        }
+
+        private string baseDir;
+
+        /// <summary>A text naming a file or folder relative to the document's folder, as its full path.</summary>
+        private object Resolve(object value)
+        {
+            if (!(value is string s) || baseDir == null || s.Length == 0 || Path.IsPathRooted(s)) return value;
+            var full = Path.GetFullPath(Path.Combine(baseDir, s));
+            return File.Exists(full) || Directory.Exists(full) ? full : value;
         }
 
         private static Point3d ToPoint(JToken t) => new Point3d((double)t[0], (double)t[1], t.Count() > 2 ? (double)t[2] : 0);
