@@ -8,7 +8,7 @@ namespace StreetDataInsight
 {
     // This component provides camera orientation values controlled through its integrated sliders
 
-    public class TrackballController : GH_Component
+    public partial class Trackball_Controller : GH_Component
     {
         // Persistent control values
         public double SliderValue1 = 0;
@@ -19,7 +19,7 @@ namespace StreetDataInsight
         public bool[] Radio1 = new bool[3];
         public bool[] Radio2 = new bool[3];
 
-        public TrackballController() : base(
+        public Trackball_Controller() : base(
             "Camera | Trackball Controller",
             "Camera | Trackball Controller",
             "Provides virtual trackball camera control via integrated sliders or direct sphere manipulation.",
@@ -50,6 +50,7 @@ namespace StreetDataInsight
 
             for (int i = 0; i < Radio1.Length; i++)
                 writer.SetBoolean("Radio1_" + i, Radio1[i]);
+            WriteDomains(writer);
 
             return base.Write(writer);
         }
@@ -68,8 +69,9 @@ namespace StreetDataInsight
                 if (reader.TryGetBoolean("Radio1_" + i, ref rb)) Radio1[i] = rb;
             }
 
+            ReadDomains(reader);
             // Ensure UI elements sync after load
-            if (m_attributes is RoundedCapsuleAttributesWithInternalSliders attr)
+            if (m_attributes is Trackball_Attributes attr)
                 attr.SyncSliders();
 
             return base.Read(reader);
@@ -83,7 +85,7 @@ namespace StreetDataInsight
 
         public override void CreateAttributes()
         {
-            m_attributes = new RoundedCapsuleAttributesWithInternalSliders(this);
+            m_attributes = new Trackball_Attributes(this);
         }
     }
 }

@@ -557,7 +557,7 @@ namespace StreetDataInsight
                     Control ctrl = sender;
                     if (ctrl != null)
                     {
-                        Cursor.Position = ctrl.PointToScreen(Point.Round(sl2));
+                        Cursor.Position = ctrl.PointToScreen(System.Drawing.Point.Round(sl2));
                         _msx = ax;
                         _dsx = ax - GS / 2;
                     }
@@ -619,7 +619,7 @@ namespace StreetDataInsight
                     Control ctrl = sender;
                     if (ctrl != null)
                     {
-                        Cursor.Position = ctrl.PointToScreen(Point.Round(ss));
+                        Cursor.Position = ctrl.PointToScreen(System.Drawing.Point.Round(ss));
                         _spx = wax; _spy = way;
                     }
                 }

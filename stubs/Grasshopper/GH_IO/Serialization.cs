@@ -16,6 +16,7 @@ namespace GH_IO.Serialization
         void SetString(string itemName, string itemValue);
         void SetGuid(string itemName, Guid itemValue);
         GH_IWriter CreateChunk(string chunkName);
+        void SetGuid(string itemName, int itemIndex, Guid itemValue);
     }
 
     public interface GH_IReader
@@ -32,6 +33,7 @@ namespace GH_IO.Serialization
         bool TryGetInt32(string itemName, ref int value);
         bool TryGetDouble(string itemName, ref double value);
         bool TryGetString(string itemName, ref string value);
+        Guid GetGuid(string itemName, int itemIndex);
     }
 
     /// <summary>A chunk of named items and sub-chunks; the archive a component writes to and reads from.</summary>
@@ -123,5 +125,9 @@ namespace GH_IO.Serialization
                 chunks[chunk.Name] = chunk;
             }
         }
+
+        // An indexed item is kept under its name and index, as "name[index]".
+        public void SetGuid(string itemName, int itemIndex, Guid itemValue) => SetGuid($"{itemName}[{itemIndex}]", itemValue);
+        public Guid GetGuid(string itemName, int itemIndex) => GetGuid($"{itemName}[{itemIndex}]");
     }
 }

@@ -48,9 +48,10 @@ namespace Grasshopper.Kernel
         bool AppendMenuItems(ToolStripDropDown menu);
         bool Write(GH_IWriter writer);
         bool Read(GH_IReader reader);
+        void RecordUndoEvent(string undoName);
     }
 
-    public abstract class GH_DocumentObject : GH_InstanceDescription, IGH_DocumentObject
+    public abstract partial class GH_DocumentObject : GH_InstanceDescription, IGH_DocumentObject
     {
         private IGH_Attributes attributes;
 
@@ -127,6 +128,7 @@ namespace Grasshopper.Kernel
         IList<string> RuntimeMessages(GH_RuntimeMessageLevel level);
         void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text);
         void ClearRuntimeMessages();
+        bool Locked { get; set; }
     }
 
     public abstract class GH_ActiveObject : GH_DocumentObject, IGH_ActiveObject
@@ -168,7 +170,7 @@ namespace Grasshopper.Kernel
         void DrawViewportMeshes(IGH_PreviewArgs args);
     }
 
-    public interface IGH_Component : IGH_ActiveObject
+    public interface IGH_Component : IGH_ActiveObject, IGH_PreviewObject
     {
         GH_ComponentParamServer Params { get; }
         string Message { get; set; }

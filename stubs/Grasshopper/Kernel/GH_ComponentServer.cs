@@ -38,6 +38,23 @@ namespace Grasshopper.Kernel
         public IEnumerable<IGH_DocumentObject> EmitObjects() => objectTypes.Select(t => (IGH_DocumentObject)Activator.CreateInstance(t));
 
         public IGH_DocumentObject EmitObject(Guid componentGuid) => EmitObjects().FirstOrDefault(o => o.ComponentGuid == componentGuid);
+
+        /// <summary>A proxy (type and icon) for each registered object type.</summary>
+        public IEnumerable<IGH_ObjectProxy> ObjectProxies => objectTypes.Select(t => new GH_ObjectProxy(t)).ToList();
+    }
+
+    public interface IGH_ObjectProxy
+    {
+        Type Type { get; }
+        Bitmap Icon { get; }
+    }
+
+    internal class GH_ObjectProxy : IGH_ObjectProxy
+    {
+        public GH_ObjectProxy(Type type) { Type = type; }
+
+        public Type Type { get; }
+        public Bitmap Icon => ((IGH_DocumentObject)Activator.CreateInstance(Type)).Icon_24x24;
     }
 }
 
@@ -45,7 +62,7 @@ namespace Grasshopper
 {
     using Grasshopper.Kernel;
 
-    public static class Instances
+    public static partial class Instances
     {
         public static GH_ComponentServer ComponentServer { get; } = new GH_ComponentServer();
         public static GH_Document ActiveDocument { get; set; }

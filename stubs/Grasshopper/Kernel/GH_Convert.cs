@@ -180,5 +180,11 @@ namespace Grasshopper.Kernel
             }
             return null;
         }
+
+        /// <summary>A canvas point rounded to whole pixels.</summary>
+        public static System.Drawing.Point ToPoint(PointF point) => new System.Drawing.Point((int)Math.Round(point.X), (int)Math.Round(point.Y));
+
+        /// <summary>A canvas rectangle rounded to whole pixels.</summary>
+        public static System.Drawing.Rectangle ToRectangle(RectangleF rectangle) => System.Drawing.Rectangle.Round(rectangle);
     }
 }

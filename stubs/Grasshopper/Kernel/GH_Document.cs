@@ -38,6 +38,7 @@ namespace Grasshopper.Kernel
         {
             objects.Remove(obj);
             expired.Remove(obj);
+            if (obj is GH_DocumentObject d) d.RemovedFromDocument(this);
         }
 
         public IGH_DocumentObject FindObject(Guid id, bool topLevelOnly) => objects.FirstOrDefault(o => o.InstanceGuid == id);
@@ -55,7 +56,7 @@ namespace Grasshopper.Kernel
             if (!expired.Add(obj) && obj is GH_Component) return;
             if (obj is GH_Component c)
                 foreach (var output in c.Params.Output)
-                    foreach (var r in output.Recipients) if (r.Owner != null) MarkExpired(r.Owner);
+                    foreach (var r in output.Recipients) MarkExpired(r.Owner ?? r);
         }
 
         public void NewSolution(bool expireAllObjects)
@@ -99,6 +100,13 @@ namespace Grasshopper.Kernel
                 bool isExpired;
                 lock (expired) isExpired = expired.Remove(c);
                 if (isExpired) c.ComputeData();
+            }
+            else if (obj is IGH_Param p)
+            {
+                foreach (var s in p.Sources) if (objects.Contains(s.Owner ?? s)) Solve(s.Owner ?? s, done);
+                bool isExpired;
+                lock (expired) isExpired = expired.Remove(p);
+                if (isExpired) p.CollectData();
             }
             else lock (expired) expired.Remove(obj);
         }

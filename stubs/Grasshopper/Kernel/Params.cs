@@ -343,6 +343,7 @@ namespace Grasshopper.Kernel
             public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Curve>(name, nickname, description, access, null);
             public int AddRectangleParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Rectangle>(name, nickname, description, access, null);
             public int AddTransformParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Transform>(name, nickname, description, access, null);
+            public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Colour>(name, nickname, description, access, null);
         }
 
         public class GH_InputParamManager : GH_ParamManager
@@ -394,11 +395,15 @@ namespace Grasshopper.Kernel
         public event EventHandler<GH_ParamServerEventArgs> ParameterChanged;
 
         public void OnParametersChanged() => ParameterChanged?.Invoke(this, new GH_ParamServerEventArgs(owner));
+
+        /// <summary>Raised when the wires into a parameter change.</summary>
+        public event EventHandler<GH_ParamServerEventArgs> ParameterSourcesChanged;
     }
 
     public class GH_ParamServerEventArgs : EventArgs
     {
         public GH_ParamServerEventArgs(GH_Component owner) { Owner = owner; }
         public GH_Component Owner { get; }
+        public IGH_Param Parameter { get; internal set; }
     }
 }

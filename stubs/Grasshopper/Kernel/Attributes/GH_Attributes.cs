@@ -1,6 +1,8 @@
 // Stand-in for Grasshopper's object attributes (Grasshopper.Kernel.Attributes), written from StreetDataInsight's
 // callers: the box an object occupies on the canvas and its selection state.
 using System.Drawing;
+using Grasshopper.GUI;
+using Grasshopper.GUI.Canvas;
 
 namespace Grasshopper.Kernel
 {
@@ -12,12 +14,17 @@ namespace Grasshopper.Kernel
         PointF Pivot { get; set; }
         void ExpireLayout();
         void PerformLayout();
+        void RenderToCanvas(GH_Canvas canvas, GH_CanvasChannel channel);
+        GH_ObjectResponse RespondToMouseDown(GH_Canvas sender, GH_CanvasMouseEvent e);
+        GH_ObjectResponse RespondToMouseMove(GH_Canvas sender, GH_CanvasMouseEvent e);
+        GH_ObjectResponse RespondToMouseUp(GH_Canvas sender, GH_CanvasMouseEvent e);
+        GH_ObjectResponse RespondToMouseDoubleClick(GH_Canvas sender, GH_CanvasMouseEvent e);
     }
 }
 
 namespace Grasshopper.Kernel.Attributes
 {
-    public abstract class GH_Attributes<T> : IGH_Attributes where T : IGH_DocumentObject
+    public abstract partial class GH_Attributes<T> : IGH_Attributes where T : IGH_DocumentObject
     {
         protected GH_Attributes(T owner) { Owner = owner; }
 
@@ -32,12 +39,12 @@ namespace Grasshopper.Kernel.Attributes
         protected virtual void Layout() { }
     }
 
-    public class GH_ObjectAttributes : GH_Attributes<IGH_DocumentObject>
+    public partial class GH_ObjectAttributes : GH_Attributes<IGH_DocumentObject>
     {
         public GH_ObjectAttributes(IGH_DocumentObject owner) : base(owner) { }
     }
 
-    public class GH_ComponentAttributes : GH_Attributes<IGH_Component>
+    public partial class GH_ComponentAttributes : GH_Attributes<IGH_Component>
     {
         public GH_ComponentAttributes(IGH_Component owner) : base(owner) { }
     }
