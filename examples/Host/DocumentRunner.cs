@@ -10,6 +10,7 @@ using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using Grasshopper;
+using Grasshopper.GUI;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Newtonsoft.Json.Linq;
@@ -17,20 +18,35 @@ using Rhino.Geometry;
 
 namespace StreetDataInsight.Host
 {
-    public class DocumentRunner
+    public partial class DocumentRunner
     {
-        private static Form winforms;
+        private static GH_DocumentEditor editor;
         private static GH_ComponentServer server;
 
         public GH_Document Document { get; } = new GH_Document();
         public Dictionary<string, GH_Component> Components { get; } = new Dictionary<string, GH_Component>();
 
-        /// <summary>WinForms must start before OpenCV's native library loads (see DESIGN.md).</summary>
+        /// <summary>Parameters placed on the canvas on their own (not inputs or outputs of a component).</summary>
+        public Dictionary<string, IGH_Param> FloatingParams { get; } = new Dictionary<string, IGH_Param>();
+
+        /// <summary>
+        /// Creates the Grasshopper window and its canvas on a UI thread of their own that runs the message loop; documents
+        /// run there. WinForms must start before OpenCV's native library loads (see DESIGN.md).
+        /// </summary>
         public static void StartWinForms()
         {
-            if (winforms != null) return;
-            winforms = new Form { ShowInTaskbar = false };
-            winforms.CreateControl();
+            if (editor != null) return;
+            var ready = new System.Threading.ManualResetEventSlim();
+            var ui = new System.Threading.Thread(() =>
+            {
+                editor = new GH_DocumentEditor();
+                var handles = new[] { editor.Handle, editor.Canvas.Handle };
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true, Name = "Grasshopper UI" };
+            ui.SetApartmentState(System.Threading.ApartmentState.STA);
+            ui.Start();
+            ready.Wait();
         }
 
         /// <summary>Loads StreetDataInsight.dll through the component server (once per process).</summary>
@@ -47,6 +63,14 @@ namespace StreetDataInsight.Host
             LoadPlugin().EmitObjects().OfType<GH_Component>().FirstOrDefault(c => c.Name == nameOrNick || c.NickName == nameOrNick)
             ?? throw new ArgumentException($"No component named '{nameOrNick}'.");
 
+        /// <summary>A component, or a parameter placed on the canvas on its own.</summary>
+        public static IGH_DocumentObject CreateObject(string nameOrNick) =>
+            LoadPlugin().EmitObjects().FirstOrDefault(o => (o is GH_Component || o is IGH_Param) && (o.Name == nameOrNick || o.NickName == nameOrNick))
+            ?? throw new ArgumentException($"No component or parameter named '{nameOrNick}'.");
+
+        private IGH_DocumentObject Object(string id) =>
+            Components.TryGetValue(id, out var c) ? c : (IGH_DocumentObject)FloatingParams[id];
+
         private static IGH_Param Find(List<IGH_Param> list, string name) =>
             list.FirstOrDefault(p => p.Name == name) ?? list.FirstOrDefault(p => p.NickName == name)
             ?? throw new ArgumentException($"No parameter named '{name}'.");
@@ -54,31 +78,56 @@ namespace StreetDataInsight.Host
         /// <summary>Runs a document and returns what the host prints. Relative file paths resolve against baseDir.</summary>
         public string Run(string json, string baseDir = null)
         {
+            StartWinForms();
+            if (editor.InvokeRequired) return (string)editor.Invoke(new Func<string>(() => Run(json, baseDir)));
+            string cwd = Directory.GetCurrentDirectory();
+            if (baseDir != null) Directory.SetCurrentDirectory(baseDir);
+            try { return RunDocument(json, baseDir); }
+            finally { Directory.SetCurrentDirectory(cwd); }
+        }
+
+        private string RunDocument(string json, string baseDir)
+        {
             var doc = JObject.Parse(json);
             var specs = (JArray)doc["components"];
             Instances.ActiveDocument = Document;
+            Instances.ActiveCanvas.Document = Document;
             foreach (JObject spec in specs)
             {
-                var c = Create((string)spec["name"]);
-                Components[(string)spec["id"] ?? c.NickName] = c;
-                Document.AddObject(c, false);
+                var obj = CreateObject((string)spec["name"]);
+                string id = (string)spec["id"] ?? (string)spec["name"];
+                if (obj is GH_Component c) Components[id] = c; else FloatingParams[id] = (IGH_Param)obj;
+                obj.Attributes.Pivot = new System.Drawing.PointF(100, 100 + 600 * Document.ObjectCount);
+                Document.AddObject(obj, false);
             }
             foreach (JObject spec in specs)
             {
-                var c = Components[(string)spec["id"] ?? (string)spec["name"]];
-                foreach (var input in (spec["inputs"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
-                    SetInput(Find(c.Params.Input, input.Name), input.Value);
+                var obj = Object((string)spec["id"] ?? (string)spec["name"]);
+                if (obj is GH_Component c)
+                    foreach (var input in (spec["inputs"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
+                        SetInput(Find(c.Params.Input, input.Name), input.Value);
+                else if (spec["source"] != null) SetInput((IGH_Param)obj, spec["source"]);
             }
             Document.NewSolution(true);
             WaitForScheduled();
-            var sb = new StringBuilder();
+            var sb = new StringBuilder(RhinoChanges());
             foreach (JObject spec in specs)
             {
                 string id = (string)spec["id"] ?? (string)spec["name"];
-                foreach (JObject action in (spec["actions"] as JArray) ?? new JArray())
-                    sb.Append(RunAction(Components[id], action, baseDir));
+                var actions = ((spec["actions"] as JArray) ?? new JArray()).Cast<JObject>().ToList();
+                for (int i = 0; i < actions.Count; i++)
+                {
+                    if (actions[i]["dialog"] != null) continue; // answered while the action before it runs
+                    var dialogs = actions.Skip(i + 1).TakeWhile(a => a["dialog"] != null).ToList();
+                    sb.Append(WithDialogs(dialogs, baseDir, () => RunAction(id, spec, actions[i], baseDir)));
+                    Application.DoEvents();
+                    WaitForScheduled();
+                    sb.Append(RhinoChanges());
+                }
+                if (spec["png"] != null && Document.Objects.Contains(Object(id))) sb.Append(WritePng(id, Object(id), (string)spec["png"], baseDir));
             }
             foreach (var kv in Components) sb.Append(Print(kv.Key, kv.Value));
+            foreach (var kv in FloatingParams) sb.Append(Print(kv.Key, kv.Value));
             return sb.ToString();
         }
 
@@ -140,17 +189,43 @@ namespace StreetDataInsight.Host
             throw new ArgumentException($"Cannot read the value {t.ToString(Newtonsoft.Json.Formatting.None)}.");
         }
 
-        private string RunAction(GH_Component c, JObject action, string baseDir)
+        /// <summary>Runs one action on an object of the document and returns what it reports.</summary>
+        private string RunAction(string id, JObject spec, JObject action, string baseDir)
         {
+            var obj = Object(id);
+            if (action["menu"] != null) return ClickMenu(id, obj, (string)action["menu"], action["value"]);
+            if (action["mouse"] != null) return Mouse(obj, action);
+            if (action["keys"] != null) return TypeKeys((string)action["keys"]);
+            if (action["png"] != null) return WritePng(id, obj, (string)action["png"], baseDir);
+            if (action["wait"] != null) return Wait((int)action["wait"]);
+            if (action["save"] != null) return Save(id, spec);
+            if (action["remove"] != null) return Remove(id);
+            // { "webmessage": ... }: a message from the page of a WebView2 (the Street View and Streetside jobs) goes here.
             throw new NotSupportedException($"Action {action.ToString(Newtonsoft.Json.Formatting.None)} is not supported.");
         }
 
-        /// <summary>Every item of an output, as text.</summary>
+        /// <summary>Every item of an output (or of a floating parameter, with output null), as text.</summary>
         public List<string> Output(string id, string output) =>
-            Find(Components[id].Params.Output, output).VolatileData.AllData(false).Cast<object>().Select(x => x?.ToString() ?? "<null>").ToList();
+            (output == null ? FloatingParams[id] : Find(Components[id].Params.Output, output)).VolatileData.AllData(false).Cast<object>().Select(x => x?.ToString() ?? "<null>").ToList();
 
         /// <summary>The runtime messages of a component at one level.</summary>
         public IList<string> Messages(string id, GH_RuntimeMessageLevel level) => Components[id].RuntimeMessages(level);
+
+        public string Print(string id, IGH_Param p)
+        {
+            var sb = new StringBuilder();
+            sb.AppendLine($"== {id}: {p.Name}");
+            foreach (var level in new[] { GH_RuntimeMessageLevel.Error, GH_RuntimeMessageLevel.Warning, GH_RuntimeMessageLevel.Remark })
+                foreach (var m in p.RuntimeMessages(level)) sb.AppendLine($"  {level}: {m}");
+            var tree = p.VolatileData;
+            sb.AppendLine($"  {p.NickName}: {tree.DataCount} item(s)");
+            for (int i = 0; i < tree.PathCount; i++)
+            {
+                sb.AppendLine($"    {tree.Paths[i]}");
+                foreach (var item in tree.get_Branch(i)) sb.AppendLine($"      {item?.ToString() ?? "<null>"}");
+            }
+            return sb.ToString();
+        }
 
         public string Print(string id, GH_Component c)
         {

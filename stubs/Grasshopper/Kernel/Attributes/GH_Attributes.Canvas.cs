@@ -92,12 +92,11 @@ namespace Grasshopper.Kernel.Attributes
             Bounds = LayoutBounds(Owner, m_innerBounds);
         }
 
-        /// <summary>A box 24 wide, one row per parameter on the busier side, tall enough for the nickname written upwards.</summary>
+        /// <summary>A box 24 wide, one row per parameter on the busier side (at least 24 high).</summary>
         private RectangleF LayoutComponentBox(IGH_Component owner)
         {
-            float rows = Math.Max(1, Math.Max(owner.Params.Input.Count, owner.Params.Output.Count)) * RowHeight;
-            float height = Math.Max(rows, TextWidth(owner.NickName, GH_FontServer.Standard) + 10);
-            return new RectangleF(Pivot.X, Pivot.Y, 24, height);
+            float rows = Math.Max(owner.Params.Input.Count, owner.Params.Output.Count) * RowHeight;
+            return new RectangleF(Pivot.X, Pivot.Y, 24, Math.Max(24, rows));
         }
 
         private static void LayoutParams(List<IGH_Param> parameters, RectangleF componentBox, bool output)
@@ -154,6 +153,7 @@ namespace Grasshopper.Kernel.Attributes
                     graphics.DrawPath(pen, path);
                 }
                 var state = graphics.Save();
+                graphics.SetClip(m_innerBounds, CombineMode.Intersect);
                 graphics.TranslateTransform(m_innerBounds.Left + m_innerBounds.Width / 2, m_innerBounds.Top + m_innerBounds.Height / 2);
                 graphics.RotateTransform(-90);
                 GH_GraphicsUtil.RenderCenteredText(graphics, Owner.NickName, GH_FontServer.Standard, style.Text, PointF.Empty);
@@ -177,7 +177,7 @@ namespace Grasshopper.Kernel.Attributes
             }
             if (!string.IsNullOrEmpty(Owner.Message))
                 GH_GraphicsUtil.RenderCenteredText(graphics, Owner.Message, GH_FontServer.StandardAdjusted, Color.Black,
-                    new PointF(body.Left + body.Width / 2, body.Bottom + 8));
+                    new PointF(Bounds.Left + Bounds.Width / 2, Bounds.Bottom + 8));
         }
     }
 }
