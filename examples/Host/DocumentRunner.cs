@@ -124,7 +124,7 @@ namespace StreetDataInsight.Host
                     WaitForScheduled();
                     sb.Append(RhinoChanges());
                 }
-                if (spec["png"] != null && Document.Objects.Contains(Object(id))) sb.Append(WritePng(id, Object(id), (string)spec["png"], baseDir));
+                if (spec["png"] != null && (Components.ContainsKey(id) || FloatingParams.ContainsKey(id))) sb.Append(WritePng(id, Object(id), (string)spec["png"], baseDir));
             }
             foreach (var kv in Components) sb.Append(Print(kv.Key, kv.Value));
             foreach (var kv in FloatingParams) sb.Append(Print(kv.Key, kv.Value));
