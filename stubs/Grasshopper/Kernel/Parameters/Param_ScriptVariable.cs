@@ -27,6 +27,10 @@ namespace Grasshopper.Kernel.Parameters
         public override Guid ComponentGuid => new Guid("f7062962-689c-4f1c-92c4-b6135099dd90");
         public override string TypeName => "Generic Data";
 
+        /// <summary>A blank 24x24 placeholder for Grasshopper's icon of this parameter.</summary>
+        protected override Bitmap Icon => icon;
+        private static readonly Bitmap icon = new Bitmap(24, 24);
+
         /// <summary>The hint values are cast through; null passes them on as they are.</summary>
         public IGH_TypeHint TypeHint { get; set; }
 
