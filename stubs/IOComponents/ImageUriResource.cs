@@ -2,7 +2,6 @@
 // written from StreetDataInsight's caller (ImageArray, which finds it by name): a floating parameter that takes an
 // image file path from its wire and shows that image on the canvas.
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
