@@ -399,11 +399,15 @@ namespace Grasshopper.Kernel
         public event EventHandler<GH_ParamServerEventArgs> ParameterChanged;
 
         public void OnParametersChanged() => ParameterChanged?.Invoke(this, new GH_ParamServerEventArgs(owner));
+
+        /// <summary>Raised when the wires into a parameter change.</summary>
+        public event EventHandler<GH_ParamServerEventArgs> ParameterSourcesChanged;
     }
 
     public class GH_ParamServerEventArgs : EventArgs
     {
         public GH_ParamServerEventArgs(GH_Component owner) { Owner = owner; }
         public GH_Component Owner { get; }
+        public IGH_Param Parameter { get; internal set; }
     }
 }
