@@ -106,11 +106,12 @@ namespace Grasshopper.GUI.Gradient
 
         private double ParameterAt(Rectangle rect, PointF pt) => rect.Width <= 0 ? 0 : Math.Max(0, Math.Min(1, (pt.X - rect.Left) / (double)rect.Width));
 
-        /// <summary>Starts dragging the grip under pt, or a new grip added there when none is near (unless locked).</summary>
+        /// <summary>Starts dragging the grip under pt (grips are picked in the lower half, where they are drawn), or a new
+        /// grip added at pt when the press is elsewhere (unless locked).</summary>
         public void MouseDown(Rectangle rect, PointF pt)
         {
             if (locked) return;
-            int i = NearestGrip(rect, pt, 8);
+            int i = pt.Y >= rect.Top + rect.Height / 2f ? NearestGrip(rect, pt, 8) : -1;
             dragged = i >= 0 ? grips[i] : AddGrip(ParameterAt(rect, pt));
         }
 
