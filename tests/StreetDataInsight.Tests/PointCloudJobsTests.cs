@@ -1,7 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Windows.Forms;
+using Grasshopper.GUI.Gradient;
 using Grasshopper.Kernel;
 using Newtonsoft.Json.Linq;
 using StreetDataInsight.Host;
@@ -13,6 +18,10 @@ namespace StreetDataInsight.Tests
     /// they rest on, on data made here.</summary>
     public class PointCloudJobsTests
     {
+        /// <summary>Grasshopper's gradient presets file lives under the user's application data: here a folder of the tests.</summary>
+        static PointCloudJobsTests() =>
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "sdi-pc-tests", "config-" + Guid.NewGuid().ToString("N")));
+
         private static string TempDir()
         {
             var dir = Path.Combine(Path.GetTempPath(), "sdi-pc-tests", Guid.NewGuid().ToString("N"));
@@ -115,6 +124,110 @@ namespace StreetDataInsight.Tests
             Assert.Contains(r.Messages("idx", GH_RuntimeMessageLevel.Warning), m => m.StartsWith("Index branch missing for 1 cloud(s) (paths: {0;1})"));
             Assert.Contains("Radius must be > 0.", r.Messages("out", GH_RuntimeMessageLevel.Error));
             Assert.Empty(r.Output("out", "Cloud"));
+        }
+    
+        /// <summary>A depth map as DepthMapDecoder reads it: header, a plane index per pixel (row-major), planes (nx, ny, nz, d),
+        /// raw deflate and URL-safe base64 without padding, or the plain bytes in standard base64.</summary>
+        private static string DepthMap(string dir, string file, int w, int h, Func<int, int, byte> index, float[][] planes, bool deflate = true)
+        {
+            var raw = new MemoryStream();
+            var bw = new BinaryWriter(raw);
+            bw.Write((byte)8); bw.Write((ushort)planes.Length); bw.Write((ushort)w); bw.Write((ushort)h); bw.Write((byte)8);
+            for (int i = 0; i < h; i++) for (int j = 0; j < w; j++) bw.Write(index(i, j));
+            foreach (var p in planes) foreach (var f in p) bw.Write(f);
+            var bytes = raw.ToArray();
+            if (deflate)
+            {
+                var packed = new MemoryStream();
+                using (var d = new DeflateStream(packed, CompressionMode.Compress, true)) d.Write(bytes, 0, bytes.Length);
+                bytes = packed.ToArray();
+            }
+            var text = Convert.ToBase64String(bytes);
+            if (deflate) text = text.TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            var path = Path.Combine(dir, file);
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        private static object Field(object o, string name) => o.GetType().GetField(name).GetValue(o);
+
+        private static int PresetItems(GH_Component decoder)
+        {
+            using (var menu = new ContextMenuStrip())
+            {
+                decoder.AppendMenuItems(menu);
+                var presets = menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text == "Presets");
+                return presets.DropDownItems.Cast<ToolStripItem>().Count(i => i.GetType().Name == "GradientPreviewMenuItem");
+            }
+        }
+
+        [Fact]
+        public void DepthMap_decoder_decodes_every_map_and_saves_its_gradient_as_default_and_preset()
+        {
+            var r = GeoJobsTests.RunExample("depthmap-decoder");
+            var images = r.Output("dec", "Img");
+            Assert.Equal(2, images.Count);
+            using (var png = new Bitmap(images[1])) Assert.Equal(new Size(512, 256), png.Size);
+            Assert.Equal(2 * 512 * 256, r.Output("dec", "Map").Count);
+            Assert.Equal(new[] { "0", "0", "1" }, r.Output("dec", "Pln").Skip(3).Take(3));   // plane 1: the ground, facing up
+            Assert.Equal("2.5", r.Output("dec", "Dist")[1]);
+            Assert.InRange(double.Parse(r.Output("dec", "Depth")[0], CultureInfo.InvariantCulture), 2.5, 2.501);   // row 0 looks straight down
+            var gradient = (GH_Gradient)Field(r.Components["dec"], "gradient");
+            Assert.Equal(6, gradient.GripCount);                        // the grip added on the canvas survived the save
+
+            // A new decoder reads the saved default gradient; its menu offers the saved preset beside the two built in.
+            var fresh = DocumentRunner.Create("PointCloud | DepthMap Decoder");
+            Assert.Equal(6, ((GH_Gradient)Field(fresh, "gradient")).GripCount);
+            Assert.Equal(3, PresetItems(fresh));
+        }
+
+        [Fact]
+        public void DepthMap_decoder_previews_one_map_drops_pixels_without_a_plane_and_reads_plain_bytes()
+        {
+            var dir = TempDir();
+            var planes = new[] { new[] { 0f, 0f, 0f, 0f }, new[] { 0f, 0f, 1f, 2f }, new[] { 1f, 0f, 0f, 3f } };
+            // 8x4: row 0 (looking down) the ground, then a wall; pixel (3,5) points at plane 0 and (3,6) at no plane at all
+            string a = DepthMap(dir, "a.txt", 8, 4, (i, j) => (byte)(i == 3 && j == 5 ? 0 : i == 3 && j == 6 ? 7 : i == 0 ? 1 : 2), planes);
+            string b = DepthMap(dir, "b.txt", 8, 4, (i, j) => 1, planes, deflate: false);
+            string Doc(bool run, int index) => $@"{{ 'components': [ {{ 'id': 'dec', 'name': 'PointCloud | DepthMap Decoder',
+                'inputs': {{ 'DMap': [{JValue(a)}, {JValue(b)}, {JValue(Path.Combine(dir, "none.txt"))}], 'Index': {index}, 'Dir': {JValue(dir)}, 'Run': {run.ToString().ToLower()} }} }} ] }}";
+
+            var preview = Run(Doc(false, 1));
+            Assert.Equal(new[] { "{0}" }, preview.Components["dec"].Params.Output[2].VolatileData.Paths.Select(p => p.ToString()));
+            Assert.Equal(32, preview.Output("dec", "Depth").Count);       // map b, every pixel on the ground plane
+            Assert.StartsWith("Preview time:", preview.Output("dec", "Time")[0]);
+
+            var all = Run(Doc(true, 9));
+            Assert.Contains("Preview index 9 is out of range. Using index 0.", all.Messages("dec", GH_RuntimeMessageLevel.Warning));
+            Assert.Contains(all.Messages("dec", GH_RuntimeMessageLevel.Warning), m => m.StartsWith("File 2 does not exist"));
+            Assert.Equal(new[] { "{0}", "{1}" }, all.Components["dec"].Params.Output[1].VolatileData.Paths.Select(p => p.ToString()));
+            Assert.Equal(30 + 32, all.Output("dec", "Depth").Count);
+            using (var png = new Bitmap(all.Output("dec", "Img")[0]))
+            {
+                Assert.Equal(0, png.GetPixel(5, 3).A);
+                Assert.Equal(0, png.GetPixel(6, 3).A);
+                Assert.Equal(255, png.GetPixel(4, 3).A);
+            }
+        }
+
+        [Fact]
+        public void Heading_aligner_turns_each_heading_to_face_the_wall_it_looks_at()
+        {
+            var r = GeoJobsTests.RunExample("heading-aligner");
+            Assert.Equal(new[] { "90", "0", "180", "90", "0", "180" }, r.Output("align", "Hdg"));
+            Assert.Equal(new[] { "2", "3", "5", "2", "3", "5" }, r.Output("align", "PlnIdx"));
+        }
+
+        [Fact]
+        public void Heading_aligner_passes_headings_through_when_the_map_is_not_512_by_256()
+        {
+            var dir = TempDir();
+            string map = DepthMap(dir, "small.txt", 8, 4, (i, j) => 1, new[] { new[] { 0f, 0f, 0f, 0f }, new[] { 1f, 0f, 0f, 3f } });
+            var r = Run($@"{{ 'components': [
+                {{ 'id': 'dec', 'name': 'PointCloud | DepthMap Decoder', 'inputs': {{ 'DMap': [{JValue(map)}], 'Dir': {JValue(dir)} }} }},
+                {{ 'id': 'align', 'name': 'PointCloud | Heading Aligner', 'inputs': {{ 'Map': '=dec.Map', 'Plne': '=dec.Pln', 'Hdg': [-30, 400] }} }} ] }}");
+            Assert.Equal(new[] { "330", "40" }, r.Output("align", "Hdg"));
+            Assert.Equal(new[] { "0", "0" }, r.Output("align", "PlnIdx"));
         }
     }
 }
