@@ -19,7 +19,7 @@ namespace StreetDataInsight
     /// </summary>
     public static class NominatimClient
     {
-        private const string BaseUrl = "https://nominatim.openstreetmap.org";
+        private static string BaseUrl => Environment.GetEnvironmentVariable("SDI_NOMINATIM_URL") ?? "https://nominatim.openstreetmap.org";
 
         /// <summary>Hard rate limit imposed by Nominatim's usage policy: max 1 HTTP request per second.</summary>
         private const int MinMillisecondsBetweenRequests = 1000;

@@ -41,7 +41,7 @@ namespace StreetDataInsight
         };
         private static readonly HttpClient _httpClient = new HttpClient(_httpHandler);
 
-        private const string OverpassEndpoint = "https://overpass-api.de/api/interpreter";
+        private static string OverpassEndpoint => Environment.GetEnvironmentVariable("SDI_OVERPASS_URL") ?? "https://overpass-api.de/api/interpreter";
 
         /// One-time idempotent setup of the shared HttpClient's UA, headers, and timeout. Safe to call
         /// from every entry point that needs an HttpClient configured.

@@ -82,16 +82,25 @@ namespace StreetDataInsight.Host
             return sb.ToString();
         }
 
-        /// <summary>Gives scheduled solutions (and the work that schedules them) time to finish.</summary>
+        /// <summary>
+        /// Gives scheduled solutions (and the work that schedules them) time to finish: runs them, and the calls queued
+        /// for Rhino's UI thread, while any is pending or a component's worker thread is still running.
+        /// </summary>
         public void WaitForScheduled(int timeoutMs = 30000)
         {
             var until = DateTime.Now.AddMilliseconds(timeoutMs);
-            while (Document.HasScheduledSolution && DateTime.Now < until)
+            while ((Document.HasScheduledSolution || Rhino.RhinoApp.HasQueuedInvokes || WorkerRunning()) && DateTime.Now < until)
             {
                 Application.DoEvents();
-                if (!Document.RunScheduledSolution()) System.Threading.Thread.Sleep(20);
+                bool ran = Rhino.RhinoApp.RunQueuedInvokes();
+                if (!Document.RunScheduledSolution() && !ran) System.Threading.Thread.Sleep(20);
             }
         }
+
+        /// <summary>True while a thread that a component keeps in one of its fields is alive (its work not yet handed back).</summary>
+        private bool WorkerRunning() => Components.Values.Any(c => c.GetType()
+            .GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+            .Any(f => f.FieldType == typeof(System.Threading.Thread) && (f.GetValue(c) as System.Threading.Thread)?.IsAlive == true));
 
         private void SetInput(IGH_Param param, JToken value)
         {
@@ -142,7 +151,20 @@ namespace StreetDataInsight.Host
 
         private string RunAction(GH_Component c, JObject action, string baseDir)
         {
+            if (action["menu"] != null) return ClickMenu(c, (string)action["menu"]);
             throw new NotSupportedException($"Action {action.ToString(Newtonsoft.Json.Formatting.None)} is not supported.");
+        }
+
+        /// <summary>Clicks a context-menu item of the component by its text, then runs the solution it triggers.</summary>
+        private string ClickMenu(GH_Component c, string text)
+        {
+            var menu = new ContextMenuStrip();
+            c.AppendMenuItems(menu);
+            var item = menu.Items.OfType<ToolStripMenuItem>().FirstOrDefault(i => i.Text == text)
+                ?? throw new ArgumentException($"No menu item '{text}' on {c.Name}.");
+            item.PerformClick();
+            WaitForScheduled();
+            return "";
         }
 
         /// <summary>Every item of an output, as text.</summary>

@@ -399,8 +399,7 @@ namespace StreetDataInsight
                                     Curve scaled = curva;
                                     if (needsScaleHack)
                                     {
-                                        for (int k = 0; k < 3; k++)
-                                            scaled = GeoUtils.ScaleProgressive(scaled, Point3d.Origin, 0.001, 3);
+                                        scaled = GeoUtils.ScaleProgressive(scaled, Point3d.Origin, 0.001, 3);
                                     }
 
                                     Point3d centroid = AreaMassProperties.Compute(scaled).Centroid;

@@ -169,5 +169,28 @@ namespace Grasshopper
         public List<T> AllData() => data.Values.SelectMany(b => b).ToList();
         public void Clear() => data.Clear();
         public override string ToString() => $"Tree (Branches: {BranchCount}, Items: {DataCount})";
+
+        public GH_Path Path(int index) => data.Keys.ElementAt(index);
+
+        /// <summary>Puts an item at an index of a branch, padding the branch with defaults.</summary>
+        public void Insert(T item, GH_Path path, int index)
+        {
+            var branch = EnsurePath(path);
+            while (branch.Count <= index) branch.Add(default);
+            branch[index] = item;
+        }
+
+        /// <summary>Removes the leading path elements that every path shares.</summary>
+        public void SimplifyPaths()
+        {
+            if (data.Count == 0) return;
+            var paths = data.Keys.ToList();
+            int shortest = paths.Min(p => p.Length), common = 0;
+            while (common < shortest - 1 && paths.All(p => p[common] == paths[0][common])) common++;
+            if (common == 0) return;
+            var old = data.ToList();
+            data.Clear();
+            foreach (var kv in old) EnsurePath(new GH_Path(kv.Key.Indices.Skip(common).ToArray())).AddRange(kv.Value);
+        }
     }
 }

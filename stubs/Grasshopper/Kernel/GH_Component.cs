@@ -119,6 +119,12 @@ namespace Grasshopper.Kernel
         }
 
         public override string ToString() => $"{Name} ({NickName})";
+
+        /// <summary>Called when the object leaves its document.</summary>
+        public virtual void RemovedFromDocument(GH_Document document) { }
+
+        /// <summary>Called when the document's context changes (opened, closed...).</summary>
+        public virtual void DocumentContextChanged(GH_Document document, GH_DocumentContext context) { }
     }
 
     public interface IGH_ActiveObject : IGH_DocumentObject

@@ -6,7 +6,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Display
 {
-    public enum PointStyle { X, Cross }
+    public enum PointStyle { X, Cross, Simple, RoundSimple, RoundControlPoint, Asterisk, Tag }
 
     /// <summary>Draws nothing; each Draw* call appends its method name to Drawn.</summary>
     public class DisplayPipeline
@@ -24,10 +24,18 @@ namespace Rhino.Display
         public void DrawPolyline(IEnumerable<Point3d> polyline, Color color, int thickness) => Drawn.Add("DrawPolyline");
         public void DrawCurve(Curve curve, Color color, int thickness) => Drawn.Add("DrawCurve");
         public void DrawConstructionPlane(ConstructionPlane constructionPlane) => Drawn.Add("DrawConstructionPlane");
+        public void DrawDot(TextDot dot, Color fillColor, Color textColor, Color borderColor) => Drawn.Add("DrawDot");
+        public void DrawDottedLine(Line line, Color color) => Drawn.Add("DrawDottedLine");
+
+        /// <summary>Raised after the objects of a viewport are drawn.</summary>
+        public static event System.EventHandler<DrawEventArgs> PostDrawObjects;
+
+        /// <summary>Draws a viewport's objects (none are kept here), then raises PostDrawObjects.</summary>
+        internal void DrawObjects(RhinoViewport viewport) => PostDrawObjects?.Invoke(this, new DrawEventArgs(this, viewport));
     }
 
     /// <summary>A viewport, as IGH_PreviewArgs.Viewport names it; none of its members are called by the files this stand-in was written from.</summary>
-    public class RhinoViewport
+    public partial class RhinoViewport
     {
     }
 }

@@ -13,7 +13,7 @@ namespace Rhino.Geometry
     /// Greville parameters). That is exact for lines, polylines and degree-1 NURBS; higher-degree NURBS are evaluated as
     /// their control polygon.
     /// </summary>
-    public abstract class Curve : GeometryBase
+    public abstract partial class Curve : GeometryBase
     {
         internal abstract Point3d[] Nodes();
         internal abstract double[] NodeParameters();
@@ -340,7 +340,25 @@ namespace Rhino.Geometry
                 plane.ClosestParameter(p[i + 1], out double x1, out double y1);
                 twice += x0 * y1 - x1 * y0;
             }
-            return new AreaMassProperties(Math.Abs(twice) / 2);
+            return new AreaMassProperties(Math.Abs(twice) / 2) { Centroid = AreaCentroid(p, plane) };
+        }
+
+        /// <summary>Centre of the area enclosed by the curve.</summary>
+        public Point3d Centroid { get; private set; }
+
+        private static Point3d AreaCentroid(Point3d[] p, Plane plane)
+        {
+            double twice = 0, cx = 0, cy = 0;
+            for (int i = 0; i < p.Length - 1; i++)
+            {
+                plane.ClosestParameter(p[i], out double x0, out double y0);
+                plane.ClosestParameter(p[i + 1], out double x1, out double y1);
+                double cross = x0 * y1 - x1 * y0;
+                twice += cross;
+                cx += (x0 + x1) * cross;
+                cy += (y0 + y1) * cross;
+            }
+            return twice == 0 ? plane.Origin : plane.PointAt(cx / (3 * twice), cy / (3 * twice));
         }
     }
 }

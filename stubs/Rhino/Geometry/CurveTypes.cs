@@ -30,6 +30,8 @@ namespace Rhino.Geometry
 
         public override bool Transform(Transform xform) => line.Transform(xform);
         public override GeometryBase Duplicate() => new LineCurve(line) { domain = domain };
+
+        public LineCurve(Point3d from, Point3d to) : this(new Line(from, to)) { }
     }
 
     /// <summary>A polyline; the parameter at vertex i is i.</summary>
@@ -61,6 +63,9 @@ namespace Rhino.Geometry
         }
 
         public override GeometryBase Duplicate() => new PolylineCurve(points) { parameters = (double[])parameters.Clone() };
+
+        public int PointCount => points.Length;
+        public Point3d Point(int index) => points[index];
     }
 
     /// <summary>

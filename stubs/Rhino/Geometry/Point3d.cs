@@ -46,6 +46,9 @@ namespace Rhino.Geometry
         public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);
         /// <summary>"x,y,z" in the invariant culture, as Rhino writes it.</summary>
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
+
+        /// <summary>Orders by X, then Y, then Z.</summary>
+        public int CompareTo(Point3d other) => X != other.X ? X.CompareTo(other.X) : Y != other.Y ? Y.CompareTo(other.Y) : Z.CompareTo(other.Z);
     }
 
     /// <summary>Single-precision point, the type of mesh vertices.</summary>

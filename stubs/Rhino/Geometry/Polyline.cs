@@ -33,7 +33,7 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
+        public Curve ToPolylineCurve() => new PolylineCurve(this);
         public NurbsCurve ToNurbsCurve() => ToPolylineCurve().ToNurbsCurve();
     }
 }

@@ -38,5 +38,7 @@ namespace Rhino.Geometry
         /// <summary>The closed outline: five points, the first repeated at the end.</summary>
         public Polyline ToPolyline() => new Polyline(new[] { Corner(0), Corner(1), Corner(2), Corner(3), Corner(0) });
         public NurbsCurve ToNurbsCurve() => ToPolyline().ToNurbsCurve();
+
+        public Point3d Center => Plane.PointAt(0.5 * (x.T0 + x.T1), 0.5 * (y.T0 + y.T1));
     }
 }
