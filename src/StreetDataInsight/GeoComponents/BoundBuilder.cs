@@ -365,7 +365,7 @@ namespace StreetDataInsight
         /// </summary>
         private static double? MetersToLatDeg(double distanceM)
         {
-            return distanceM > 0 ? distanceM * INV_PI * RAD_TO_DEG / R_EARTH : (double?)null;
+            return distanceM > 0 ? distanceM * RAD_TO_DEG / R_EARTH : (double?)null;
         }
 
         private static double? MetersToLonDeg(double distanceM, double latDeg)
@@ -377,7 +377,7 @@ namespace StreetDataInsight
             if (Math.Abs(cosLat) < 1e-12)
                 return null;
 
-            return distanceM * INV_PI * RAD_TO_DEG / (R_EARTH * cosLat);
+            return distanceM * RAD_TO_DEG / (R_EARTH * cosLat);
         }
 
         private static string FormatAreaInfo(int tileCount, int zoom, double distance, double centerLat, double centerLon)
