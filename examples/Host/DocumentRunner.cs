@@ -131,16 +131,31 @@ namespace StreetDataInsight.Host
             return sb.ToString();
         }
 
-        /// <summary>Gives scheduled solutions (and the work that schedules them) time to finish.</summary>
+        /// <summary>
+        /// Gives scheduled solutions (and the work that schedules them) time to finish: pumps the UI thread's messages
+        /// (calls handed to Rhino's UI thread) and runs scheduled solutions while any is pending or a component's
+        /// worker thread is still running.
+        /// </summary>
         public void WaitForScheduled(int timeoutMs = 30000)
         {
             var until = DateTime.Now.AddMilliseconds(timeoutMs);
-            while (Document.HasScheduledSolution && DateTime.Now < until)
+            while (DateTime.Now < until)
             {
                 Application.DoEvents();
-                if (!Document.RunScheduledSolution()) System.Threading.Thread.Sleep(20);
+                bool ran = Document.RunScheduledSolution();
+                if (!Document.HasScheduledSolution && !WorkerRunning())
+                {
+                    Application.DoEvents();   // what a finished worker handed back just before it ended
+                    if (!Document.HasScheduledSolution && !WorkerRunning()) break;
+                }
+                if (!ran) System.Threading.Thread.Sleep(20);
             }
         }
+
+        /// <summary>True while a thread that a component keeps in one of its fields is alive (its work not yet handed back).</summary>
+        private bool WorkerRunning() => Components.Values.Any(c => c.GetType()
+            .GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+            .Any(f => f.FieldType == typeof(System.Threading.Thread) && (f.GetValue(c) as System.Threading.Thread)?.IsAlive == true));
 
         private void SetInput(IGH_Param param, JToken value)
         {

@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon (Rhino 3D's API), written from StreetDataInsight's callers. Holds TextDot: a text label at a point.
+// Stand-in for RhinoCommon's TextDot (Rhino 3D's API), written from StreetDataInsight's callers: a text label at a point.
 using System.Collections.Generic;
 
 namespace Rhino.Geometry
@@ -9,9 +9,8 @@ namespace Rhino.Geometry
 
         public string Text { get; set; }
         public Point3d Point { get; set; }
-        public int FontHeight { get; set; } = 14;
 
-        public override GeometryBase Duplicate() => new TextDot(Text, Point) { FontHeight = FontHeight };
+        public override GeometryBase Duplicate() => new TextDot(Text, Point);
 
         public override bool Transform(Transform xform)
         {
@@ -22,5 +21,7 @@ namespace Rhino.Geometry
         }
 
         internal override IEnumerable<Point3d> BoxPoints() { yield return Point; }
+
+        public int FontHeight { get; set; } = 14;
     }
 }
