@@ -409,7 +409,7 @@ namespace StreetDataInsight
 
       var node2s = new Node2List(points);
       var outIndices = new List<int>();
-      var success = ConvexHull.Solver.Compute(node2s, outIndices);
+      var success = Solver.Compute(node2s, outIndices);
       if (!success) return false;
 
       var worldSpace = new Polyline();

@@ -336,7 +336,7 @@ namespace StreetDataInsight
             foreach (var result in _previewData)
             {
                 if (result.Arc.HasValue)
-                    HeadingUtils.DrawHeadingArc(args.Display, result.Arc.Value, refLen, 0.03, arrowDownLike: true, arrowLength: arrowWidth);
+                    HeadingUtils.DrawHeadingArc(args.Display, result.Arc.Value, refLen, 0.03, true, arrowWidth);
                 Point3d dotPos = result.Arc.HasValue
                     ? HeadingUtils.ComputeArcDotPosition(result.SourceLine.From, 0, result.Arc)
                     : result.SourceLine.From + result.SourceLine.UnitTangent * (result.SourceLine.Length / 4.0);

@@ -9,7 +9,7 @@ namespace Grasshopper.Kernel.Data
 {
     public enum GH_SimplificationMode { None, CollapseLeadingOverlaps, CollapseAllOverlaps }
 
-    public class GH_Path : IComparable<GH_Path>
+    public partial class GH_Path : IComparable<GH_Path>
     {
         private readonly int[] indices;
 

@@ -12,7 +12,7 @@ namespace Grasshopper.Kernel
 {
     public enum GH_Conversion { Primary, Secondary, Both }
 
-    public static class GH_Convert
+    public static partial class GH_Convert
     {
         private static readonly Dictionary<Type, Type> gooOf = new Dictionary<Type, Type>
         {

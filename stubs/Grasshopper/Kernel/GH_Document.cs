@@ -8,7 +8,7 @@ namespace Grasshopper.Kernel
 {
     public enum GH_ProcessStep { Prepare, Process, PostProcess }
 
-    public class GH_Document
+    public partial class GH_Document
     {
         public delegate void GH_ScheduleDelegate(GH_Document doc);
 

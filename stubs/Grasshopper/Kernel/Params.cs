@@ -294,7 +294,7 @@ namespace Grasshopper.Kernel
     public abstract partial class GH_Component
     {
         /// <summary>Registers a component's inputs or outputs (Grasshopper's pManager).</summary>
-        public abstract class GH_ParamManager
+        public abstract partial class GH_ParamManager
         {
             private readonly GH_Component owner;
             private readonly bool input;

@@ -336,6 +336,7 @@ namespace Grasshopper.Kernel.Types
         {
             source = GH_Convert.Unwrap(source);
             if (source is Surface s) { m_value = s.ToBrep(); return true; }
+            if (source is Curve c && Brep.CreatePlanarBreps(c, Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance) is Brep[] planar && planar.Length == 1) { m_value = planar[0]; return true; }
             return base.CastFrom(source);
         }
     }
@@ -416,6 +417,7 @@ namespace Grasshopper.Kernel.Types
             switch (source)
             {
                 case DateTime t: m_value = t; return true;
+                case string s when GH_Convert.TryParsePureTime(s, out m_value): return true;
                 case string s: return DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out m_value);
             }
             return false;

@@ -6,10 +6,10 @@ using Rhino.Geometry;
 
 namespace Rhino.Display
 {
-    public enum PointStyle { X, Cross }
+    public enum PointStyle { X, Cross, RoundControlPoint }
 
     /// <summary>Draws nothing; each Draw* call appends its method name to Drawn.</summary>
-    public class DisplayPipeline
+    public partial class DisplayPipeline
     {
         public List<string> Drawn { get; } = new List<string>();
         public RhinoViewport Viewport { get; } = new RhinoViewport();

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace Rhino.Geometry
 {
     /// <summary>World-axis-aligned box; invalid (Min beyond Max) when empty.</summary>
-    public struct BoundingBox
+    public partial struct BoundingBox
     {
         public BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
 

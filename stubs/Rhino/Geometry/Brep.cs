@@ -5,7 +5,7 @@ using Rhino.Geometry.Collections;
 
 namespace Rhino.Geometry
 {
-    public abstract class Surface : GeometryBase
+    public abstract partial class Surface : GeometryBase
     {
         public abstract NurbsSurface ToNurbsSurface();
 
@@ -19,7 +19,7 @@ namespace Rhino.Geometry
     }
 
     /// <summary>A surface kept as its grid of control points (CountU x CountV).</summary>
-    public class NurbsSurface : Surface
+    public partial class NurbsSurface : Surface
     {
         internal NurbsSurface(ControlPoint[,] points) { Points = new NurbsSurfacePointList(points); }
 
@@ -58,14 +58,14 @@ namespace Rhino.Geometry
         }
     }
 
-    public class BrepFace : Surface
+    public partial class BrepFace : Surface
     {
         internal readonly NurbsSurface Surface;
         internal BrepFace(NurbsSurface surface) { Surface = surface; }
 
         public Surface DuplicateSurface() => Surface.ToNurbsSurface();
         public override NurbsSurface ToNurbsSurface() => Surface.ToNurbsSurface();
-        public override GeometryBase Duplicate() => new BrepFace(Surface.ToNurbsSurface());
+        public override GeometryBase Duplicate() => new BrepFace(Surface.ToNurbsSurface()) { TrimLoops = TrimLoops };
         public override bool Transform(Transform xform) => Surface.Transform(xform);
         internal override IEnumerable<Point3d> BoxPoints() => Surface.BoxPoints();
     }
@@ -75,7 +75,7 @@ namespace Rhino.Geometry
         internal BrepVertex(Point3d location) : base(location) { }
     }
 
-    public class Brep : GeometryBase
+    public partial class Brep : GeometryBase
     {
         public BrepFaceList Faces { get; } = new BrepFaceList();
         public BrepVertexList Vertices { get; } = new BrepVertexList();
@@ -88,7 +88,7 @@ namespace Rhino.Geometry
         public Brep DuplicateBrep()
         {
             var copy = new Brep();
-            foreach (var f in Faces) copy.Faces.Items.Add(new BrepFace(f.Surface.ToNurbsSurface()));
+            foreach (var f in Faces) copy.Faces.Items.Add((BrepFace)f.Duplicate());
             foreach (var v in Vertices) copy.Vertices.Items.Add(new BrepVertex(v.Location));
             return copy;
         }
@@ -121,7 +121,7 @@ namespace Rhino.Geometry
             var joined = new Brep();
             foreach (var b in breps)
             {
-                foreach (var f in b.Faces) joined.Faces.Items.Add(new BrepFace(f.Surface.ToNurbsSurface()));
+                foreach (var f in b.Faces) joined.Faces.Items.Add((BrepFace)f.Duplicate());
                 foreach (var vertex in b.Vertices) joined.AddVertex(vertex.Location, tolerance);
             }
             return new[] { joined };

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Rhino.Geometry.Collections
 {
-    public class NurbsCurvePointList : IEnumerable<ControlPoint>
+    public partial class NurbsCurvePointList : IEnumerable<ControlPoint>
     {
         internal readonly List<ControlPoint> Items;
         internal NurbsCurvePointList(IEnumerable<ControlPoint> points) { Items = points.ToList(); }
@@ -45,7 +45,7 @@ namespace Rhino.Geometry.Collections
     }
 
     /// <summary>Mesh vertices, kept in double precision and read as Point3f like Rhino's.</summary>
-    public class MeshVertexList : IEnumerable<Point3f>
+    public partial class MeshVertexList : IEnumerable<Point3f>
     {
         internal readonly List<Point3d> Items = new List<Point3d>();
 
@@ -74,7 +74,7 @@ namespace Rhino.Geometry.Collections
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class MeshFaceList : IEnumerable<MeshFace>
+    public partial class MeshFaceList : IEnumerable<MeshFace>
     {
         internal readonly List<MeshFace> Items = new List<MeshFace>();
 

@@ -13,7 +13,7 @@ namespace Rhino.Geometry
     /// Greville parameters). That is exact for lines, polylines and degree-1 NURBS; higher-degree NURBS are evaluated as
     /// their control polygon.
     /// </summary>
-    public abstract class Curve : GeometryBase
+    public abstract partial class Curve : GeometryBase
     {
         internal abstract Point3d[] Nodes();
         internal abstract double[] NodeParameters();
@@ -321,7 +321,7 @@ namespace Rhino.Geometry
     }
 
     /// <summary>Area of a closed planar curve.</summary>
-    public sealed class AreaMassProperties
+    public sealed partial class AreaMassProperties
     {
         private AreaMassProperties(double area) { Area = area; }
 
@@ -340,7 +340,7 @@ namespace Rhino.Geometry
                 plane.ClosestParameter(p[i + 1], out double x1, out double y1);
                 twice += x0 * y1 - x1 * y0;
             }
-            return new AreaMassProperties(Math.Abs(twice) / 2);
+            return new AreaMassProperties(Math.Abs(twice) / 2) { Centroid = PolygonCentroid(plane, p), AreaError = PolygonAreaError(plane, p) };
         }
     }
 }

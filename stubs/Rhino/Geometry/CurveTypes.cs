@@ -7,7 +7,7 @@ using Rhino.Geometry.Collections;
 namespace Rhino.Geometry
 {
     /// <summary>A straight segment; domain 0..length.</summary>
-    public class LineCurve : Curve
+    public partial class LineCurve : Curve
     {
         private Line line;
         private Interval domain;
@@ -33,7 +33,7 @@ namespace Rhino.Geometry
     }
 
     /// <summary>A polyline; the parameter at vertex i is i.</summary>
-    public class PolylineCurve : Curve
+    public partial class PolylineCurve : Curve
     {
         private Point3d[] points;
         private double[] parameters;
@@ -67,7 +67,7 @@ namespace Rhino.Geometry
     /// A NURBS curve kept as degree, control points and knots (Rhino's convention: control point count + degree - 1 knots).
     /// Evaluated as its control polygon, each control point at its Greville parameter: exact for degree 1.
     /// </summary>
-    public class NurbsCurve : Curve
+    public partial class NurbsCurve : Curve
     {
         private readonly int degree;
         private double[] knots;

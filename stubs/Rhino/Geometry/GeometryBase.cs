@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Rhino.Geometry
 {
     /// <summary>Base of the geometry classes: duplicate, transform, bounding boxes.</summary>
-    public abstract class GeometryBase
+    public abstract partial class GeometryBase
     {
         public virtual bool IsValid => true;
         public abstract GeometryBase Duplicate();

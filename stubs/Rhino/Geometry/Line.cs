@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace Rhino.Geometry
 {
-    public struct Line
+    public partial struct Line
     {
         public Line(Point3d from, Point3d to) { From = from; To = to; }
 

@@ -6,7 +6,7 @@ using Rhino.Geometry.Collections;
 namespace Rhino.Geometry
 {
     /// <summary>Triangle (C == D) or quad face of a mesh, by vertex index.</summary>
-    public struct MeshFace
+    public partial struct MeshFace
     {
         public MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
 
@@ -24,9 +24,9 @@ namespace Rhino.Geometry
         public static MeshingParameters Default => new MeshingParameters();
     }
 
-    public class Mesh : GeometryBase
+    public partial class Mesh : GeometryBase
     {
-        public Mesh() { Normals = new MeshVertexNormalList(this); }
+        public Mesh() { Normals = new MeshVertexNormalList(this); Vertices.Owner = this; Faces.Owner = this; }
 
         public MeshVertexList Vertices { get; } = new MeshVertexList();
         public MeshFaceList Faces { get; } = new MeshFaceList();
@@ -92,6 +92,7 @@ namespace Rhino.Geometry
             var meshes = new List<Mesh>();
             foreach (var face in brep.Faces)
             {
+                if (face.TrimLoops != null) { meshes.Add(FromTrimmedFace(face)); continue; }
                 var net = face.ToNurbsSurface().Points;
                 var mesh = new Mesh();
                 for (int u = 0; u < net.CountU; u++)

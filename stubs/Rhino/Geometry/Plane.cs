@@ -9,7 +9,7 @@ namespace Rhino.Geometry
     public enum PlaneFitResult { Failure = -1, Success = 0, Inconclusive = 1 }
 
     /// <summary>An origin with an orthonormal, right-handed frame (ZAxis = XAxis x YAxis).</summary>
-    public struct Plane : IEquatable<Plane>
+    public partial struct Plane : IEquatable<Plane>
     {
         /// <summary>Plane through a point with a given normal; the X axis is chosen perpendicular to the normal.</summary>
         public Plane(Point3d origin, Vector3d normal)

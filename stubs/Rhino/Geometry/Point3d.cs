@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace Rhino.Geometry
 {
-    public struct Point3d : IEquatable<Point3d>
+    public partial struct Point3d : IEquatable<Point3d>
     {
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public Point3d(Vector3d vector) : this(vector.X, vector.Y, vector.Z) { }
@@ -49,7 +49,7 @@ namespace Rhino.Geometry
     }
 
     /// <summary>Single-precision point, the type of mesh vertices.</summary>
-    public struct Point3f
+    public partial struct Point3f
     {
         public Point3f(float x, float y, float z) { X = x; Y = y; Z = z; }
         public float X { get; set; }
@@ -58,7 +58,7 @@ namespace Rhino.Geometry
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
     }
 
-    public struct Point2d
+    public partial struct Point2d
     {
         public Point2d(double x, double y) { X = x; Y = y; }
         public double X { get; set; }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Rhino.Geometry
 {
     /// <summary>An ordered list of points joined by straight segments.</summary>
-    public class Polyline : List<Point3d>
+    public partial class Polyline : List<Point3d>
     {
         public Polyline() { }
         public Polyline(IEnumerable<Point3d> collection) : base(collection) { }

@@ -5,7 +5,7 @@ using System.Globalization;
 namespace Rhino.Geometry
 {
     /// <summary>A 4x4 matrix acting on column vectors: A * B applies B first, then A.</summary>
-    public struct Transform
+    public partial struct Transform
     {
         public double M00 { get; set; }
         public double M01 { get; set; }

@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace Rhino.Geometry
 {
-    public struct Vector3d : IEquatable<Vector3d>
+    public partial struct Vector3d : IEquatable<Vector3d>
     {
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public Vector3d(Point3d point) : this(point.X, point.Y, point.Z) { }

@@ -1,0 +1,9 @@
+// Stand-in for Grasshopper's GH_Component, written from StreetDataInsight's callers: the Rhino document tolerances.
+namespace Grasshopper.Kernel
+{
+    public abstract partial class GH_Component
+    {
+        public static double DocumentTolerance() => Rhino.RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.01;
+        public static double DocumentAngleTolerance() => Rhino.RhinoDoc.ActiveDoc?.ModelAngleToleranceRadians ?? Rhino.RhinoMath.ToRadians(1.0);
+    }
+}
