@@ -246,7 +246,7 @@ namespace StreetDataInsight
             var pivot = new Point2d(cx, cy);
 
             // Pre-rotate to dominant angle
-            pts2d = Rotate2D(pts2d, overallCorAngle, pivot);
+            pts2d = Rotate2D(pts2d, -overallCorAngle, pivot);
 
             // Recalculate directions on rotated polygon
             CalculateSegmentAngles(pts2d, maxAngle, out dirAngleList,
@@ -285,6 +285,7 @@ namespace StreetDataInsight
             // Close both direction and coordinate lists
             directionList.Add(directionList[0]);
             dirAngleList.Add(dirAngleList[0]);
+            xList.Add(xList[0]); yList.Add(yList[0]); nodes++;
 
             var orthOutIndices = new List<int>();
 
@@ -361,7 +362,7 @@ namespace StreetDataInsight
                 result.Add(new Point2d(xList[i], yList[i]));
 
             // Un-rotate from angled state
-            return Rotate2D(result, -overallCorAngle, pivot);
+            return Rotate2D(result, overallCorAngle, pivot);
         }
 
         // ─── CalculateSegmentAngles ───────────────────────────────────────────────
