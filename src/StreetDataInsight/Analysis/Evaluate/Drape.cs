@@ -84,8 +84,8 @@ namespace StreetDataInsight
             }
 
             // --- get 8 corners and faces of combined bounding box ---
-            Point3d[] corners = combinedBBox.GetCorners();
-            var boundingBrepFaces = combinedBBox.ToBrep().Faces;
+            Point3d[] corners = new Box(plane, combinedBBox).GetCorners();
+            var boundingBrepFaces = new Box(plane, combinedBBox).ToBrep().Faces;
 
             // --- pick the lowest corner (target plane origin) and the highest face (grid source) ---
             Point3d planeOrigin = plane.Origin;
