@@ -50,7 +50,7 @@ namespace Rhino.Geometry
         public static Brep[] CreatePlanarBreps(Curve inputLoop, double tolerance) => CreatePlanarBreps(new[] { inputLoop }, tolerance);
 
         /// <summary>
-        /// One planar Brep per outer region of the closed planar curves: curves in one plane are nested by containment,
+        /// One planar Brep per outer region of the closed planar curves (repeated vertices dropped): curves in one plane are nested by containment,
         /// a curve inside an odd number of others being a hole. Each face lies on the rectangle that bounds its outer
         /// loop in the plane (X, Y of the curve's plane) and is trimmed by the loops. Null when no curve qualifies.
         /// </summary>
@@ -70,7 +70,13 @@ namespace Rhino.Geometry
                     group = Tuple.Create(plane, new List<List<Point2d>>());
                     groups.Add(group);
                 }
-                var loop = nodes.Take(nodes.Length - 1).Select(q => { group.Item1.ClosestParameter(q, out double x, out double y); return new Point2d(x, y); }).ToList();
+                var loop = new List<Point2d>();
+                foreach (var q in nodes.Take(nodes.Length - 1))
+                {
+                    group.Item1.ClosestParameter(q, out double x, out double y);
+                    if (loop.Count == 0 || Math.Abs(loop[loop.Count - 1].X - x) + Math.Abs(loop[loop.Count - 1].Y - y) > tol) loop.Add(new Point2d(x, y));
+                }
+                if (loop.Count > 1 && Math.Abs(loop[0].X - loop[loop.Count - 1].X) + Math.Abs(loop[0].Y - loop[loop.Count - 1].Y) <= tol) loop.RemoveAt(loop.Count - 1);
                 if (Math.Abs(PlanarRegions.SignedArea(loop)) > 0) group.Item2.Add(loop);
             }
             var breps = new List<Brep>();

@@ -195,7 +195,7 @@ namespace Rhino.Geometry
 
         /// <summary>
         /// Merges runs of nearly collinear segments: removes inner nodes that turn by at most the angle tolerance and lie
-        /// within the distance tolerance of their neighbours' chord, and nodes closer than it to the previous one. A curve that
+        /// within the distance tolerance of their neighbours' chord, and nodes closer than it to a neighbour. A curve that
         /// is a line within tolerance becomes a line. Null when nothing changes.
         /// </summary>
         public Curve Simplify(CurveSimplifyOptions options, double distanceTolerance, double angleToleranceRadians)
@@ -212,7 +212,7 @@ namespace Rhino.Geometry
                 for (int i = 1; i < p.Count - 1; i++)
                 {
                     Vector3d a = p[i] - p[i - 1], b = p[i + 1] - p[i];
-                    bool tooClose = a.Length <= distanceTolerance;
+                    bool tooClose = a.Length <= distanceTolerance || b.Length <= distanceTolerance;
                     bool straight = a.Length > 0 && b.Length > 0 && Vector3d.VectorAngle(a, b) <= angleToleranceRadians
                                     && DistanceToSegment(p[i], p[i - 1], p[i + 1]) <= distanceTolerance;
                     if (tooClose || straight) { p.RemoveAt(i); removed = true; break; }
