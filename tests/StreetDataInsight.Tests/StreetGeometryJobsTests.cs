@@ -185,7 +185,7 @@ namespace StreetDataInsight.Tests
                 {{ 'id': 'o', 'name': 'Analysis | Orthogonalize', 'inputs': {{ 'B': [{Closed(0, 0, 40, 1, 41, 30, -1, 29)}, {Closed(60, 0, 100, 0, 100, 18, 81, 19, 80, 40, 61, 41)}], 'UpAx': {{ 'vector': [0,1,0] }} }} }},
                 {{ 'id': 'f', 'name': 'Analysis | Orthogonalize', 'inputs': {{ 'B': [{Closed(0, 0, 10, 0, 10, 10, 0, 10)}] }} }} ] }}");
             var breps = Items<Brep>(r, "o", "B");
-            Assert.Equal(new[] { 4, 6 }, breps.Select(b => b.Faces[0].Loops[0].Trims.Count));
+            Assert.Equal(new[] { 4, 6 }, breps.Select(b => b.Faces[0].Loops[0].Trims.Count()));
             foreach (var b in breps)
             {
                 var v = b.Faces[0].Loops[0].Trims.Select(t => t.Edge.EdgeCurve.PointAtEnd - t.Edge.EdgeCurve.PointAtStart).ToList();
@@ -241,7 +241,7 @@ namespace StreetDataInsight.Tests
             var ground = Enumerable.Range(0, idx.Count).Where(f => mesh.Faces.GetFaceCenter(f).Z == 0 && mesh.Faces.GetFaceCenter(f).X < 10).ToList();
             Assert.All(ground, f => Assert.Equal(0, idx[f]));                               // beside origin 0
             Assert.Equal(idx.Select(i => i < 0 ? 0.0 : 1.0), Items<double>(r, "i", "Vis"));
-            Assert.Equal(mesh.Faces.Count, Items<Mesh>(r, "i", "CM")[0].VertexColors.Count / 4);
+            Assert.Equal(mesh.Faces.Count, Items<Mesh>(r, "i", "CM")[0].VertexColors.Count() / 4);
         }
 
         [Fact]
@@ -253,7 +253,7 @@ namespace StreetDataInsight.Tests
             var idx = Items<int>(r, "i", "Idx");
             var subs = Items<Mesh>(r, "m", "M");
             Assert.Equal(new[] { idx.Count(i => i == 0), idx.Count(i => i == 1) }, Items<int>(r, "m", "FaceCnt"));
-            Assert.All(subs, s => Assert.Equal(s.Vertices.Count, s.TextureCoordinates.Count));
+            Assert.All(subs, s => Assert.Equal(s.Vertices.Count, s.TextureCoordinates.Count()));
             Assert.All(subs.SelectMany(s => s.TextureCoordinates), uv => Assert.True(uv.X >= 0 && uv.X <= 1 && uv.Y >= 0 && uv.Y <= 1));
             Assert.Equal(idx.Count(i => i < 0), Items<Mesh>(r, "m", "OM")[0].Faces.Count);
             Assert.Equal(new[] { "west.jpg", "" }, Items<string>(r, "m", "ImgPath"));

@@ -22,7 +22,7 @@ namespace Grasshopper.Kernel
             return new DateTime(ticks - ticks % 10 + DurationMark);
         }
 
-        public static GH_TimeKind GetTimeKind(DateTime time)
+        private static GH_TimeKind GetTimeKind(DateTime time)
         {
             long mark = time.Ticks % 10;
             if (mark == DurationMark && time.Ticks < TimeSpan.TicksPerDay) return GH_TimeKind.Duration;

@@ -34,12 +34,8 @@ namespace Rhino.Geometry
         public double Radius { get; }
         public double AngleRadians { get; }
         public double AngleDegrees => RhinoMath.ToDegrees(AngleRadians);
-        public Point3d Center => Plane.Origin;
-        public double Length => Radius * AngleRadians;
         public bool IsValid => Plane.IsValid && Radius > 0 && AngleRadians > 0 && AngleRadians <= 2 * Math.PI && RhinoMath.IsValidDouble(Radius);
 
-        public Point3d StartPoint => PointAt(0);
-        public Point3d EndPoint => PointAt(AngleRadians);
         public Point3d MidPoint => PointAt(0.5 * AngleRadians);
 
         /// <summary>The point at an angle (radians) from the start.</summary>
@@ -60,8 +56,6 @@ namespace Rhino.Geometry
 
         public Plane Plane { get; }
         public double Radius { get; }
-        public Point3d Center => Plane.Origin;
-        public bool IsValid => Plane.IsValid && Radius > 0;
     }
 
     /// <summary>An arc or circle as a curve; domain 0..angle (radians), one node per degree of turn.</summary>

@@ -10,7 +10,6 @@ using System.Linq;
 namespace Rhino.Geometry
 {
     public enum BrepTrimType { Unknown = 0, Boundary = 1, Mated = 2, Seam = 3, Singular = 4, CurveOnSurface = 5, PointOnSurface = 6, Slit = 7 }
-    public enum BrepLoopType { Unknown = 0, Outer = 1, Inner = 2, Slit = 3, CurveOnSurface = 4, PointOnSurface = 5 }
 
     /// <summary>One triangle of a surface: world corners and their (u, v).</summary>
     internal struct SurfaceTriangle
@@ -291,10 +290,9 @@ namespace Rhino.Geometry
             get
             {
                 var list = new BrepLoopList();
-                bool first = true;
                 foreach (var loop in RegionLoops())
                 {
-                    var brepLoop = new BrepLoop(first ? BrepLoopType.Outer : BrepLoopType.Inner);
+                    var brepLoop = new BrepLoop();
                     var vertices = loop.Select(uv => new BrepVertex(PointAt(uv.X, uv.Y))).ToArray();
                     for (int i = 0; i < loop.Length; i++)
                     {
@@ -303,7 +301,6 @@ namespace Rhino.Geometry
                         brepLoop.Trims.Items.Add(new BrepTrim(BrepTrimType.Boundary, edge));
                     }
                     list.Items.Add(brepLoop);
-                    first = false;
                 }
                 return list;
             }
@@ -327,7 +324,6 @@ namespace Rhino.Geometry
         public Curve EdgeCurve { get; }
         public BrepVertex StartVertex { get; }
         public BrepVertex EndVertex { get; }
-        public Curve DuplicateCurve() => EdgeCurve.DuplicateCurve();
     }
 
     public class BrepTrim
@@ -343,17 +339,14 @@ namespace Rhino.Geometry
 
     public class BrepLoop
     {
-        internal BrepLoop(BrepLoopType type) { LoopType = type; }
+        internal BrepLoop() { }
 
-        public BrepLoopType LoopType { get; }
         public BrepTrimList Trims { get; } = new BrepTrimList();
     }
 
     public class BrepTrimList : IEnumerable<BrepTrim>
     {
         internal readonly List<BrepTrim> Items = new List<BrepTrim>();
-        public int Count => Items.Count;
-        public BrepTrim this[int index] => Items[index];
         public IEnumerator<BrepTrim> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -361,7 +354,6 @@ namespace Rhino.Geometry
     public class BrepLoopList : IEnumerable<BrepLoop>
     {
         internal readonly List<BrepLoop> Items = new List<BrepLoop>();
-        public int Count => Items.Count;
         public BrepLoop this[int index] => Items[index];
         public IEnumerator<BrepLoop> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -370,8 +362,6 @@ namespace Rhino.Geometry
     public class BrepEdgeList : IEnumerable<BrepEdge>
     {
         internal readonly List<BrepEdge> Items = new List<BrepEdge>();
-        public int Count => Items.Count;
-        public BrepEdge this[int index] => Items[index];
         public IEnumerator<BrepEdge> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

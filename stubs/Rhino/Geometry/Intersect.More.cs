@@ -8,20 +8,19 @@ using System.Linq;
 
 namespace Rhino.Geometry.Intersect
 {
-    public enum IntersectionEventType { Point = 1, Overlap = 2 }
+    internal enum IntersectionEventType { Point = 1, Overlap = 2 }
 
     public class IntersectionEvent
     {
         internal IntersectionEventType Type;
 
-        public bool IsPoint => Type == IntersectionEventType.Point;
         public bool IsOverlap => Type == IntersectionEventType.Overlap;
         public Point3d PointA { get; internal set; }
         public Point3d PointA2 { get; internal set; }
         public Point3d PointB { get; internal set; }
         public Point3d PointB2 { get; internal set; }
         public double ParameterA { get; internal set; }
-        public double ParameterB { get; internal set; }
+        internal double ParameterB { get; set; }
         /// <summary>The stretch of curve A in the event ([ParameterA, ParameterA] for a point).</summary>
         public Interval OverlapA { get; internal set; }
         /// <summary>The stretch of curve B, running the way curve A runs.</summary>

@@ -119,7 +119,7 @@ namespace Rhino.Geometry
 
         public override string ToString() =>
             string.Format(CultureInfo.InvariantCulture, "Mesh ({0} vertices, {1} faces{2})", Vertices.Count, Faces.Count,
-                textureCoordinates != null && textureCoordinates.Count > 0 ? $", {textureCoordinates.Count} texture coordinates" : "");
+                textureCoordinates != null && textureCoordinates.Items.Count > 0 ? $", {textureCoordinates.Items.Count} texture coordinates" : "");
     }
 }
 
@@ -173,8 +173,6 @@ namespace Rhino.Geometry.Collections
     public class MeshVertexColorList : IEnumerable<Color>
     {
         internal readonly List<Color> Items = new List<Color>();
-        public int Count => Items.Count;
-        public Color this[int index] => Items[index];
         public int Add(Color color) { Items.Add(color); return Items.Count - 1; }
         public IEnumerator<Color> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -183,21 +181,16 @@ namespace Rhino.Geometry.Collections
     public class MeshTextureCoordinateList : IEnumerable<Point2f>
     {
         internal readonly List<Point2f> Items = new List<Point2f>();
-        public int Count => Items.Count;
-        public Point2f this[int index] => Items[index];
         public int Add(Point2f tc) { Items.Add(tc); return Items.Count - 1; }
         public IEnumerator<Point2f> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class MeshFaceNormalList : IEnumerable<Vector3d>
+    public class MeshFaceNormalList
     {
         private readonly Mesh mesh;
         internal readonly List<Vector3d> Items = new List<Vector3d>();
         internal MeshFaceNormalList(Mesh mesh) { this.mesh = mesh; }
-
-        public int Count => Items.Count;
-        public Vector3d this[int index] => Items[index];
 
         /// <summary>Unit normals: (B-A)x(C-A) for triangles, the diagonals' cross product for quads.</summary>
         public bool ComputeFaceNormals()
@@ -212,8 +205,5 @@ namespace Rhino.Geometry.Collections
             }
             return true;
         }
-
-        public IEnumerator<Vector3d> GetEnumerator() => Items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

@@ -33,7 +33,6 @@ namespace Rhino.Geometry
     public struct Point2f
     {
         public Point2f(float x, float y) { X = x; Y = y; }
-        public Point2f(double x, double y) : this((float)x, (float)y) { }
         public float X { get; set; }
         public float Y { get; set; }
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1}", X, Y);
@@ -58,7 +57,6 @@ namespace Rhino.Geometry
 
         public static Vector2d operator +(Vector2d a, Vector2d b) => new Vector2d(a.X + b.X, a.Y + b.Y);
         public static Vector2d operator *(double t, Vector2d v) => new Vector2d(t * v.X, t * v.Y);
-        public static Vector2d operator *(Vector2d v, double t) => t * v;
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1}", X, Y);
     }
 }

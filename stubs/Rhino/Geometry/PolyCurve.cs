@@ -28,8 +28,6 @@ namespace Rhino.Geometry
 
         internal PolyCurve(IEnumerable<Curve> segments) { this.segments = segments.Select(s => s.DuplicateCurve()).ToList(); }
 
-        public int SegmentCount => segments.Count;
-
         internal override Point3d[] Nodes()
         {
             var p = new List<Point3d>();

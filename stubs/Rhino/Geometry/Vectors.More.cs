@@ -105,7 +105,6 @@ namespace Rhino.Geometry
         public Ray3d(Point3d position, Vector3d direction) { Position = position; Direction = direction; }
         public Point3d Position { get; }
         public Vector3d Direction { get; }
-        public Point3d PointAt(double t) => Position + t * Direction;
     }
 
     /// <summary>A text label pinned to a point.</summary>

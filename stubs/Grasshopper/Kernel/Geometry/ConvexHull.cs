@@ -1,29 +1,23 @@
 // Stand-in for Grasshopper's 2D geometry kit (Grasshopper.Kernel.Geometry), written from StreetDataInsight's callers:
 // a list of 2D nodes made from points (their X and Y) and the convex hull solver over it.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Rhino.Geometry;
 
 namespace Grasshopper.Kernel.Geometry
 {
-    /// <summary>A 2D node (x, y).</summary>
-    public class Node2
+    internal class Node2
     {
-        public double x, y;
+        internal double x, y;
     }
 
-    public class Node2List : IEnumerable<Node2>
+    /// <summary>2D nodes (the X and Y of points).</summary>
+    public class Node2List
     {
-        private readonly List<Node2> nodes = new List<Node2>();
+        internal readonly List<Node2> Nodes = new List<Node2>();
 
-        public Node2List(IEnumerable<Point3d> points) { foreach (var p in points) nodes.Add(new Node2 { x = p.X, y = p.Y }); }
-
-        public int Count => nodes.Count;
-        public Node2 this[int index] => nodes[index];
-        public IEnumerator<Node2> GetEnumerator() => nodes.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public Node2List(IEnumerable<Point3d> points) { foreach (var p in points) Nodes.Add(new Node2 { x = p.X, y = p.Y }); }
     }
 }
 
@@ -39,13 +33,14 @@ namespace Grasshopper.Kernel.Geometry.ConvexHull
         {
             if (nodes == null || hull == null) return false;
             hull.Clear();
-            var order = Enumerable.Range(0, nodes.Count).OrderBy(i => nodes[i].x).ThenBy(i => nodes[i].y).ToList();
+            var n = nodes.Nodes;
+            var order = Enumerable.Range(0, n.Count).OrderBy(i => n[i].x).ThenBy(i => n[i].y).ToList();
             var unique = new List<int>();
             foreach (int i in order)
-                if (unique.Count == 0 || nodes[unique[unique.Count - 1]].x != nodes[i].x || nodes[unique[unique.Count - 1]].y != nodes[i].y) unique.Add(i);
+                if (unique.Count == 0 || n[unique[unique.Count - 1]].x != n[i].x || n[unique[unique.Count - 1]].y != n[i].y) unique.Add(i);
             if (unique.Count < 3) return false;
             double cross(int o, int a, int b) =>
-                (nodes[a].x - nodes[o].x) * (nodes[b].y - nodes[o].y) - (nodes[a].y - nodes[o].y) * (nodes[b].x - nodes[o].x);
+                (n[a].x - n[o].x) * (n[b].y - n[o].y) - (n[a].y - n[o].y) * (n[b].x - n[o].x);
             var lower = new List<int>();
             foreach (int i in unique)
             {
