@@ -95,6 +95,8 @@ namespace StreetDataInsight.Tests
             var lines = Items<Line>(r, "d", "Ln");
             Assert.All(lines.Take(4), l => Assert.True(l.From.DistanceTo(new Point3d(100, 0, 0)) < 1e-9 && Math.Abs(l.Length - 100) < 1e-9));
             Assert.Equal("DrawLineArrow x8", DocumentRunner.PreviewSummary(r.Components["d"]));
+            r.Components["d"].Attributes.Selected = true;                                   // selected: heading arcs (none for north) and dots
+            Assert.Equal("DrawLineArrow x8, DrawArc x4, DrawArrowHead x8, DrawDot x4", DocumentRunner.PreviewSummary(r.Components["d"]));
         }
 
         [Fact]
