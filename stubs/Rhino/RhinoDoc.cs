@@ -1,12 +1,20 @@
-// Stand-in for RhinoCommon (Rhino 3D's API), written from StreetDataInsight's callers. Holds RhinoDoc: the active
-// document and its model tolerances (Rhino's defaults for a model in metres).
+// Stand-in for RhinoCommon's RhinoDoc (Rhino 3D's API), written from StreetDataInsight's callers: the active document
+// with its model tolerance and its views (one view, one viewport camera).
+using Rhino.DocObjects.Tables;
+
 namespace Rhino
 {
     public class RhinoDoc
     {
-        public static RhinoDoc ActiveDoc { get; } = new RhinoDoc();
+        /// <summary>Rhino always has a document open while Grasshopper runs; here it is made on first use.</summary>
+        public static RhinoDoc ActiveDoc { get; set; } = new RhinoDoc();
 
+        /// <summary>Rhino's default absolute tolerance.</summary>
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
+
+        public ViewTable Views { get; } = new ViewTable();
+
+        /// <summary>Rhino's default angle tolerance (1 degree).</summary>
         public double ModelAngleToleranceRadians { get; set; } = RhinoMath.ToRadians(1.0);
     }
 }

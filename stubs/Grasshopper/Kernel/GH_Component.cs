@@ -48,9 +48,10 @@ namespace Grasshopper.Kernel
         bool AppendMenuItems(ToolStripDropDown menu);
         bool Write(GH_IWriter writer);
         bool Read(GH_IReader reader);
+        void RecordUndoEvent(string undoName);
     }
 
-    public abstract class GH_DocumentObject : GH_InstanceDescription, IGH_DocumentObject
+    public abstract partial class GH_DocumentObject : GH_InstanceDescription, IGH_DocumentObject
     {
         private IGH_Attributes attributes;
 
@@ -119,6 +120,9 @@ namespace Grasshopper.Kernel
         }
 
         public override string ToString() => $"{Name} ({NickName})";
+
+        /// <summary>Called when the document's context changes (opened, closed...).</summary>
+        public virtual void DocumentContextChanged(GH_Document document, GH_DocumentContext context) { }
     }
 
     public interface IGH_ActiveObject : IGH_DocumentObject
@@ -127,6 +131,7 @@ namespace Grasshopper.Kernel
         IList<string> RuntimeMessages(GH_RuntimeMessageLevel level);
         void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text);
         void ClearRuntimeMessages();
+        bool Locked { get; set; }
     }
 
     public abstract class GH_ActiveObject : GH_DocumentObject, IGH_ActiveObject
@@ -168,7 +173,7 @@ namespace Grasshopper.Kernel
         void DrawViewportMeshes(IGH_PreviewArgs args);
     }
 
-    public interface IGH_Component : IGH_ActiveObject
+    public interface IGH_Component : IGH_ActiveObject, IGH_PreviewObject
     {
         GH_ComponentParamServer Params { get; }
         string Message { get; set; }

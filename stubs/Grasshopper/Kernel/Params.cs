@@ -142,7 +142,11 @@ namespace Grasshopper.Kernel
         public void SetPersistentData(params object[] values)
         {
             PersistentData.Clear();
-            foreach (var v in values) PersistentData.Append(Convert(v), new GH_Path(0));
+            foreach (var v in values)
+            {
+                var goo = Convert(v);
+                if (goo != null || v == null) PersistentData.Append(goo, new GH_Path(0));   // a value that can't be cast is not kept
+            }
         }
 
         public override void SetPersistentValue(object value)
@@ -343,6 +347,7 @@ namespace Grasshopper.Kernel
             public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Curve>(name, nickname, description, access, null);
             public int AddRectangleParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Rectangle>(name, nickname, description, access, null);
             public int AddTransformParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Transform>(name, nickname, description, access, null);
+            public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Colour>(name, nickname, description, access, null);
         }
 
         public class GH_InputParamManager : GH_ParamManager
@@ -394,11 +399,15 @@ namespace Grasshopper.Kernel
         public event EventHandler<GH_ParamServerEventArgs> ParameterChanged;
 
         public void OnParametersChanged() => ParameterChanged?.Invoke(this, new GH_ParamServerEventArgs(owner));
+
+        /// <summary>Raised when the wires into a parameter change.</summary>
+        public event EventHandler<GH_ParamServerEventArgs> ParameterSourcesChanged;
     }
 
     public class GH_ParamServerEventArgs : EventArgs
     {
         public GH_ParamServerEventArgs(GH_Component owner) { Owner = owner; }
         public GH_Component Owner { get; }
+        public IGH_Param Parameter { get; internal set; }
     }
 }

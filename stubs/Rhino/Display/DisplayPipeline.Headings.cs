@@ -10,7 +10,6 @@ namespace Rhino.Display
         public void DrawLineArrow(Line line, Color color, int thickness, double size) => Drawn.Add("DrawLineArrow");
         public void DrawArc(Arc arc, Color color, int thickness) => Drawn.Add("DrawArc");
         public void DrawArrowHead(Point3d tip, Vector3d direction, Color color, double screenSize, double worldSize) => Drawn.Add("DrawArrowHead");
-        public void DrawDot(TextDot dot, Color fillColor, Color textColor, Color borderColor) => Drawn.Add("DrawDot");
         public void DrawDot(Point3d location, string text) => Drawn.Add("DrawDot");
     }
 }

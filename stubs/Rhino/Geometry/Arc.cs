@@ -1,7 +1,6 @@
-// Stand-in for RhinoCommon (Rhino 3D's API), written from StreetDataInsight's callers. Holds Arc, Circle and ArcCurve.
-// Arc and Circle are exact; an ArcCurve, like every curve here, is evaluated through nodes: one per degree of turn.
+// Stand-in for RhinoCommon (Rhino 3D's API), written from StreetDataInsight's callers. Holds Arc and Circle (exact), and
+// the ArcCurve of a circle; as NURBS an arc is evaluated through nodes, one per degree of turn.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 
 namespace Rhino.Geometry
@@ -44,8 +43,10 @@ namespace Rhino.Geometry
         public NurbsCurve ToNurbsCurve()
         {
             if (!IsValid) return null;
-            ArcCurve.Sample(this, out var points, out var angles);
-            return new NurbsCurve(1, points.Select(p => new ControlPoint(p, 1)), angles);
+            var arc = this;
+            int n = Math.Max(4, (int)Math.Ceiling(AngleRadians / (Math.PI / 180) - 1e-9));
+            var angles = Enumerable.Range(0, n + 1).Select(i => arc.AngleRadians * i / n).ToArray();
+            return new NurbsCurve(1, angles.Select(a => new ControlPoint(arc.PointAt(a), 1)), angles);
         }
     }
 
@@ -58,60 +59,8 @@ namespace Rhino.Geometry
         public double Radius { get; }
     }
 
-    /// <summary>An arc or circle as a curve; domain 0..angle (radians), one node per degree of turn.</summary>
-    public class ArcCurve : Curve
+    public partial class ArcCurve
     {
-        private Point3d[] points;
-        private double[] parameters;
-
-        public ArcCurve(Arc arc)
-        {
-            Sample(arc, out points, out parameters);
-        }
-
-        public ArcCurve(Circle circle) : this(new Arc(circle.Plane, circle.Radius, 2 * Math.PI)) { }
-
-        private ArcCurve(Point3d[] points, double[] parameters) { this.points = points; this.parameters = parameters; }
-
-        internal override Point3d[] Nodes() => (Point3d[])points.Clone();
-        internal override double[] NodeParameters() => (double[])parameters.Clone();
-        public override int Degree => 2;
-
-        /// <summary>An arc is never a polyline.</summary>
-        public override bool TryGetPolyline(out Polyline polyline)
-        {
-            polyline = null;
-            return false;
-        }
-
-        public override bool Reverse()
-        {
-            Array.Reverse(points);
-            parameters = Enumerable.Reverse(parameters).Select(t => -t).ToArray();
-            return true;
-        }
-
-        public override bool Transform(Transform xform)
-        {
-            for (int i = 0; i < points.Length; i++) points[i].Transform(xform);
-            return true;
-        }
-
-        public override GeometryBase Duplicate() => new ArcCurve((Point3d[])points.Clone(), (double[])parameters.Clone());
-        internal override Curve FromNodes(Point3d[] nodes, double[] nodeParameters) => new ArcCurve(nodes, nodeParameters);
-
-        /// <summary>Nodes at equal angles, at most one degree apart; a full circle ends exactly on its start.</summary>
-        internal static void Sample(Arc arc, out Point3d[] points, out double[] angles)
-        {
-            int n = Math.Max(4, (int)Math.Ceiling(arc.AngleRadians / (Math.PI / 180) - 1e-9));
-            points = new Point3d[n + 1];
-            angles = new double[n + 1];
-            for (int i = 0; i <= n; i++)
-            {
-                angles[i] = arc.AngleRadians * i / n;
-                points[i] = arc.PointAt(angles[i]);
-            }
-            if (Math.Abs(arc.AngleRadians - 2 * Math.PI) < 1e-12) points[n] = points[0];
-        }
+        public ArcCurve(Circle circle) : this(circle.Plane, circle.Radius, 0, 2 * Math.PI) { }
     }
 }

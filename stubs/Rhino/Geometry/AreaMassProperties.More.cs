@@ -1,5 +1,5 @@
-// Stand-in for RhinoCommon (Rhino 3D's API), written from StreetDataInsight's callers. Centroids, area error bounds and
-// the areas of Breps and Brep faces (trimmed faces included) for the street geometry jobs.
+// Stand-in for RhinoCommon (Rhino 3D's API), written from StreetDataInsight's callers. Area error bounds and
+// the areas and centroids of Breps and Brep faces (trimmed faces included) for the street geometry jobs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,18 +8,8 @@ namespace Rhino.Geometry
 {
     public sealed partial class AreaMassProperties
     {
-        public Point3d Centroid { get; private set; } = Point3d.Unset;
-
         /// <summary>A bound of the rounding error of Area.</summary>
         public double AreaError { get; private set; }
-
-        /// <summary>Centroid of a closed polygon in a plane (the nodes, last equal to first).</summary>
-        private static Point3d PolygonCentroid(Plane plane, Point3d[] p)
-        {
-            var loop = p.Take(p.Length - 1).Select(q => { plane.ClosestParameter(q, out double x, out double y); return new Point2d(x, y); }).ToList();
-            PlanarRegions.AreaCentroid(loop, out _, out var c);
-            return plane.PointAt(c.X, c.Y);
-        }
 
         /// <summary>Half the sum of the magnitudes of the cross terms, times the double precision epsilon.</summary>
         private static double PolygonAreaError(Plane plane, Point3d[] p)

@@ -1,5 +1,5 @@
 // Stand-in for RhinoCommon (Rhino 3D's API), written from StreetDataInsight's callers. More Curve members for the street
-// geometry jobs: trim, split, segments, join within a tolerance, closing, perpendicular frames, simplify, interpolation,
+// geometry jobs: split, segments, join within a tolerance, closing, perpendicular frames, simplify, interpolation,
 // planar boolean union (Clipper2) and projection onto Breps. All work on the curve's nodes (see Curve).
 using System;
 using System.Collections.Generic;
@@ -10,49 +10,8 @@ namespace Rhino.Geometry
 {
     public abstract partial class Curve
     {
-        /// <summary>A curve of this kind through the given nodes and parameters (a polyline curve unless a subclass knows better).</summary>
-        internal virtual Curve FromNodes(Point3d[] nodes, double[] nodeParameters) => new PolylineCurve(nodes, nodeParameters);
-
         /// <summary>Moves the end node (false for curves whose ends can't move).</summary>
         internal virtual bool SetEnd(Point3d point) => false;
-
-        /// <summary>The part of the curve over an interval; a decreasing interval on a closed curve wraps over the seam.</summary>
-        public Curve Trim(Interval domain)
-        {
-            var d = Domain;
-            double t0 = domain.T0, t1 = domain.T1;
-            if (!d.IsValid || !RhinoMath.IsValidDouble(t0) || !RhinoMath.IsValidDouble(t1)) return null;
-            if (t0 > t1)
-            {
-                if (!IsClosed) return null;
-                var a = SubNodes(t0, d.T1);
-                var b = SubNodes(d.T0, t1);
-                var p = a.Item1.Concat(b.Item1.Skip(1)).ToArray();
-                var t = a.Item2.Concat(b.Item2.Skip(1).Select(x => x + d.Length)).ToArray();
-                return p.Length >= 2 ? FromNodes(p, t) : null;
-            }
-            t0 = Math.Max(t0, d.T0);
-            t1 = Math.Min(t1, d.T1);
-            if (!(t1 - t0 > RhinoMath.ZeroTolerance)) return null;
-            var sub = SubNodes(t0, t1);
-            return FromNodes(sub.Item1, sub.Item2);
-        }
-
-        public Curve Trim(double t0, double t1) => Trim(new Interval(t0, t1));
-
-        /// <summary>Nodes and parameters from t0 to t1 (t0 &lt; t1, both in the domain).</summary>
-        private Tuple<Point3d[], double[]> SubNodes(double t0, double t1)
-        {
-            var p = Nodes();
-            var tp = NodeParameters();
-            var points = new List<Point3d> { PointAt(t0) };
-            var ts = new List<double> { t0 };
-            for (int i = 0; i < p.Length; i++)
-                if (tp[i] > t0 && tp[i] < t1) { points.Add(p[i]); ts.Add(tp[i]); }
-            points.Add(PointAt(t1));
-            ts.Add(t1);
-            return Tuple.Create(points.ToArray(), ts.ToArray());
-        }
 
         /// <summary>Splits at the parameters (the domain ends are added): one piece per non-empty interval between them.</summary>
         public Curve[] Split(IEnumerable<double> t)
@@ -68,15 +27,12 @@ namespace Rhino.Geometry
                 double start = parameters[i], end = parameters[i + 1];
                 if (end - start > RhinoMath.ZeroTolerance)
                 {
-                    var piece = Trim(start, end);
+                    var piece = Trim(new Interval(start, end));
                     if (piece != null) pieces.Add(piece);
                 }
             }
             return pieces.Count == 0 ? null : pieces.ToArray();
         }
-
-        public Point3d PointAtNormalizedLength(double length) =>
-            NormalizedLengthParameter(length, out double t) ? PointAt(t) : Point3d.Unset;
 
         /// <summary>Closes an open curve of three or more segments whose gap is within the tolerance (any gap when it is 0 or less) by moving its end.</summary>
         public bool MakeClosed(double tolerance)
@@ -97,43 +53,12 @@ namespace Rhino.Geometry
             var tp = NodeParameters();
             var segments = new List<Curve>();
             for (int i = 0; i < p.Length - 1; i++)
-                if (p[i] != p[i + 1]) segments.Add(new LineCurve(new Line(p[i], p[i + 1]), tp[i], tp[i + 1]));
+                if (p[i] != p[i + 1]) segments.Add(new LineCurve(p[i], p[i + 1]));
             return segments.ToArray();
         }
 
         /// <summary>Chains curves whose ends lie within the tolerance (reversing pieces where needed) into polyline curves.</summary>
-        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance)
-        {
-            var left = (inputCurves ?? Enumerable.Empty<Curve>()).Where(c => c != null && c.Nodes().Length >= 2)
-                .Select(c => c.Nodes().ToList()).ToList();
-            bool near(Point3d a, Point3d b) => Near(a, b) || a.DistanceTo(b) <= joinTolerance;
-            var result = new List<Curve>();
-            while (left.Count > 0)
-            {
-                var chain = left[0];
-                left.RemoveAt(0);
-                bool grew = true;
-                while (grew && !(chain.Count >= 4 && near(chain[0], chain[chain.Count - 1])))
-                {
-                    grew = false;
-                    for (int i = 0; i < left.Count && !grew; i++)
-                    {
-                        var piece = left[i];
-                        var reversed = Enumerable.Reverse(piece).ToList();
-                        if (near(chain[chain.Count - 1], piece[0])) chain.AddRange(piece.Skip(1));
-                        else if (near(chain[chain.Count - 1], piece[piece.Count - 1])) chain.AddRange(reversed.Skip(1));
-                        else if (near(chain[0], piece[piece.Count - 1])) chain.InsertRange(0, piece.Take(piece.Count - 1));
-                        else if (near(chain[0], piece[0])) chain.InsertRange(0, reversed.Take(piece.Count - 1));
-                        else continue;
-                        left.RemoveAt(i);
-                        grew = true;
-                    }
-                }
-                if (chain.Count >= 4 && near(chain[0], chain[chain.Count - 1])) chain[chain.Count - 1] = chain[0];
-                result.Add(new PolylineCurve(chain));
-            }
-            return result.ToArray();
-        }
+        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance) => JoinCurves(inputCurves, joinTolerance, false);
 
         /// <summary>
         /// Rotation-minimizing frames at increasing parameters: each frame's Z axis is the tangent. The first frame's X axis

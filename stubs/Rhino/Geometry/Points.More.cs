@@ -5,18 +5,9 @@ using System.Globalization;
 
 namespace Rhino.Geometry
 {
-    public partial struct Point3d : IComparable<Point3d>
+    public partial struct Point3d
     {
         public static Point3d Add(Point3d point1, Point3d point2) => point1 + point2;
-
-        /// <summary>Orders by X, then Y, then Z (Rhino's point sort).</summary>
-        public int CompareTo(Point3d other)
-        {
-            if (X != other.X) return X < other.X ? -1 : 1;
-            if (Y != other.Y) return Y < other.Y ? -1 : 1;
-            if (Z != other.Z) return Z < other.Z ? -1 : 1;
-            return 0;
-        }
     }
 
     public partial struct Point3f

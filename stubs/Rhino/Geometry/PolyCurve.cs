@@ -1,73 +1,56 @@
-// Stand-in for RhinoCommon (Rhino 3D's API), written from StreetDataInsight's callers. Holds PolyCurve and the curve
-// enums Continuity, CurveSimplifyOptions and CurveKnotStyle.
-using System;
+// Stand-in for RhinoCommon's PolyCurve (Rhino 3D's API), written from StreetDataInsight's callers (OSM_CityBlockBuilder,
+// which explodes one into its segments): a curve made of curves joined end to end, evaluated through its segments' nodes.
 using System.Collections.Generic;
 using System.Linq;
 
 namespace Rhino.Geometry
 {
-    public enum Continuity
-    {
-        None = 0, C0_continuous = 1, C1_continuous = 2, C2_continuous = 3, G1_continuous = 4, G2_continuous = 5,
-        C0_locus_continuous = 6, C1_locus_continuous = 7, C2_locus_continuous = 8, G1_locus_continuous = 9, G2_locus_continuous = 10,
-        Cinfinity_continuous = 11, Gsmooth_continuous = 12,
-    }
-
-    [Flags]
-    public enum CurveSimplifyOptions
-    {
-        None = 0, SplitAtFullyMultipleKnots = 1, RebuildLines = 2, RebuildArcs = 4, RebuildRationals = 8, AdjustG1 = 16, Merge = 32, All = 63,
-    }
-
-    public enum CurveKnotStyle { Uniform = 0, Chord = 1, ChordSquareRoot = 2, UniformPeriodic = 3, ChordPeriodic = 4, ChordSquareRootPeriodic = 5 }
-
-    /// <summary>Curve segments joined end to end; segment i runs over its own domain shifted to follow segment i-1.</summary>
     public class PolyCurve : Curve
     {
-        private readonly List<Curve> segments;
+        private readonly List<Curve> segments = new List<Curve>();
 
-        internal PolyCurve(IEnumerable<Curve> segments) { this.segments = segments.Select(s => s.DuplicateCurve()).ToList(); }
+        public PolyCurve() { }
 
-        internal override Point3d[] Nodes()
+        /// <summary>Appends a segment (a copy) at the end.</summary>
+        public bool Append(Curve curve)
         {
-            var p = new List<Point3d>();
-            foreach (var s in segments)
-            {
-                var q = s.Nodes();
-                p.AddRange(p.Count == 0 ? q : q.Skip(1));
-            }
-            return p.ToArray();
+            if (curve == null) return false;
+            segments.Add(curve.DuplicateCurve());
+            return true;
         }
 
-        internal override double[] NodeParameters()
-        {
-            var t = new List<double>();
-            foreach (var s in segments)
-            {
-                var q = s.NodeParameters();
-                double shift = t.Count == 0 ? 0 : t[t.Count - 1] - q[0];
-                t.AddRange((t.Count == 0 ? q : q.Skip(1)).Select(x => x + shift));
-            }
-            return t.ToArray();
-        }
-
-        /// <summary>Replaces nested poly curves by their segments; true if any was nested.</summary>
+        /// <summary>Replaces segments that are polycurves by their own segments.</summary>
         public bool RemoveNesting()
         {
-            bool nested = segments.Any(s => s is PolyCurve);
-            var flat = new List<Curve>();
-            foreach (var s in segments)
+            bool nested = false;
+            for (int i = segments.Count - 1; i >= 0; i--)
             {
-                if (s is PolyCurve pc) { pc.RemoveNesting(); flat.AddRange(pc.segments); }
-                else flat.Add(s);
+                if (!(segments[i] is PolyCurve inner)) continue;
+                inner.RemoveNesting();
+                segments.RemoveAt(i);
+                segments.InsertRange(i, inner.segments);
+                nested = true;
             }
-            segments.Clear();
-            segments.AddRange(flat);
             return nested;
         }
 
-        /// <summary>Copies of the segments.</summary>
         public Curve[] Explode() => segments.Select(s => s.DuplicateCurve()).ToArray();
+
+        /// <summary>Segment i spans parameters i..i+1.</summary>
+        internal override Point3d[] Nodes() =>
+            segments.SelectMany((s, i) => s.Nodes().Skip(i == 0 ? 0 : 1)).ToArray();
+
+        internal override double[] NodeParameters()
+        {
+            var result = new List<double>();
+            for (int i = 0; i < segments.Count; i++)
+            {
+                var t = segments[i].NodeParameters();
+                double t0 = t[0], t1 = t[t.Length - 1];
+                result.AddRange(t.Skip(i == 0 ? 0 : 1).Select(x => i + (t1 > t0 ? (x - t0) / (t1 - t0) : 0)));
+            }
+            return result.ToArray();
+        }
 
         public override bool Reverse()
         {
@@ -76,12 +59,13 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public override bool Transform(Transform xform)
-        {
-            foreach (var s in segments) s.Transform(xform);
-            return true;
-        }
+        public override bool Transform(Transform xform) => segments.All(s => s.Transform(xform));
 
-        public override GeometryBase Duplicate() => new PolyCurve(segments);
+        public override GeometryBase Duplicate()
+        {
+            var copy = new PolyCurve();
+            foreach (var s in segments) copy.Append(s);
+            return copy;
+        }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for RhinoCommon (Rhino 3D's API), written from StreetDataInsight's callers. More members of Vector3d, Plane,
-// Line, Polyline, Interval and Transform (street geometry jobs).
+// Line, Polyline, Interval, Transform and TextDot, and Ray3d (street geometry jobs).
 using System;
 using System.Collections.Generic;
 
@@ -8,7 +8,6 @@ namespace Rhino.Geometry
     public partial struct Vector3d
     {
         public static Vector3d Unset => new Vector3d(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
-        public bool IsZero => X == 0 && Y == 0 && Z == 0;
         public static double Multiply(Vector3d point1, Vector3d point2) => point1 * point2;
 
         /// <summary>True when the angle between the vectors is within the tolerance (radians) of 90 degrees.</summary>
@@ -70,9 +69,6 @@ namespace Rhino.Geometry
 
     public partial struct Interval
     {
-        public double Min => Math.Min(T0, T1);
-        public double Max => Math.Max(T0, T1);
-
         /// <summary>Swaps the ends of a decreasing interval.</summary>
         public bool MakeIncreasing()
         {
@@ -107,31 +103,14 @@ namespace Rhino.Geometry
         public Vector3d Direction { get; }
     }
 
-    /// <summary>A text label pinned to a point.</summary>
-    public class TextDot : GeometryBase
-    {
-        public TextDot(string text, Point3d location) { Text = text; Point = location; }
-
-        public string Text { get; set; }
-        public Point3d Point { get; set; }
-        public int FontHeight { get; set; } = 14;
-
-        public override GeometryBase Duplicate() => new TextDot(Text, Point) { FontHeight = FontHeight };
-
-        public override bool Transform(Transform xform)
-        {
-            var p = Point;
-            p.Transform(xform);
-            Point = p;
-            return true;
-        }
-
-        internal override IEnumerable<Point3d> BoxPoints() { yield return Point; }
-    }
-
     public abstract partial class GeometryBase
     {
         /// <summary>Rhino frees the native object; here there is nothing to free.</summary>
         public void Dispose() { }
+    }
+
+    public partial class TextDot
+    {
+        public int FontHeight { get; set; } = 14;
     }
 }
