@@ -337,7 +337,7 @@ namespace Grasshopper.Kernel.Types
         {
             source = GH_Convert.Unwrap(source);
             if (source is Surface s) { m_value = s.ToBrep(); return true; }
-            if (source is Curve c && Brep.CreatePlanarBreps(c, Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance) is Brep[] planar && planar.Length == 1) { m_value = planar[0]; return true; }
+            if (source is Curve c && Brep.CreatePlanarBreps(c, Rhino.RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001) is Brep[] planar && planar.Length == 1) { m_value = planar[0]; return true; }
             return base.CastFrom(source);
         }
     }

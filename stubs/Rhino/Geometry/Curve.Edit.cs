@@ -50,7 +50,6 @@ namespace Rhino.Geometry
             if (this is PolyCurve pc) return pc.Explode();
             if (this is ArcCurve || this is LineCurve || Degree > 1) return new[] { DuplicateCurve() };
             var p = Nodes();
-            var tp = NodeParameters();
             var segments = new List<Curve>();
             for (int i = 0; i < p.Length - 1; i++)
                 if (p[i] != p[i + 1]) segments.Add(new LineCurve(p[i], p[i + 1]));
