@@ -138,6 +138,7 @@ namespace StreetDataInsight.Host
         /// </summary>
         public void WaitForScheduled(int timeoutMs = 30000)
         {
+            if (editor.InvokeRequired) { editor.Invoke(new Action(() => WaitForScheduled(timeoutMs))); return; }
             var until = DateTime.Now.AddMilliseconds(timeoutMs);
             while (DateTime.Now < until)
             {
