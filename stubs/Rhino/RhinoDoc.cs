@@ -13,5 +13,8 @@ namespace Rhino
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
 
         public ViewTable Views { get; } = new ViewTable();
+
+        /// <summary>Rhino's default angle tolerance (1 degree).</summary>
+        public double ModelAngleToleranceRadians { get; set; } = RhinoMath.ToRadians(1.0);
     }
 }

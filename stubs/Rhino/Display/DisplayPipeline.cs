@@ -9,7 +9,7 @@ namespace Rhino.Display
     public enum PointStyle { X, Cross, Simple, RoundSimple, RoundControlPoint, Asterisk, Tag }
 
     /// <summary>Draws nothing; each Draw* call appends its method name to Drawn.</summary>
-    public class DisplayPipeline
+    public partial class DisplayPipeline
     {
         public List<string> Drawn { get; } = new List<string>();
         public RhinoViewport Viewport { get; } = new RhinoViewport();

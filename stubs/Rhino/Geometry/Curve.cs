@@ -321,7 +321,7 @@ namespace Rhino.Geometry
     }
 
     /// <summary>Area of a closed planar curve.</summary>
-    public sealed class AreaMassProperties
+    public sealed partial class AreaMassProperties
     {
         private AreaMassProperties(double area) { Area = area; }
 
@@ -340,7 +340,7 @@ namespace Rhino.Geometry
                 plane.ClosestParameter(p[i + 1], out double x1, out double y1);
                 twice += x0 * y1 - x1 * y0;
             }
-            return new AreaMassProperties(Math.Abs(twice) / 2) { Centroid = AreaCentroid(p, plane) };
+            return new AreaMassProperties(Math.Abs(twice) / 2) { Centroid = AreaCentroid(p, plane), AreaError = PolygonAreaError(plane, p) };
         }
 
         /// <summary>Centre of the area enclosed by the curve.</summary>
