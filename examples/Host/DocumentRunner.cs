@@ -142,7 +142,35 @@ namespace StreetDataInsight.Host
 
         private string RunAction(GH_Component c, JObject action, string baseDir)
         {
+            if (action["webmessage"] != null) return PostWebMessage((string)action["webmessage"]);
             throw new NotSupportedException($"Action {action.ToString(Newtonsoft.Json.Formatting.None)} is not supported.");
+        }
+
+        /// <summary>The page of the newest open browser (WebView2 stand-in) posts a message, once it has loaded; then
+        /// waits for what the message sets off (a solution or an answer to the page) and prints the page's answers.</summary>
+        private string PostWebMessage(string message)
+        {
+            var until = DateTime.Now.AddSeconds(10);
+            Microsoft.Web.WebView2.Core.CoreWebView2 page;
+            while ((page = Microsoft.Web.WebView2.WinForms.WebView2.Open.LastOrDefault(w => w.CoreWebView2?.CompletedNavigations > 0)?.CoreWebView2) == null && DateTime.Now < until)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+            if (page == null) return $"webmessage {message}: no browser page is open\n";
+            int answered = page.PostedMessages.Count, solutions = 0;
+            EventHandler solved = (s, e) => solutions++;
+            Document.SolutionEnd += solved;
+            page.RaiseWebMessageReceived(message);
+            until = DateTime.Now.AddSeconds(5);
+            while (solutions == 0 && page.PostedMessages.Count == answered && DateTime.Now < until)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+            Document.SolutionEnd -= solved;
+            WaitForScheduled();
+            return $"webmessage {message}\n" + string.Concat(page.PostedMessages.Skip(answered).Select(m => $"  page received: {m}\n"));
         }
 
         /// <summary>Every item of an output, as text.</summary>

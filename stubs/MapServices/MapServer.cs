@@ -113,7 +113,7 @@ namespace StreetDataInsight.Stubs.MapServices
                     reply = _nominatim.Search(query);
                 else if (path == "/reverse" && request.HttpMethod == "GET")
                     reply = _nominatim.Reverse(query);
-                else if (path == "/streetside" && request.HttpMethod == "GET")
+                else if (path == StreetsideHandler.BubblesPath && request.HttpMethod == "GET")
                     reply = _streetside.Handle(query);
                 else
                     reply = Reply.Text(404, "Not found: " + request.HttpMethod + " " + request.Url.AbsolutePath);

@@ -196,7 +196,7 @@ namespace StreetDataInsight
 
                 heading = ParseInvariant(pMatch.Groups[1].Value);
                 fov = ParseInvariant(pMatch.Groups[2].Value);
-                pitch = (ParseInvariant(pMatch.Groups[3].Value) ?? 0) - 90.0;
+                pitch = -(ParseInvariant(pMatch.Groups[3].Value) ?? 0);
             }
         }
 

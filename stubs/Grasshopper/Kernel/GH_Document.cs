@@ -131,5 +131,8 @@ namespace Grasshopper.Kernel
             NewSolution(false);
             return true;
         }
+
+        /// <summary>The objects whose attributes are selected on the canvas.</summary>
+        public List<IGH_DocumentObject> SelectedObjects() => objects.Where(o => o.Attributes.Selected).ToList();
     }
 }

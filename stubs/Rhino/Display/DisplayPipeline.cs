@@ -6,7 +6,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Display
 {
-    public enum PointStyle { X, Cross }
+    public enum PointStyle { X, Cross, RoundSimple, Circle }
 
     /// <summary>Draws nothing; each Draw* call appends its method name to Drawn.</summary>
     public class DisplayPipeline
