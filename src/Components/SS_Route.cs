@@ -504,9 +504,6 @@ namespace StreetDataInsight
                 return;
             }
 
-            if (lastSentPanoIds.SequenceEqual(panoIds))
-                return;
-
             lastSentPanoIds = new List<string>(panoIds);
 
             DA.SetDataList(0, panoIds);
