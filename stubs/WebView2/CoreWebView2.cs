@@ -58,11 +58,11 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         /// <summary>Like the browser, NavigationCompleted comes later, through the owning thread's message loop.</summary>
-        private void Complete() => owner.BeginInvoke((Action)(() =>
+        private void Complete() => owner.BeginInvoke((Action)(() => ThreadContext.Run(() =>
         {
             CompletedNavigations++;
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(true));
-        }));
+        })));
 
         public void PostWebMessageAsJson(string webMessageAsJson)
         {
@@ -80,7 +80,7 @@ namespace Microsoft.Web.WebView2.Core
 
         /// <summary>Stand-in only: the page posts a message (window.chrome.webview.postMessage(text)).</summary>
         public void RaiseWebMessageReceived(string message) =>
-            WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(message));
+            ThreadContext.Run(() => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(message)));
     }
 
     public class CoreWebView2NewWindowRequestedEventArgs : EventArgs

@@ -27,6 +27,7 @@ namespace Microsoft.Web.WebView2.WinForms
             {
                 _ = Handle; // events are delivered on the thread that owns the control
                 CoreWebView2 = new CoreWebView2(this);
+                ThreadContext.Install(); // the callers' awaits come back to this thread
             }
             return Task.CompletedTask;
         }
