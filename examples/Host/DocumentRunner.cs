@@ -146,18 +146,18 @@ namespace StreetDataInsight.Host
             throw new NotSupportedException($"Action {action.ToString(Newtonsoft.Json.Formatting.None)} is not supported.");
         }
 
-        /// <summary>The page of the newest open browser (WebView2 stand-in) posts a message, once it has loaded; then
+        /// <summary>The page of the newest browser on screen (WebView2 stand-in) posts a message, once it has loaded; then
         /// waits for what the message sets off (a solution or an answer to the page) and prints the page's answers.</summary>
         private string PostWebMessage(string message)
         {
             var until = DateTime.Now.AddSeconds(10);
             Microsoft.Web.WebView2.Core.CoreWebView2 page;
-            while ((page = Microsoft.Web.WebView2.WinForms.WebView2.Open.LastOrDefault(w => w.CoreWebView2?.CompletedNavigations > 0)?.CoreWebView2) == null && DateTime.Now < until)
+            while (((page = Microsoft.Web.WebView2.WinForms.WebView2.Open.LastOrDefault(w => w.Visible)?.CoreWebView2) == null || page.CompletedNavigations == 0) && DateTime.Now < until)
             {
                 Application.DoEvents();
                 System.Threading.Thread.Sleep(20);
             }
-            if (page == null) return $"webmessage {message}: no browser page is open\n";
+            if (page == null || page.CompletedNavigations == 0) return $"webmessage {message}: no browser page is open\n";
             int answered = page.PostedMessages.Count, solutions = 0;
             EventHandler solved = (s, e) => solutions++;
             Document.SolutionEnd += solved;
