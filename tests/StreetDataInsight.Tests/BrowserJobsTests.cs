@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json.Linq;
@@ -66,12 +67,15 @@ namespace StreetDataInsight.Tests
                 Selected("300100005", 19.3552, -99.1898), // back within 10 m of an earlier point: the route is cut there
                 @"{ 'webmessage': '{""type"":""requestNearby"",""lat"":19.3552,""lon"":-99.18975}' }");
             var r = new DocumentRunner();
+            var logged = new List<int>(); // route length after each solution
+            r.Document.SolutionEnd += (s, e) => logged.Add(r.Output("r", "PanoID").Count);
             string printed = r.Run(@"{ 'components': [ { 'id': 'r', 'name': 'StreetSide | Route Tracker',
                 'inputs': { 'Location': '19.3557, -99.1900', 'Camera': { 'vector': [90, -5, 0] }, 'Run': true }, 'actions': [" + actions + "] } ] }");
 
-            var page = WebView2.Open.Last().CoreWebView2;
+            var page = WebView2.Open.Last(w => w.Visible).CoreWebView2;
             Assert.Contains("const INITIAL_LAT     = 19.3552;", page.Html); // centred on the nearest bubble, 300100004
             Assert.Contains("const INITIAL_LON     = -99.19;", page.Html);
+            Assert.Equal(new[] { 0, 1, 2, 3, 4, 2 }, logged);
             Assert.Equal(new[] { "300100004", "300100005" }, r.Output("r", "PanoID"));
             Assert.Equal(new[] { "19.3552,-99.19", "19.3552,-99.1898" }, r.Output("r", "Loc"));
             Assert.Single(r.Output("r", "Route"));
