@@ -36,25 +36,25 @@ namespace StreetDataInsight.Tests
         private static string Selected(string key, double lat, double lon) =>
             new JObject { ["webmessage"] = new JObject { ["type"] = "bubbleSelected", ["key"] = key, ["lat"] = lat, ["lon"] = lon, ["heading"] = 90, ["pitch"] = -2, ["roll"] = 0 }.ToString(Newtonsoft.Json.Formatting.None) }.ToString();
 
+        // No short link here: on Mono its lookup leaves a second UI thread running (README), which slows later WinForms tests.
         [Fact]
-        public void URL_Deconstructor_reads_built_and_written_links_and_leaves_short_and_malformed_ones_empty()
+        public void URL_Deconstructor_reads_built_and_written_links_and_leaves_a_malformed_one_empty()
         {
             var r = Run(@"{ 'components': [
                 { 'id': 'b', 'name': 'StreetView | URL Builder', 'inputs': { 'Location': '19.3552,-99.1900', 'Heading': 90, 'Pitch': 10 } },
                 { 'id': 'rt', 'name': 'StreetView | URL Deconstructor', 'inputs': { 'URL': '=b.URL' } },
                 { 'id': 'd', 'name': 'StreetView | URL Deconstructor', 'inputs': { 'URL': [
                     'https://www.google.com/maps/@19.3554,-99.1900,3a,75y,120.5h,95t/data=!3m4!1e1!3m2!1sQx3bT9vLk2WmYp8RfZcA1g!2e0!6shttps:%2F%2Fstreetviewpixels-pa.googleapis.com%2Fv1%2Fthumbnail%3Fpanoid%3DQx3bT9vLk2WmYp8RfZcA1g',
-                    'https://maps.app.goo.gl/Vb7pQ2xRk9TmZ3Wd8',
                     'https://maps.google.com/maps?layer=c&cbll=19.3552&cbp=12,90' ] } } ] }");
             Assert.Equal(new[] { "19.3552,-99.19" }, r.Output("rt", "Loc"));
             Assert.Equal(new[] { "90" }, r.Output("rt", "Hdg"));
             Assert.Equal(new[] { "10" }, r.Output("rt", "Pitch"));
             Assert.Equal(new[] { "90" }, r.Output("rt", "FOV"));
-            Assert.Equal(new[] { "19.3554,-99.1900", "<null>", "<null>" }, r.Output("d", "Loc"));
-            Assert.Equal(new[] { "Qx3bT9vLk2WmYp8RfZcA1g", "<null>", "<null>" }, r.Output("d", "PanoID"));
-            Assert.Equal(new[] { "120.5", "<null>", "<null>" }, r.Output("d", "Hdg"));
-            Assert.Equal(new[] { "5", "<null>", "<null>" }, r.Output("d", "Pitch"));
-            Assert.Equal(new[] { "75", "<null>", "<null>" }, r.Output("d", "FOV"));
+            Assert.Equal(new[] { "19.3554,-99.1900", "<null>" }, r.Output("d", "Loc"));
+            Assert.Equal(new[] { "Qx3bT9vLk2WmYp8RfZcA1g", "<null>" }, r.Output("d", "PanoID"));
+            Assert.Equal(new[] { "120.5", "<null>" }, r.Output("d", "Hdg"));
+            Assert.Equal(new[] { "5", "<null>" }, r.Output("d", "Pitch"));
+            Assert.Equal(new[] { "75", "<null>" }, r.Output("d", "FOV"));
         }
 
         [Fact]

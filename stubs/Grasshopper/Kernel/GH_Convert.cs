@@ -12,7 +12,7 @@ namespace Grasshopper.Kernel
 {
     public enum GH_Conversion { Primary, Secondary, Both }
 
-    public static class GH_Convert
+    public static partial class GH_Convert
     {
         private static readonly Dictionary<Type, Type> gooOf = new Dictionary<Type, Type>
         {
@@ -180,5 +180,11 @@ namespace Grasshopper.Kernel
             }
             return null;
         }
+
+        /// <summary>A canvas point rounded to whole pixels.</summary>
+        public static System.Drawing.Point ToPoint(PointF point) => new System.Drawing.Point((int)Math.Round(point.X), (int)Math.Round(point.Y));
+
+        /// <summary>A canvas rectangle rounded to whole pixels.</summary>
+        public static System.Drawing.Rectangle ToRectangle(RectangleF rectangle) => System.Drawing.Rectangle.Round(rectangle);
     }
 }

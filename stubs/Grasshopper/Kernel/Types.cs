@@ -303,6 +303,7 @@ namespace Grasshopper.Kernel.Types
         public GH_Rectangle(Rectangle3d value) : base(value) { }
         public override bool IsValid => m_value.IsValid;
         public override BoundingBox Boundingbox => m_value.BoundingBox;
+        public override string ToString() => FormattableString.Invariant($"Rectangle (W:{m_value.Width:0.######} x H:{m_value.Height:0.######}) at {m_value.Plane.Origin}");
 
         public override bool CastFrom(object source)
         {
@@ -336,6 +337,7 @@ namespace Grasshopper.Kernel.Types
         {
             source = GH_Convert.Unwrap(source);
             if (source is Surface s) { m_value = s.ToBrep(); return true; }
+            if (source is Curve c && Brep.CreatePlanarBreps(c, Rhino.RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001) is Brep[] planar && planar.Length == 1) { m_value = planar[0]; return true; }
             return base.CastFrom(source);
         }
     }
@@ -416,6 +418,7 @@ namespace Grasshopper.Kernel.Types
             switch (source)
             {
                 case DateTime t: m_value = t; return true;
+                case string s when GH_Convert.TryParsePureTime(s, out m_value): return true;
                 case string s: return DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out m_value);
             }
             return false;

@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace Rhino.Geometry
 {
-    public struct Vector3d : IEquatable<Vector3d>
+    public partial struct Vector3d : IEquatable<Vector3d>
     {
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public Vector3d(Point3d point) : this(point.X, point.Y, point.Z) { }
@@ -82,5 +82,7 @@ namespace Rhino.Geometry
         public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);
         /// <summary>"x,y,z" in the invariant culture, as Rhino writes it.</summary>
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
+
+        public bool IsZero => X == 0 && Y == 0 && Z == 0;
     }
 }
