@@ -216,7 +216,7 @@ namespace StreetDataInsight.Host
             if (action["wait"] != null) return Wait((int)action["wait"]);
             if (action["save"] != null) return Save(id, spec);
             if (action["remove"] != null) return Remove(id);
-            // { "webmessage": ... }: a message from the page of a WebView2 (the Street View and Streetside jobs) goes here.
+            if (action["webmessage"] != null) return PostWebMessage((string)action["webmessage"]);
             throw new NotSupportedException($"Action {action.ToString(Newtonsoft.Json.Formatting.None)} is not supported.");
         }
 
