@@ -75,7 +75,7 @@ namespace StreetDataInsight.Stubs.MapServices
             var server = new MapServer(args.Length > 1 ? args[1] : null);
             server.Start(port);
             Console.WriteLine("MapServices listening on " + server.BaseUrl + " (data: " + server.DataFolder + ")");
-            Console.WriteLine("  POST /api/interpreter   GET /search   GET /reverse   GET /streetside   (Enter stops)");
+            Console.WriteLine("  POST /api/interpreter   GET /search   GET /reverse   GET /mapcontrol/HumanScaleServices/GetBubbles.ashx   (Enter stops)");
             // Without a console (stdin closed, e.g. started in the background) run until killed.
             if (Console.ReadLine() == null) Thread.Sleep(Timeout.Infinite);
             server.Stop();
