@@ -8,6 +8,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Grasshopper.GUI.Gradient;
 using Grasshopper.Kernel;
+using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json.Linq;
 using StreetDataInsight.Host;
 using Xunit;
@@ -228,6 +229,50 @@ namespace StreetDataInsight.Tests
                 {{ 'id': 'align', 'name': 'PointCloud | Heading Aligner', 'inputs': {{ 'Map': '=dec.Map', 'Plne': '=dec.Pln', 'Hdg': [-30, 400] }} }} ] }}");
             Assert.Equal(new[] { "330", "40" }, r.Output("align", "Hdg"));
             Assert.Equal(new[] { "0", "0" }, r.Output("align", "PlnIdx"));
+        }
+    
+        private static WebView2 Viewer() => WebView2.Open.Last(w => w.FindForm()?.Text.StartsWith("PointCloud | Panorama Viewer") == true);
+
+        [Fact]
+        public void Panorama_viewer_writes_its_page_with_the_decoded_depth_and_steps_through_the_panoramas()
+        {
+            var r = new DocumentRunner();
+            string printed = r.Run(File.ReadAllText(Path.Combine(GeoJobsTests.Examples, "panorama-viewer.json")), GeoJobsTests.Examples);
+            var browser = Viewer();
+            var page = browser.CoreWebView2;
+            Assert.Equal("https://local.panorama/panorama_viewer.html", page.Source);
+            Assert.Equal(2, printed.Split('\n').Count(l => l.StartsWith("  page navigated to https://local.panorama/panorama_viewer.html")));
+            Assert.EndsWith("[1/2]", browser.FindForm().Text);           // two steps forward wrap round to the first
+            Assert.Contains(page.ExecutedScripts, s => s.Contains("textContent='1 / 2'"));
+
+            string html = File.ReadAllText(page.MappedPath(page.Source));
+            string image = html.Split(new[] { "const IMAGE_PATH = '" }, StringSplitOptions.None)[1].Split('\'')[0];
+            Assert.Equal(File.ReadAllBytes(Path.Combine(GeoJobsTests.Examples, "pointcloud", "panorama.png")),
+                File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(page.MappedPath(page.Source)), image)));
+            Assert.Contains("const HAS_DEPTH_DATA = true;", html);
+            var depth = JObject.Parse(html.Split(new[] { "const DEPTH_DATA = " }, StringSplitOptions.None)[1].Split(new[] { ";\n" }, StringSplitOptions.None)[0]);
+            Assert.Equal(512 * 256, ((JArray)depth["map"]).Count);
+            Assert.Equal(new[] { 0, 2.5, 8, 12, 10, 6 }, depth["distance"].Select(d => (double)d));
+        }
+
+        [Fact]
+        public void Panorama_viewer_skips_a_missing_panorama_and_depth_data_whose_planes_and_distances_disagree()
+        {
+            var dir = TempDir();
+            string map = DepthMap(dir, "m.txt", 8, 4, (i, j) => (byte)(j == 7 ? 2 : 1), new[] { new[] { 0f, 0f, 0f, 0f }, new[] { 0f, 0f, 1f, 2f }, new[] { 1f, 0f, 0f, 3f } });
+            string pano = Path.Combine(GeoJobsTests.Examples, "pointcloud", "panorama.png");
+            var r = Run($@"{{ 'components': [
+                {{ 'id': 'dec', 'name': 'PointCloud | DepthMap Decoder', 'inputs': {{ 'DMap': [{JValue(map)}], 'Dir': {JValue(dir)} }} }},
+                {{ 'id': 'v', 'name': 'PointCloud | Panorama Viewer', 'inputs': {{ 'Pano': [{JValue(pano)}, {JValue(Path.Combine(dir, "none.png"))}],
+                    'Map': '=dec.Map', 'Pln': {{ 'tree': {{ '0': [0, 0, 0, 0, 0, 1] }} }}, 'Dist': '=dec.Dist', 'Run': true }} }} ] }}");
+            var warnings = r.Messages("v", GH_RuntimeMessageLevel.Warning);
+            Assert.Contains("Panorama 0: Mismatch: 2 planes but 3 distances. Skipping depth data.", warnings);
+            Assert.Contains("Panorama 1: Invalid or missing file path. Skipping.", warnings);
+            var page = Viewer().CoreWebView2;   // a first viewer window loads its page once the browser is ready
+            var until = DateTime.Now.AddSeconds(10);
+            while ((page.MappedPath(page.Source) == null || !File.ReadAllText(page.MappedPath(page.Source)).Contains("const HAS_DEPTH_DATA = false;")) && DateTime.Now < until)
+                System.Threading.Thread.Sleep(50);
+            Assert.Contains("const DEPTH_DATA = null;", File.ReadAllText(page.MappedPath(page.Source)));
         }
     }
 }

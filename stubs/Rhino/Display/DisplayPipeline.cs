@@ -6,7 +6,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Display
 {
-    public enum PointStyle { X, Cross, Simple, RoundSimple, RoundControlPoint, Asterisk, Tag }
+    public enum PointStyle { X, Cross, Simple, RoundSimple, RoundControlPoint, Asterisk, Tag, Circle }
 
     /// <summary>Draws nothing; each Draw* call appends its method name to Drawn.</summary>
     public partial class DisplayPipeline
