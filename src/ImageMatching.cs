@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using _Drawing = System.Drawing;
+using Point3d = Rhino.Geometry.Point3d;
 
 namespace StreetDataInsight
 {

@@ -62,7 +62,7 @@ namespace Grasshopper.Kernel
         public Guid InstanceGuid { get; } = Guid.NewGuid();
         public virtual GH_Exposure Exposure => GH_Exposure.primary;
         protected virtual Bitmap Icon => null;
-        public Bitmap Icon_24x24 => Icon;
+        public Bitmap Icon_24x24 => iconOverride ?? Icon;
 
         /// <summary>The document the object was added to.</summary>
         public GH_Document Document { get; internal set; }
@@ -119,6 +119,14 @@ namespace Grasshopper.Kernel
         }
 
         public override string ToString() => $"{Name} ({NickName})";
+
+        private Bitmap iconOverride;
+
+        /// <summary>Shows another icon in place of the object's own until reset with null.</summary>
+        public void SetIconOverride(Bitmap icon) => iconOverride = icon;
+
+        /// <summary>Called when the object is taken out of its document.</summary>
+        public virtual void RemovedFromDocument(GH_Document document) { }
     }
 
     public interface IGH_ActiveObject : IGH_DocumentObject

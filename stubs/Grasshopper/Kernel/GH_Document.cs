@@ -38,6 +38,7 @@ namespace Grasshopper.Kernel
         {
             objects.Remove(obj);
             expired.Remove(obj);
+            (obj as GH_DocumentObject)?.RemovedFromDocument(this);
         }
 
         public IGH_DocumentObject FindObject(Guid id, bool topLevelOnly) => objects.FirstOrDefault(o => o.InstanceGuid == id);

@@ -6,7 +6,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Display
 {
-    public enum PointStyle { X, Cross }
+    public enum PointStyle { X, Cross, RoundActivePoint }
 
     /// <summary>Draws nothing; each Draw* call appends its method name to Drawn.</summary>
     public class DisplayPipeline
@@ -24,6 +24,8 @@ namespace Rhino.Display
         public void DrawPolyline(IEnumerable<Point3d> polyline, Color color, int thickness) => Drawn.Add("DrawPolyline");
         public void DrawCurve(Curve curve, Color color, int thickness) => Drawn.Add("DrawCurve");
         public void DrawConstructionPlane(ConstructionPlane constructionPlane) => Drawn.Add("DrawConstructionPlane");
+
+        public void DrawGradientLines(IEnumerable<Line> lines, float strokeWidth, ColorStop[] stops, Point3d point1, Point3d point2, bool linearGradient, float repeat) => Drawn.Add("DrawGradientLines");
     }
 
     /// <summary>A viewport, as IGH_PreviewArgs.Viewport names it; none of its members are called by the files this stand-in was written from.</summary>

@@ -44,5 +44,9 @@ namespace Rhino.Geometry
             foreach (var p in points) box.Union(p);
             return box;
         }
+
+        /// <summary>True when the point lies inside the box or on its boundary.</summary>
+        public bool Contains(Point3d point) =>
+            IsValid && point.IsValid && point.X >= Min.X && point.X <= Max.X && point.Y >= Min.Y && point.Y <= Max.Y && point.Z >= Min.Z && point.Z <= Max.Z;
     }
 }

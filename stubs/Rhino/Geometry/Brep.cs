@@ -56,6 +56,50 @@ namespace Rhino.Geometry
             int u = Points.CountU - 1, v = Points.CountV - 1;
             return new[] { Points.Items[0, 0], Points.Items[u, 0], Points.Items[u, v], Points.Items[0, v] }.Select(cp => cp.Location);
         }
+
+        /// <summary>
+        /// The surface spanned by a network of two curves in one direction and two in the other, each pair on opposite sides
+        /// of the boundary: the Coons patch of the four edges (bilinear for straight edges), kept as a degree-1 grid.
+        /// error: 0 success, 1 the curves do not close into a four-sided boundary within edgeTolerance, 3 another count of curves.
+        /// </summary>
+        public static NurbsSurface CreateNetworkSurface(IEnumerable<Curve> uCurves, int uContinuityStart, int uContinuityEnd,
+            IEnumerable<Curve> vCurves, int vContinuityStart, int vContinuityEnd, double edgeTolerance, double interiorTolerance,
+            double angleTolerance, out int error)
+        {
+            var u = uCurves?.Where(c => c != null).Select(c => c.DuplicateCurve()).ToList() ?? new List<Curve>();
+            var v = vCurves?.Where(c => c != null).Select(c => c.DuplicateCurve()).ToList() ?? new List<Curve>();
+            error = 3;
+            if (u.Count != 2 || v.Count != 2) return null;
+            error = 1;
+            // Orient u1 like u0, then find the v curve running from u0's start to u1's start, and the one between the ends.
+            if (u[1].PointAtStart.DistanceTo(u[0].PointAtStart) + u[1].PointAtEnd.DistanceTo(u[0].PointAtEnd) >
+                u[1].PointAtEnd.DistanceTo(u[0].PointAtStart) + u[1].PointAtStart.DistanceTo(u[0].PointAtEnd)) u[1].Reverse();
+            Point3d p00 = u[0].PointAtStart, p10 = u[0].PointAtEnd, p01 = u[1].PointAtStart, p11 = u[1].PointAtEnd;
+            double Gap(Curve c, Point3d a, Point3d b) => System.Math.Max(c.PointAtStart.DistanceTo(a), c.PointAtEnd.DistanceTo(b));
+            double tol = System.Math.Max(edgeTolerance, RhinoMath.ZeroTolerance);
+            Curve v0 = null, v1 = null;
+            foreach (var c in v)
+            {
+                if (System.Math.Min(Gap(c, p00, p01), Gap(c, p01, p00)) <= tol) { if (Gap(c, p00, p01) > tol) c.Reverse(); v0 = c; }
+                else if (System.Math.Min(Gap(c, p10, p11), Gap(c, p11, p10)) <= tol) { if (Gap(c, p10, p11) > tol) c.Reverse(); v1 = c; }
+            }
+            if (v0 == null || v1 == null) return null;
+            int nu = System.Math.Max(1, System.Math.Max(u[0].SpanCount, u[1].SpanCount));
+            int nv = System.Math.Max(1, System.Math.Max(v0.SpanCount, v1.SpanCount));
+            Point3d At(Curve c, double s) { c.NormalizedLengthParameter(System.Math.Max(0, System.Math.Min(1, s)), out double t); return c.PointAt(t); }
+            var grid = new ControlPoint[nu + 1, nv + 1];
+            for (int i = 0; i <= nu; i++)
+                for (int j = 0; j <= nv; j++)
+                {
+                    double s = (double)i / nu, t = (double)j / nv;
+                    var ruledU = (1 - t) * new Vector3d(At(u[0], s)) + t * new Vector3d(At(u[1], s));
+                    var ruledV = (1 - s) * new Vector3d(At(v0, t)) + s * new Vector3d(At(v1, t));
+                    var corners = (1 - s) * (1 - t) * new Vector3d(p00) + s * (1 - t) * new Vector3d(p10) + (1 - s) * t * new Vector3d(p01) + s * t * new Vector3d(p11);
+                    grid[i, j] = new ControlPoint(new Point3d(ruledU + ruledV - corners), 1);
+                }
+            error = 0;
+            return new NurbsSurface(grid);
+        }
     }
 
     public class BrepFace : Surface

@@ -318,6 +318,27 @@ namespace Rhino.Geometry
                     return tp[i] + (s - c[i]) / (c[i + 1] - c[i]) * (tp[i + 1] - tp[i]);
             return tp[tp.Length - 1];
         }
+
+        public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoMath.ZeroTolerance);
+
+        /// <summary>The curve's pieces between kinks: one line per span of a piecewise-linear curve, else a copy.</summary>
+        public Curve[] DuplicateSegments()
+        {
+            if (Degree != 1) return new[] { DuplicateCurve() };
+            var p = Nodes();
+            var segments = new List<Curve>();
+            for (int i = 0; i < p.Length - 1; i++)
+                if (!Near(p[i], p[i + 1])) segments.Add(new LineCurve(new Line(p[i], p[i + 1])));
+            return segments.ToArray();
+        }
+
+        /// <summary>DivideByCount that also gives the points at the parameters.</summary>
+        public double[] DivideByCount(int segmentCount, bool includeEnds, out Point3d[] points)
+        {
+            var t = DivideByCount(segmentCount, includeEnds);
+            points = t?.Select(PointAt).ToArray();
+            return t;
+        }
     }
 
     /// <summary>Area of a closed planar curve.</summary>

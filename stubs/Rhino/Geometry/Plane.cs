@@ -153,5 +153,12 @@ namespace Rhino.Geometry
         public override int GetHashCode() => Origin.GetHashCode() ^ (XAxis.GetHashCode() * 31) ^ (YAxis.GetHashCode() * 17);
         public override string ToString() =>
             string.Format(CultureInfo.InvariantCulture, "Origin={0} XAxis={1}, YAxis={2}, ZAxis={3}", Origin, XAxis, YAxis, ZAxis);
+
+        /// <summary>The projection of a point onto the plane.</summary>
+        public Point3d ClosestPoint(Point3d testPoint)
+        {
+            ClosestParameter(testPoint, out double s, out double t);
+            return PointAt(s, t);
+        }
     }
 }

@@ -46,6 +46,8 @@ namespace Rhino.Geometry
         public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);
         /// <summary>"x,y,z" in the invariant culture, as Rhino writes it.</summary>
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
+
+        public Point3d(Point3d point) : this(point.X, point.Y, point.Z) { }
     }
 
     /// <summary>Single-precision point, the type of mesh vertices.</summary>

@@ -38,5 +38,17 @@ namespace Rhino.Geometry
         /// <summary>The closed outline: five points, the first repeated at the end.</summary>
         public Polyline ToPolyline() => new Polyline(new[] { Corner(0), Corner(1), Corner(2), Corner(3), Corner(0) });
         public NurbsCurve ToNurbsCurve() => ToPolyline().ToNurbsCurve();
+
+        /// <summary>The rectangle in a plane spanned by two corners, both projected onto the plane.</summary>
+        public Rectangle3d(Plane plane, Point3d cornerA, Point3d cornerB)
+        {
+            Plane = plane;
+            plane.ClosestParameter(cornerA, out double s0, out double t0);
+            plane.ClosestParameter(cornerB, out double s1, out double t1);
+            x = new Interval(Math.Min(s0, s1), Math.Max(s0, s1));
+            y = new Interval(Math.Min(t0, t1), Math.Max(t0, t1));
+        }
+
+        public Point3d Center => Plane.PointAt(0.5 * (x.T0 + x.T1), 0.5 * (y.T0 + y.T1));
     }
 }

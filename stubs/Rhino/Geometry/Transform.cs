@@ -179,5 +179,10 @@ namespace Rhino.Geometry
             M20 = m[2, 0], M21 = m[2, 1], M22 = m[2, 2], M23 = m[2, 3],
             M30 = m[3, 0], M31 = m[3, 1], M32 = m[3, 2], M33 = m[3, 3],
         };
+
+        /// <summary>Scale by factors along a plane's axes about its origin.</summary>
+        public static Transform Scale(Plane plane, double xScaleFactor, double yScaleFactor, double zScaleFactor) =>
+            PlaneToPlane(Plane.WorldXY, plane) * Linear(new double[,] { { xScaleFactor, 0, 0 }, { 0, yScaleFactor, 0 }, { 0, 0, zScaleFactor } }, Vector3d.Zero)
+            * PlaneToPlane(plane, Plane.WorldXY);
     }
 }

@@ -82,5 +82,7 @@ namespace Rhino.Geometry
         public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);
         /// <summary>"x,y,z" in the invariant culture, as Rhino writes it.</summary>
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
+
+        public Vector3d(Vector3d vector) : this(vector.X, vector.Y, vector.Z) { }
     }
 }
