@@ -29,8 +29,10 @@ namespace StreetDataInsight.Host
         public static void StartWinForms()
         {
             if (winforms != null) return;
+            PreloadNative($"libMagick.Native-Q8-{NativeArchitecture}.dll.so");
             winforms = new Form { ShowInTaskbar = false };
             winforms.CreateControl();
+            PreloadNative("libOpenCvSharpExtern.so");
         }
 
         /// <summary>Loads StreetDataInsight.dll through the component server (once per process).</summary>
@@ -55,6 +57,7 @@ namespace StreetDataInsight.Host
         public string Run(string json, string baseDir = null)
         {
             var doc = JObject.Parse(json);
+            if (baseDir != null) Environment.CurrentDirectory = baseDir;
             var specs = (JArray)doc["components"];
             Instances.ActiveDocument = Document;
             foreach (JObject spec in specs)
@@ -192,5 +195,23 @@ namespace StreetDataInsight.Host
             public System.Drawing.Color WireColour_Selected => System.Drawing.Color.FromArgb(0, 150, 0);
             public int DefaultCurveThickness => 1;
         }
+
+        private static string NativeArchitecture =>
+            System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture == System.Runtime.InteropServices.Architecture.Arm64 ? "arm64" : "x64";
+
+        /// <summary>
+        /// Mono loads native libraries into the global symbol scope, so a library that carries its own copy of a common
+        /// library binds to whichever copy came first: Magick.NET's native (own GLib, cairo, freetype) aborts once libgdiplus
+        /// has brought the system GLib in, and OpenCvSharpExtern (own libjpeg) crashes writing a JPEG through the system
+        /// libjpeg that libgdiplus loaded. Loaded beforehand with RTLD_DEEPBIND, each keeps to its own copies. Magick goes
+        /// before WinForms; OpenCV after it, or libgdiplus would in turn bind to OpenCV's libjpeg.
+        /// </summary>
+        private static void PreloadNative(string fileName)
+        {
+            var path = Path.Combine(Path.GetDirectoryName(typeof(DocumentRunner).Assembly.Location), fileName);
+            if (File.Exists(path)) dlopen(path, 1 /* RTLD_LAZY */ | 8 /* RTLD_DEEPBIND */);
+        }
+
+        [System.Runtime.InteropServices.DllImport("libdl.so.2")] private static extern IntPtr dlopen(string fileName, int flags);
     }
 }
