@@ -96,6 +96,21 @@ namespace StreetDataInsight.Host
             }
         }
 
+        /// <summary>
+        /// Waits up to timeoutMs for work running in the background (a component's worker thread) to schedule a solution,
+        /// then runs it and whatever it schedules in turn.
+        /// </summary>
+        public void WaitForWork(int timeoutMs)
+        {
+            var until = DateTime.Now.AddMilliseconds(timeoutMs);
+            while (!Document.HasScheduledSolution && DateTime.Now < until)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+            WaitForScheduled(Math.Max(0, (int)(until - DateTime.Now).TotalMilliseconds));
+        }
+
         private void SetInput(IGH_Param param, JToken value)
         {
             if (value.Type == JTokenType.String && ((string)value).StartsWith("="))
@@ -145,6 +160,7 @@ namespace StreetDataInsight.Host
 
         private string RunAction(GH_Component c, JObject action, string baseDir)
         {
+            if (action["wait"] != null) { WaitForWork((int)action["wait"]); return ""; }
             throw new NotSupportedException($"Action {action.ToString(Newtonsoft.Json.Formatting.None)} is not supported.");
         }
 

@@ -181,5 +181,9 @@ namespace Rhino.Geometry
         {
             if (!Vertices.Items.Any(v => v.Location.DistanceTo(location) <= tolerance)) Vertices.Items.Add(new BrepVertex(location));
         }
+
+
+        /// <summary>The face count and the vertices, e.g. "Brep: 1 face(s), vertices 0,0,0 10,0,0 10,10,0 0,10,0".</summary>
+        public override string ToString() => $"Brep: {Faces.Count} face(s), vertices {string.Join(" ", Vertices.Select(v => v.Location.ToString()))}";
     }
 }

@@ -339,6 +339,15 @@ namespace Rhino.Geometry
             points = t?.Select(PointAt).ToArray();
             return t;
         }
+
+
+        /// <summary>The type and the nodes, e.g. "NurbsCurve: 0,0,0 10,0,0" (up to eight nodes, then the count).</summary>
+        public override string ToString()
+        {
+            var p = Nodes();
+            var shown = string.Join(" ", p.Take(8).Select(q => q.ToString()));
+            return $"{GetType().Name}: {shown}" + (p.Length > 8 ? $" ... ({p.Length} points)" : "");
+        }
     }
 
     /// <summary>Area of a closed planar curve.</summary>
