@@ -48,9 +48,10 @@ namespace Grasshopper.Kernel
         bool AppendMenuItems(ToolStripDropDown menu);
         bool Write(GH_IWriter writer);
         bool Read(GH_IReader reader);
+        void RecordUndoEvent(string undoName);
     }
 
-    public abstract class GH_DocumentObject : GH_InstanceDescription, IGH_DocumentObject
+    public abstract partial class GH_DocumentObject : GH_InstanceDescription, IGH_DocumentObject
     {
         private IGH_Attributes attributes;
 
@@ -124,9 +125,6 @@ namespace Grasshopper.Kernel
 
         /// <summary>Shows another icon in place of the object's own until reset with null.</summary>
         public void SetIconOverride(Bitmap icon) => iconOverride = icon;
-
-        /// <summary>Called when the object is taken out of its document.</summary>
-        public virtual void RemovedFromDocument(GH_Document document) { }
     }
 
     public interface IGH_ActiveObject : IGH_DocumentObject
@@ -135,6 +133,7 @@ namespace Grasshopper.Kernel
         IList<string> RuntimeMessages(GH_RuntimeMessageLevel level);
         void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text);
         void ClearRuntimeMessages();
+        bool Locked { get; set; }
     }
 
     public abstract class GH_ActiveObject : GH_DocumentObject, IGH_ActiveObject
@@ -176,7 +175,7 @@ namespace Grasshopper.Kernel
         void DrawViewportMeshes(IGH_PreviewArgs args);
     }
 
-    public interface IGH_Component : IGH_ActiveObject
+    public interface IGH_Component : IGH_ActiveObject, IGH_PreviewObject
     {
         GH_ComponentParamServer Params { get; }
         string Message { get; set; }
