@@ -121,6 +121,9 @@ namespace Grasshopper.Kernel
 
         public override string ToString() => $"{Name} ({NickName})";
 
+        /// <summary>Called when the document's context changes (opened, closed...).</summary>
+        public virtual void DocumentContextChanged(GH_Document document, GH_DocumentContext context) { }
+
         private Bitmap iconOverride;
 
         /// <summary>Shows another icon in place of the object's own until reset with null.</summary>

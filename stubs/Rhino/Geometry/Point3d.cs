@@ -47,6 +47,8 @@ namespace Rhino.Geometry
         /// <summary>"x,y,z" in the invariant culture, as Rhino writes it.</summary>
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
 
+        /// <summary>Orders by X, then Y, then Z.</summary>
+        public int CompareTo(Point3d other) => X != other.X ? X.CompareTo(other.X) : Y != other.Y ? Y.CompareTo(other.Y) : Z.CompareTo(other.Z);
         public Point3d(Point3d point) : this(point.X, point.Y, point.Z) { }
     }
 
