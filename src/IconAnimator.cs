@@ -62,9 +62,7 @@ namespace StreetDataInsight
             Redraw();
         }
 
-        private void Redraw()
-        {
-        }
+        private static void Redraw() => Rhino.RhinoApp.InvokeOnUiThread((Action)Grasshopper.Instances.RedrawCanvas);
     }
 
     /// <summary>Animation frames loaded once per key and shared by every instance of a component.</summary>

@@ -14,10 +14,10 @@ using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
 using Rhino;
 using OpenCvSharp;
-using OpenCvSharp.Extensions;
 using Rhino.Geometry.Intersect;
 using System.IO;
 using System.Diagnostics;
+using Point3d = Rhino.Geometry.Point3d;
 
 namespace StreetDataInsight
 {

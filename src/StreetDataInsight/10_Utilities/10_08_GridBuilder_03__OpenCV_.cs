@@ -7,6 +7,7 @@ using Rhino.Geometry;
 using OpenCvSharp;
 using Grasshopper;
 using Grasshopper.Kernel.Attributes;
+using Point3d = Rhino.Geometry.Point3d;
 
 namespace StreetDataInsight
 {

@@ -17,6 +17,8 @@ namespace GH_IO.Serialization
         void SetGuid(string itemName, Guid itemValue);
         GH_IWriter CreateChunk(string chunkName);
         void SetGuid(string itemName, int itemIndex, Guid itemValue);
+
+        void SetInt32(string itemName, int itemIndex, int itemValue);
     }
 
     public interface GH_IReader
@@ -34,6 +36,9 @@ namespace GH_IO.Serialization
         bool TryGetDouble(string itemName, ref double value);
         bool TryGetString(string itemName, ref string value);
         Guid GetGuid(string itemName, int itemIndex);
+
+        bool ItemExists(string itemName, int itemIndex);
+        int GetInt32(string itemName, int itemIndex);
     }
 
     /// <summary>A chunk of named items and sub-chunks; the archive a component writes to and reads from.</summary>
@@ -129,5 +134,9 @@ namespace GH_IO.Serialization
         // An indexed item is kept under its name and index, as "name[index]".
         public void SetGuid(string itemName, int itemIndex, Guid itemValue) => SetGuid($"{itemName}[{itemIndex}]", itemValue);
         public Guid GetGuid(string itemName, int itemIndex) => GetGuid($"{itemName}[{itemIndex}]");
+
+        public void SetInt32(string itemName, int itemIndex, int itemValue) => SetInt32($"{itemName}[{itemIndex}]", itemValue);
+        public bool ItemExists(string itemName, int itemIndex) => ItemExists($"{itemName}[{itemIndex}]");
+        public int GetInt32(string itemName, int itemIndex) => GetInt32($"{itemName}[{itemIndex}]");
     }
 }

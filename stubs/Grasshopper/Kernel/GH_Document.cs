@@ -139,5 +139,12 @@ namespace Grasshopper.Kernel
             NewSolution(false);
             return true;
         }
+
+        public List<IGH_DocumentObject> SelectedObjects() => objects.Where(o => o.Attributes != null && o.Attributes.Selected).ToList();
+
+        /// <summary>True once something marked the document as changed since it was made.</summary>
+        public bool IsModified { get; private set; }
+
+        public void Modified() => IsModified = true;
     }
 }

@@ -350,6 +350,8 @@ namespace Grasshopper.Kernel
             public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Colour>(name, nickname, description, access, null);
             public int AddLineParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Line>(name, nickname, description, access, null);
             public int AddSurfaceParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Surface>(name, nickname, description, access, null);
+
+            public int AddIntervalParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Interval>(name, nickname, description, access, null);
         }
 
         public class GH_InputParamManager : GH_ParamManager
