@@ -125,10 +125,14 @@ namespace Grasshopper.Kernel.Attributes
 
         protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
         {
-            if (channel == GH_CanvasChannel.Wires)
+            // The body goes down in the first pass, beneath what attributes draw in later ones (previews in Wires...).
+            if (channel == GH_CanvasChannel.Custom_Background)
+                using (var body = GH_Capsule.CreateCapsule(LayoutBounds(Owner, m_innerBounds), GH_CapsuleRenderEngine.GetImpliedPalette(Owner), 4, 8))
+                    body.Render(graphics, Selected, Owner.Locked, Owner.Hidden);
+            else if (channel == GH_CanvasChannel.Wires)
                 foreach (var p in Owner.Params.Input) RenderIncomingWires(graphics, p);
             else if (channel == GH_CanvasChannel.Objects)
-                RenderComponentCapsule(canvas, graphics, true, true, true, true, true, true);
+                RenderComponentCapsule(canvas, graphics, false, true, true, true, true, true);
         }
 
         /// <summary>Draws the body (box and parameters), the name box with the nickname, names, grips and the message.</summary>
