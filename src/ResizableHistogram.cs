@@ -45,6 +45,7 @@ namespace StreetDataInsight
             m_initialWidth = Bounds.Width;
             m_initialHeight = Bounds.Height;
             m_initialized = true;
+            Layout(); // the extra size read from a file applies from the first layout on
         }
         else
         {

@@ -151,8 +151,8 @@ namespace StreetDataInsight
             // First pass: determine maximum dimensions for each column and row
             for (int i = 0; i < numImgs; i++)
             {
-                int row = i / cols;
-                int col = i % cols;
+                int row = i < cellOrder.Count ? cellOrder[i].Item1 : i / cols;
+                int col = i < cellOrder.Count ? cellOrder[i].Item2 : i % cols;
                 
                 maxColWidths[col] = Math.Max(maxColWidths[col], imageSizes[i].Item1);
                 maxRowHeights[row] = Math.Max(maxRowHeights[row], imageSizes[i].Item2);

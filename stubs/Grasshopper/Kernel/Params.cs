@@ -402,7 +402,11 @@ namespace Grasshopper.Kernel
 
         public event EventHandler<GH_ParamServerEventArgs> ParameterChanged;
 
-        public void OnParametersChanged() => ParameterChanged?.Invoke(this, new GH_ParamServerEventArgs(owner));
+        public void OnParametersChanged()
+        {
+            owner.m_attributes?.ExpireLayout();
+            ParameterChanged?.Invoke(this, new GH_ParamServerEventArgs(owner));
+        }
 
         /// <summary>Raised when the wires into a parameter change.</summary>
         public event EventHandler<GH_ParamServerEventArgs> ParameterSourcesChanged;

@@ -34,8 +34,18 @@ namespace Grasshopper.Kernel.Attributes
         public RectangleF Bounds { get; set; }
         public PointF Pivot { get; set; }
 
-        public virtual void ExpireLayout() { }
-        public void PerformLayout() => Layout();
+        private bool layoutExpired = true;
+
+        /// <summary>Marks the layout out of date: the next PerformLayout lays the object out again.</summary>
+        public virtual void ExpireLayout() => layoutExpired = true;
+
+        /// <summary>Lays the object out if its layout has expired (it starts expired), as Grasshopper does before drawing.</summary>
+        public void PerformLayout()
+        {
+            if (!layoutExpired) return;
+            layoutExpired = false;
+            Layout();
+        }
         protected virtual void Layout() { }
     }
 
