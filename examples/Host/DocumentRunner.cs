@@ -140,6 +140,8 @@ namespace StreetDataInsight.Host
         /// </summary>
         public void WaitForScheduled(int timeoutMs = 30000)
         {
+            // Off the UI thread, run there: work queued to it before (a redraw's ExpireSolution) goes first.
+            if (editor != null && editor.InvokeRequired) { editor.Invoke(new Action(() => WaitForScheduled(timeoutMs))); return; }
             var until = DateTime.Now.AddMilliseconds(timeoutMs);
             while (DateTime.Now < until)
             {

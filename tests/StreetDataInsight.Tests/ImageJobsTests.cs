@@ -95,5 +95,96 @@ namespace StreetDataInsight.Tests
             }
             Assert.Contains("Number of Image Bounds must match number of Image Paths", r.Messages("mismatch", GH_RuntimeMessageLevel.Error));
         }
+
+        [Fact]
+        public void ContourDetector_traces_each_grey_interval_onto_the_bound_and_shows_the_overlay()
+        {
+            var r = RunExample("imaging-contour-detector");
+            var tree = r.Components["cont"].Params.Output[0].VolatileData;
+            Assert.Equal(new[] { "{0;0}", "{1;0}" }, tree.Paths.Select(p => p.ToString()));
+            // The grey rectangle (pixels x 10..49, y 20..69) comes out as four corners with y flipped onto the 120 x 90 bound.
+            Assert.Equal("NurbsCurve: 10,70,0 10,21,0 49,21,0 49,70,0 10,70,0", tree.get_Branch(0)[0].ToString());
+            var circle = ((GH_Curve)tree.get_Branch(1)[0]).Value.GetBoundingBox(true);
+            Assert.InRange(circle.Center.X, 84, 86);                                // the circle about (85, 45)
+            Assert.InRange(circle.Max.X - circle.Min.X, 38, 42);
+            var preview = ((EdgesDetector)r.Components["cont"]).GetProcessedPreviewBitmap();
+            Assert.Equal(new System.Drawing.Size(180, 135), preview.Size);         // fitted into the 180 x 180 box
+            Assert.Contains("Image list and bounds list must have the same length.", r.Messages("mismatch", GH_RuntimeMessageLevel.Warning));
+        }
+
+        [Fact]
+        public void HistogramViewer_counts_every_pixel_and_keeps_its_dragged_size_and_clicked_channel_through_a_save()
+        {
+            var r = RunExample("imaging-histogram-viewer");
+            var red = r.Output("hist", "Red").Select(double.Parse).ToArray();
+            Assert.Equal(256, red.Length);
+            Assert.StartsWith("Image: 160×120px | Sampled: 19200/19200", r.Output("hist", "Stats").Single());
+            using (var image = new System.Drawing.Bitmap(Path.Combine(Examples, "images/facade_1.jpg")))
+            {
+                // log10 of how many pixels have red = 130 (the peak), counted here through System.Drawing
+                int count = 0;
+                for (int y = 0; y < image.Height; y++) for (int x = 0; x < image.Width; x++) if (image.GetPixel(x, y).R == 130) count++;
+                Assert.Equal(Math.Log10(count), red[130], 1);
+            }
+            var attributes = (ResizableHistogramAttributes)r.Components["hist"].Attributes;   // the instance read back from the save
+            Assert.Equal(60, attributes.ExtraWidth);
+            Assert.Equal(ChannelOrder.GRB, attributes.m_channelOrder);                       // the click fell on a green bin
+            Assert.Equal(411, attributes.Bounds.Width);
+
+            var missing = new DocumentRunner();
+            missing.Run("{ 'components': [ { 'id': 'h', 'name': 'Imaging | Histogram Viewer', 'inputs': { 'Img': 'images/none.jpg' } } ] }", Examples);
+            Assert.Contains("Image file not found or invalid path.", missing.Messages("h", GH_RuntimeMessageLevel.Warning));
+        }
+
+        [Fact]
+        public void GridBuilder_sizes_rows_by_the_images_they_hold_and_fills_in_the_pattern_drawn_on_the_canvas()
+        {
+            var r = RunExample("utilities-image-grid-builder");
+            // Default pattern: the first images fill the top row, so the bottom row is as tall as the 90-pixel images.
+            Assert.Equal(new[] { "0,90,0", "160,90,0", "0,0,0", "160,0,0" }, r.Output("grid", "Pos"));
+            // Pattern dragged 0-2-3-1 (down, right, up), kept through a save; gaps of 10.
+            Assert.Equal(new[] { 0, 2, 3, 1 }, ((GridBuilder)r.Components["snake"]).LockPattern);
+            Assert.Equal(new[] { "0,130,0", "0,0,0", "170,0,0", "170,130,0" }, r.Output("snake", "Pos"));
+        }
+
+        [Fact]
+        public void KeypointDetector_matches_overlapping_images_and_hides_keypoints_from_its_canvas_button()
+        {
+            var r = RunExample("imaging-keypoint-detector");
+            var lines = Items<Line>(r, "kp", "Matches");
+            var relations = r.Output("kp", "Rel");
+            Assert.Equal(lines.Length, relations.Count);
+            Assert.Contains("(0, 1)", relations);
+            Assert.Contains("(1, 2)", relations);
+            // Bound 1 sits 10 right and 6 down of where its picture belongs: every match from 0 to 1 shows that offset.
+            Assert.All(lines.Where((l, i) => relations[i] == "(0, 1)"), l => { Assert.Equal(10, l.To.X - l.From.X, 2); Assert.Equal(-6, l.To.Y - l.From.Y, 2); });
+            Assert.False(((KeypointDetector)r.Components["kp"]).KeypointsVisible);   // clicked off, kept through the save
+            Assert.Equal("DrawCurve x" + lines.Length, DocumentRunner.PreviewSummary(r.Components["kp"]));
+            Assert.Equal("Images and Bounds count mismatch", r.Components["mismatch"].Message);
+        }
+
+        [Fact]
+        public void RelationsFilter_splits_the_wired_matches_into_arriving_and_departing_per_bound()
+        {
+            var r = RunExample("imaging-relations-filter");
+            var rel = r.Output("kp", "Rel");
+            var tree = r.Components["filter"].Params.Output[0].VolatileData;
+            Assert.Equal(rel.Count(x => x == "(0, 1)"), tree.get_Branch(0).Count);   // into bound 1
+            Assert.Equal(rel.Count(x => x == "(1, 2)"), tree.get_Branch(1).Count);   // index 5 clamped to bound 2
+            Assert.Empty(r.Components["filter"].Params.Output[1].VolatileData.get_Branch(1));
+            Assert.Equal("Invalid Relations format", r.Components["bad"].Message);
+        }
+
+        [Fact]
+        public void ImageAligner_moves_the_misplaced_bound_back_onto_its_matches_and_falls_back_on_bad_settings()
+        {
+            var r = RunExample("imaging-image-aligner");
+            var bounds = Items<Rectangle3d>(r, "align", "Bnd");
+            Assert.Equal(80, bounds[1].Corner(0).X, 2);     // from (90, -6) to where its picture belongs
+            Assert.Equal(0, bounds[1].Corner(0).Y, 2);
+            Assert.Equal(160, bounds[2].Corner(0).X, 1);
+            Assert.Equal(Transform.Identity.ToString(), Items<Transform>(r, "align", "Xform")[0].ToString());   // the lowest index stays
+            Assert.Contains("Invalid JSON settings, using defaults", r.Messages("badSetup", GH_RuntimeMessageLevel.Warning));
+        }
     }
 }
