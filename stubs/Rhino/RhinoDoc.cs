@@ -14,7 +14,8 @@ namespace Rhino
 
         public ViewTable Views { get; } = new ViewTable();
 
-        public double ModelAngleToleranceRadians { get; set; } = System.Math.PI / 180.0;
+        /// <summary>Rhino's default angle tolerance (1 degree).</summary>
+        public double ModelAngleToleranceRadians { get; set; } = RhinoMath.ToRadians(1.0);
         public MaterialTable Materials { get; } = new MaterialTable();
     }
 }

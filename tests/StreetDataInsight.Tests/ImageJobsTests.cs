@@ -76,7 +76,8 @@ namespace StreetDataInsight.Tests
             var material = Rhino.RhinoDoc.ActiveDoc.Materials[before];
             Assert.Equal("images/facade_0.jpg", material.GetTexture(Rhino.DocObjects.TextureType.Bitmap).FileName);
             Assert.Equal(before + 1, Rhino.RhinoDoc.ActiveDoc.Materials.Count);
-            Assert.Equal("Brep: 1 face(s), vertices 0,0,0 160,0,0 150,130,0 10,120,0", r.Output("warp", "Srf").Single());
+            var surface = Items<Brep>(r, "warp", "Srf").Single();
+            Assert.Equal("0,0,0 160,0,0 150,130,0 10,120,0", string.Join(" ", surface.Vertices.Select(v => v.Location)));
             r.Components["warp"].ExpireSolution(true);                            // the cached material is not added again
             Assert.Equal(before + 1, Rhino.RhinoDoc.ActiveDoc.Materials.Count);
             Assert.Contains("Boundary curve must have exactly 4 segments.", r.Messages("pentagon", GH_RuntimeMessageLevel.Warning));
@@ -103,7 +104,8 @@ namespace StreetDataInsight.Tests
             var tree = r.Components["cont"].Params.Output[0].VolatileData;
             Assert.Equal(new[] { "{0;0}", "{1;0}" }, tree.Paths.Select(p => p.ToString()));
             // The grey rectangle (pixels x 10..49, y 20..69) comes out as four corners with y flipped onto the 120 x 90 bound.
-            Assert.Equal("NurbsCurve: 10,70,0 10,21,0 49,21,0 49,70,0 10,70,0", tree.get_Branch(0)[0].ToString());
+            ((GH_Curve)tree.get_Branch(0)[0]).Value.TryGetPolyline(out Polyline rectangle);
+            Assert.Equal("10,70,0 10,21,0 49,21,0 49,70,0 10,70,0", string.Join(" ", rectangle));
             var circle = ((GH_Curve)tree.get_Branch(1)[0]).Value.GetBoundingBox(true);
             Assert.InRange(circle.Center.X, 84, 86);                                // the circle about (85, 45)
             Assert.InRange(circle.Max.X - circle.Min.X, 38, 42);

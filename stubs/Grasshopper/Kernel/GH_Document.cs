@@ -8,7 +8,7 @@ namespace Grasshopper.Kernel
 {
     public enum GH_ProcessStep { Prepare, Process, PostProcess }
 
-    public class GH_Document
+    public partial class GH_Document
     {
         public delegate void GH_ScheduleDelegate(GH_Document doc);
 
@@ -139,8 +139,6 @@ namespace Grasshopper.Kernel
             NewSolution(false);
             return true;
         }
-
-        public List<IGH_DocumentObject> SelectedObjects() => objects.Where(o => o.Attributes != null && o.Attributes.Selected).ToList();
 
         /// <summary>True once something marked the document as changed since it was made.</summary>
         public bool IsModified { get; private set; }

@@ -298,7 +298,7 @@ namespace Grasshopper.Kernel
     public abstract partial class GH_Component
     {
         /// <summary>Registers a component's inputs or outputs (Grasshopper's pManager).</summary>
-        public abstract class GH_ParamManager
+        public abstract partial class GH_ParamManager
         {
             private readonly GH_Component owner;
             private readonly bool input;
@@ -348,7 +348,6 @@ namespace Grasshopper.Kernel
             public int AddRectangleParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Rectangle>(name, nickname, description, access, null);
             public int AddTransformParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Transform>(name, nickname, description, access, null);
             public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Colour>(name, nickname, description, access, null);
-            public int AddLineParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Line>(name, nickname, description, access, null);
             public int AddSurfaceParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Surface>(name, nickname, description, access, null);
 
             public int AddIntervalParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Interval>(name, nickname, description, access, null);

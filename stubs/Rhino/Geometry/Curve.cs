@@ -321,37 +321,11 @@ namespace Rhino.Geometry
 
         public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoMath.ZeroTolerance);
 
-        /// <summary>The curve's pieces between kinks: one line per span of a piecewise-linear curve, else a copy.</summary>
-        public Curve[] DuplicateSegments()
-        {
-            if (Degree != 1) return new[] { DuplicateCurve() };
-            var p = Nodes();
-            var segments = new List<Curve>();
-            for (int i = 0; i < p.Length - 1; i++)
-                if (!Near(p[i], p[i + 1])) segments.Add(new LineCurve(new Line(p[i], p[i + 1])));
-            return segments.ToArray();
-        }
 
-        /// <summary>DivideByCount that also gives the points at the parameters.</summary>
-        public double[] DivideByCount(int segmentCount, bool includeEnds, out Point3d[] points)
-        {
-            var t = DivideByCount(segmentCount, includeEnds);
-            points = t?.Select(PointAt).ToArray();
-            return t;
-        }
-
-
-        /// <summary>The type and the nodes, e.g. "NurbsCurve: 0,0,0 10,0,0" (up to eight nodes, then the count).</summary>
-        public override string ToString()
-        {
-            var p = Nodes();
-            var shown = string.Join(" ", p.Take(8).Select(q => q.ToString()));
-            return $"{GetType().Name}: {shown}" + (p.Length > 8 ? $" ... ({p.Length} points)" : "");
-        }
     }
 
     /// <summary>Area of a closed planar curve.</summary>
-    public sealed class AreaMassProperties
+    public sealed partial class AreaMassProperties
     {
         private AreaMassProperties(double area) { Area = area; }
 
@@ -370,7 +344,7 @@ namespace Rhino.Geometry
                 plane.ClosestParameter(p[i + 1], out double x1, out double y1);
                 twice += x0 * y1 - x1 * y0;
             }
-            return new AreaMassProperties(Math.Abs(twice) / 2) { Centroid = AreaCentroid(p, plane) };
+            return new AreaMassProperties(Math.Abs(twice) / 2) { Centroid = AreaCentroid(p, plane), AreaError = PolygonAreaError(plane, p) };
         }
 
         /// <summary>Centre of the area enclosed by the curve.</summary>

@@ -9,7 +9,7 @@ namespace Rhino.Geometry
     public enum PlaneFitResult { Failure = -1, Success = 0, Inconclusive = 1 }
 
     /// <summary>An origin with an orthonormal, right-handed frame (ZAxis = XAxis x YAxis).</summary>
-    public struct Plane : IEquatable<Plane>
+    public partial struct Plane : IEquatable<Plane>
     {
         /// <summary>Plane through a point with a given normal; the X axis is chosen perpendicular to the normal.</summary>
         public Plane(Point3d origin, Vector3d normal)
@@ -154,11 +154,5 @@ namespace Rhino.Geometry
         public override string ToString() =>
             string.Format(CultureInfo.InvariantCulture, "Origin={0} XAxis={1}, YAxis={2}, ZAxis={3}", Origin, XAxis, YAxis, ZAxis);
 
-        /// <summary>The projection of a point onto the plane.</summary>
-        public Point3d ClosestPoint(Point3d testPoint)
-        {
-            ClosestParameter(testPoint, out double s, out double t);
-            return PointAt(s, t);
-        }
     }
 }

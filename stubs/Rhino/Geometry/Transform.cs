@@ -5,7 +5,7 @@ using System.Globalization;
 namespace Rhino.Geometry
 {
     /// <summary>A 4x4 matrix acting on column vectors: A * B applies B first, then A.</summary>
-    public struct Transform
+    public partial struct Transform
     {
         public double M00 { get; set; }
         public double M01 { get; set; }
@@ -180,9 +180,5 @@ namespace Rhino.Geometry
             M30 = m[3, 0], M31 = m[3, 1], M32 = m[3, 2], M33 = m[3, 3],
         };
 
-        /// <summary>Scale by factors along a plane's axes about its origin.</summary>
-        public static Transform Scale(Plane plane, double xScaleFactor, double yScaleFactor, double zScaleFactor) =>
-            PlaneToPlane(Plane.WorldXY, plane) * Linear(new double[,] { { xScaleFactor, 0, 0 }, { 0, yScaleFactor, 0 }, { 0, 0, zScaleFactor } }, Vector3d.Zero)
-            * PlaneToPlane(plane, Plane.WorldXY);
     }
 }
