@@ -27,8 +27,6 @@ namespace StreetDataInsight
             _periodMs = 1000 / Math.Max(1, framesPerSecond);
         }
 
-        public bool IsRunning { get { lock (_gate) return _timer != null; } }
-
         public void Start()
         {
             lock (_gate)

@@ -320,8 +320,6 @@ namespace Rhino.Geometry
         }
 
         public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoMath.ZeroTolerance);
-
-
     }
 
     /// <summary>Area of a closed planar curve.</summary>
