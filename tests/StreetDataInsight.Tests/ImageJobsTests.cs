@@ -188,5 +188,23 @@ namespace StreetDataInsight.Tests
             Assert.Equal(Transform.Identity.ToString(), Items<Transform>(r, "align", "Xform")[0].ToString());   // the lowest index stays
             Assert.Contains("Invalid JSON settings, using defaults", r.Messages("badSetup", GH_RuntimeMessageLevel.Warning));
         }
+
+        [Fact]
+        public void VideoTracker_follows_the_pan_and_its_stop_and_shows_the_features_in_its_window()
+        {
+            var r = RunExample("imaging-video-tracker");
+            // The clip pans 4 pixels a frame for 24 frames, then holds still.
+            var motion = r.Output("track", "Motion").Select(double.Parse).ToList();
+            Assert.Equal(32, motion.Count);
+            Assert.All(motion.Skip(1).Take(24), m => Assert.InRange(m, 3.8, 4.2));
+            Assert.All(motion.Skip(25), m => Assert.InRange(m, 0, 0.1));
+            Assert.Equal(Enumerable.Range(0, 32).Select(i => i >= 1 && i <= 24 ? "True" : "False"), r.Output("track", "Move"));
+            Assert.Equal(new[] { 0, 0.29, 0.63, 0.96, 1 }, r.Output("track", "Param").Select(s => Math.Round(double.Parse(s), 2)));
+            var window = System.Windows.Forms.Application.OpenForms.OfType<PreviewWindow>().Last();
+            Assert.Equal("Imaging | Video Tracker", window.Text);
+            window.Invoke(new Action(() => r.Document.RemoveObject(r.Components["track"], false)));   // removing the component closes it
+            Assert.True(window.IsDisposed);
+            Assert.StartsWith("Ready to Execute:\n32 frames", r.Components["idle"].Message);
+        }
     }
 }

@@ -6,7 +6,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Display
 {
-    public enum PointStyle { X, Cross, Simple, RoundSimple, RoundControlPoint, Asterisk, Tag, RoundActivePoint }
+    public enum PointStyle { X, Cross, Simple, RoundSimple, RoundControlPoint, Asterisk, Tag, Circle, RoundActivePoint }
 
     /// <summary>Draws nothing; each Draw* call appends its method name to Drawn.</summary>
     public partial class DisplayPipeline
