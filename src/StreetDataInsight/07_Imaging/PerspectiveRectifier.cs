@@ -11,6 +11,7 @@ using Rhino.Display;
 using System.Drawing;
 using GH_IO.Serialization;
 using Point3d = Rhino.Geometry.Point3d;
+using Point2f = OpenCvSharp.Point2f;
 
 namespace StreetDataInsight
 {

@@ -63,7 +63,7 @@ namespace Grasshopper.Kernel
         public Guid InstanceGuid { get; } = Guid.NewGuid();
         public virtual GH_Exposure Exposure => GH_Exposure.primary;
         protected virtual Bitmap Icon => null;
-        public Bitmap Icon_24x24 => Icon;
+        public Bitmap Icon_24x24 => iconOverride ?? Icon;
 
         /// <summary>The document the object was added to.</summary>
         public GH_Document Document { get; internal set; }
@@ -123,6 +123,11 @@ namespace Grasshopper.Kernel
 
         /// <summary>Called when the document's context changes (opened, closed...).</summary>
         public virtual void DocumentContextChanged(GH_Document document, GH_DocumentContext context) { }
+
+        private Bitmap iconOverride;
+
+        /// <summary>Shows another icon in place of the object's own until reset with null.</summary>
+        public void SetIconOverride(Bitmap icon) => iconOverride = icon;
     }
 
     public interface IGH_ActiveObject : IGH_DocumentObject
