@@ -139,5 +139,10 @@ namespace Grasshopper.Kernel
             NewSolution(false);
             return true;
         }
+
+        /// <summary>True once something marked the document as changed since it was made.</summary>
+        public bool IsModified { get; private set; }
+
+        public void Modified() => IsModified = true;
     }
 }

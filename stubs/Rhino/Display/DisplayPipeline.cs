@@ -6,7 +6,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Display
 {
-    public enum PointStyle { X, Cross, Simple, RoundSimple, RoundControlPoint, Asterisk, Tag, Circle }
+    public enum PointStyle { X, Cross, Simple, RoundSimple, RoundControlPoint, Asterisk, Tag, Circle, RoundActivePoint }
 
     /// <summary>Draws nothing; each Draw* call appends its method name to Drawn.</summary>
     public partial class DisplayPipeline
@@ -33,6 +33,8 @@ namespace Rhino.Display
 
         /// <summary>Draws a viewport's objects (none are kept here), then raises PostDrawObjects.</summary>
         internal void DrawObjects(RhinoViewport viewport) => PostDrawObjects?.Invoke(this, new DrawEventArgs(this, viewport));
+
+        public void DrawGradientLines(IEnumerable<Line> lines, float strokeWidth, ColorStop[] stops, Point3d point1, Point3d point2, bool linearGradient, float repeat) => Drawn.Add("DrawGradientLines");
     }
 
     /// <summary>A viewport, as IGH_PreviewArgs.Viewport names it; none of its members are called by the files this stand-in was written from.</summary>

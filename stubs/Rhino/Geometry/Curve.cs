@@ -318,6 +318,8 @@ namespace Rhino.Geometry
                     return tp[i] + (s - c[i]) / (c[i + 1] - c[i]) * (tp[i + 1] - tp[i]);
             return tp[tp.Length - 1];
         }
+
+        public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoMath.ZeroTolerance);
     }
 
     /// <summary>Area of a closed planar curve.</summary>

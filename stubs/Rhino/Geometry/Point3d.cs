@@ -49,6 +49,7 @@ namespace Rhino.Geometry
 
         /// <summary>Orders by X, then Y, then Z.</summary>
         public int CompareTo(Point3d other) => X != other.X ? X.CompareTo(other.X) : Y != other.Y ? Y.CompareTo(other.Y) : Z.CompareTo(other.Z);
+        public Point3d(Point3d point) : this(point.X, point.Y, point.Z) { }
     }
 
     /// <summary>Single-precision point, the type of mesh vertices.</summary>
