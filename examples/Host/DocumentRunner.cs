@@ -219,7 +219,21 @@ namespace StreetDataInsight.Host
             if (action["save"] != null) return Save(id, spec);
             if (action["remove"] != null) return Remove(id);
             if (action["webmessage"] != null) return PostWebMessage((string)action["webmessage"]);
+            if (action["inputs"] is JObject inputs) return SetInputs(id, (GH_Component)obj, inputs);
             throw new NotSupportedException($"Action {action.ToString(Newtonsoft.Json.Formatting.None)} is not supported.");
+        }
+
+        /// <summary>The user sets inputs after an earlier action (e.g. a menu that added them), then the component solves.</summary>
+        private string SetInputs(string id, GH_Component c, JObject inputs)
+        {
+            foreach (var input in inputs.Properties())
+            {
+                var p = Find(c.Params.Input, input.Name);
+                p.RemoveAllSources();
+                SetInput(p, input.Value);
+            }
+            c.ExpireSolution(true);
+            return $"{id}> inputs {string.Join(", ", inputs.Properties().Select(i => i.Name))}\n";
         }
 
         /// <summary>Every item of an output (or of a floating parameter, with output null), as text.</summary>

@@ -22,18 +22,19 @@ namespace StreetDataInsight.Host
                 System.Threading.Thread.Sleep(20);
             }
             if (page == null || page.CompletedNavigations == 0) return $"webmessage {message}: no browser page is open\n";
-            int answered = page.PostedMessages.Count, solutions = 0;
+            int answered = page.PostedMessages.Count, solutions = 0, navigations = page.CompletedNavigations;
             EventHandler solved = (s, e) => solutions++;
             Document.SolutionEnd += solved;
             page.RaiseWebMessageReceived(message);
             until = DateTime.Now.AddSeconds(5);
-            while (solutions == 0 && page.PostedMessages.Count == answered && DateTime.Now < until)
+            while (solutions == 0 && page.PostedMessages.Count == answered && page.CompletedNavigations == navigations && DateTime.Now < until)
             {
                 Application.DoEvents();
                 System.Threading.Thread.Sleep(20);
             }
             Document.SolutionEnd -= solved;
-            return $"webmessage {message}\n" + string.Concat(page.PostedMessages.Skip(answered).Select(m => $"  page received: {m}\n"));
+            return $"webmessage {message}\n" + string.Concat(page.PostedMessages.Skip(answered).Select(m => $"  page received: {m}\n"))
+                + (page.CompletedNavigations != navigations ? $"  page navigated to {page.Source}" + (page.MappedPath(page.Source) is string file ? $" ({file})" : "") + "\n" : "");
         }
     }
 }

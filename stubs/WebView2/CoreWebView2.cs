@@ -81,6 +81,28 @@ namespace Microsoft.Web.WebView2.Core
         /// <summary>Stand-in only: the page posts a message (window.chrome.webview.postMessage(text)).</summary>
         public void RaiseWebMessageReceived(string message) =>
             ThreadContext.Run(() => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(message)));
+
+        private readonly Dictionary<string, string> virtualHosts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        private readonly List<string> scripts = new List<string>();
+
+        /// <summary>Serves a local folder under https://hostName/ (kept: MappedPath resolves an address to its file).</summary>
+        public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind) =>
+            virtualHosts[hostName] = folderPath;
+
+        /// <summary>No script engine: the script is kept and the answer is the JSON "null".</summary>
+        public Task<string> ExecuteScriptAsync(string javaScript)
+        {
+            lock (scripts) scripts.Add(javaScript);
+            return Task.FromResult("null");
+        }
+
+        /// <summary>Stand-in only: every script given to ExecuteScriptAsync, in order.</summary>
+        public IList<string> ExecutedScripts { get { lock (scripts) return scripts.ToArray(); } }
+
+        /// <summary>Stand-in only: the local file an address of a mapped virtual host names, or null.</summary>
+        public string MappedPath(string uri) =>
+            Uri.TryCreate(uri, UriKind.Absolute, out var u) && virtualHosts.TryGetValue(u.Host, out var folder)
+                ? System.IO.Path.Combine(folder, Uri.UnescapeDataString(u.AbsolutePath.TrimStart('/'))) : null;
     }
 
     public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
@@ -103,5 +125,16 @@ namespace Microsoft.Web.WebView2.Core
 
         /// <summary>The message the page posted as a string.</summary>
         public string TryGetWebMessageAsString() => message;
+
+        /// <summary>The message as JSON: an object or array the page posted is given as it is, text as a JSON string.</summary>
+        public string WebMessageAsJson
+        {
+            get
+            {
+                string t = message.Trim();
+                if (t.StartsWith("{") || t.StartsWith("[")) return message;
+                return "\"" + message.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            }
+        }
     }
 }

@@ -126,6 +126,7 @@ namespace Grasshopper.Kernel.Data
         public IEnumerator<T> GetEnumerator() => AllData(false).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public override string ToString() => $"Tree (Branches: {PathCount}, Items: {DataCount})";
+        public List<T> get_DataList(GH_Path path) => get_Branch(path);
     }
 }
 

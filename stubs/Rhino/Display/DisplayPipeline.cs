@@ -24,6 +24,7 @@ namespace Rhino.Display
         public void DrawPolyline(IEnumerable<Point3d> polyline, Color color, int thickness) => Drawn.Add("DrawPolyline");
         public void DrawCurve(Curve curve, Color color, int thickness) => Drawn.Add("DrawCurve");
         public void DrawConstructionPlane(ConstructionPlane constructionPlane) => Drawn.Add("DrawConstructionPlane");
+        public void DrawPointCloud(PointCloud cloud, int size) => Drawn.Add("DrawPointCloud");
         public void DrawDot(TextDot dot, Color fillColor, Color textColor, Color borderColor) => Drawn.Add("DrawDot");
         public void DrawDottedLine(Line line, Color color) => Drawn.Add("DrawDottedLine");
 

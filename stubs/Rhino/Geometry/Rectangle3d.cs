@@ -50,5 +50,12 @@ namespace Rhino.Geometry
         }
 
         public Point3d Center => Plane.PointAt(0.5 * (x.T0 + x.T1), 0.5 * (y.T0 + y.T1));
+
+        public Rectangle3d(Plane plane, Interval width, Interval height)
+        {
+            Plane = plane;
+            x = width;
+            y = height;
+        }
     }
 }
