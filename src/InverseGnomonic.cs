@@ -1,8 +1,6 @@
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using OpenTK.Graphics.OpenGL4;
-using OpenTK.Windowing.Desktop;
-using OpenTK.Windowing.GraphicsLibraryFramework;
 using Rhino.Geometry;
 using System;
 using System.Collections.Generic;
@@ -648,7 +646,7 @@ void main() {
             GL.Uniform1(halfFovVLoc, tanHalfFovV);
 
             GL.BindVertexArray(vao);
-            GL.DrawArrays(PrimitiveType.Quads, 0, 4);
+            GL.DrawArrays(PrimitiveType.TriangleFan, 0, 4);
             GL.Finish();
         }
 

@@ -33,7 +33,7 @@ namespace StreetDataInsight
                 // Create a headless OpenGL context for this instance
                 contextWindow = new GameWindow(1, 1, OpenTK.Graphics.GraphicsMode.Default,
                     "InverseGnomonic_" + ownerId.ToString("N").Substring(0, 8), GameWindowFlags.Default,
-                    OpenTK.DisplayDevice.Default, 4, 3, OpenTK.Graphics.GraphicsContextFlags.Offscreen);
+                    OpenTK.DisplayDevice.Default, 4, 3, OpenTK.Graphics.GraphicsContextFlags.Default);
 
                 // Make this context current
                 contextWindow.MakeCurrent();

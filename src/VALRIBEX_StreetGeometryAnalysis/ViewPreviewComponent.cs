@@ -11,6 +11,7 @@ using Rhino;
 using Rhino.Geometry;
 using System.Drawing;
 using System.Linq;
+using Point = System.Drawing.Point;
 
 namespace StreetDataInsight
 {

@@ -82,7 +82,7 @@ namespace StreetDataInsight
             pManager.AddTextParameter("Time", "Time", "Elapsed time generating a gnomonic projection.", GH_ParamAccess.item);
         }
 
-        private void EnsureInitialized()
+        internal void EnsureInitialized()
         {
             lock (initLock)
             {
@@ -209,6 +209,7 @@ namespace StreetDataInsight
             uniform float heading;
             uniform float pitch;
             uniform float roll;
+            uniform float aspect;
             vec3 ApplyRotation(vec3 dir)
             {
                 float cR = cos(roll); float sR = sin(roll);
@@ -222,7 +223,7 @@ namespace StreetDataInsight
             void main()
             {
                 float f = 1.0 / tan(fov/2.0);
-                vec3 dir = normalize(vec3(uv*2.0 - 1.0, f));
+                vec3 dir = normalize(vec3((uv*2.0 - 1.0) * vec2(1.0, aspect), f));
                 dir = ApplyRotation(dir);
                 float theta = atan(dir.x, dir.z);
                 float phi = asin(dir.y);
@@ -303,7 +304,7 @@ namespace StreetDataInsight
             GL.Flush();
         }
 
-        private string RenderFullResolution(string imgPath, double fovDeg, double headingDeg, double pitchDeg, double rollDeg, int w, int h, string savePath)
+        internal string RenderFullResolution(string imgPath, double fovDeg, double headingDeg, double pitchDeg, double rollDeg, int w, int h, string savePath)
         {
             CustomGnomonicTextureCache.CachedTexture cachedTexture = textureCache.GetTexture(imgPath);
             if (cachedTexture == null) return "";
@@ -334,6 +335,11 @@ namespace StreetDataInsight
             {
                 string uniqueId = instanceId.ToString("N").Substring(0, 8);
                 finalPath = Path.Combine(Path.GetTempPath(), $"gnomonic_{uniqueId}_{DateTime.Now:yyyyMMdd_HHmmss}.png");
+            }
+            else if (Directory.Exists(savePath))
+            {
+                string uniqueId = instanceId.ToString("N").Substring(0, 8);
+                finalPath = Path.Combine(savePath, $"gnomonic_{uniqueId}_{DateTime.Now:yyyyMMdd_HHmmss}.png");
             }
             else
             {
@@ -375,8 +381,11 @@ namespace StreetDataInsight
             GL.Uniform1(GL.GetUniformLocation(shaderProgram, "heading"), (float)(headingDeg * Math.PI / 180.0));
             GL.Uniform1(GL.GetUniformLocation(shaderProgram, "pitch"), (float)(pitchDeg * Math.PI / 180.0));
             GL.Uniform1(GL.GetUniformLocation(shaderProgram, "roll"), (float)(rollDeg * Math.PI / 180.0));
+            int[] viewport = new int[4];
+            GL.GetInteger(GetPName.Viewport, viewport);
+            GL.Uniform1(GL.GetUniformLocation(shaderProgram, "aspect"), (float)viewport[3] / viewport[2]);
             GL.BindVertexArray(vao);
-            GL.DrawArrays(PrimitiveType.Quads, 0, 4);
+            GL.DrawArrays(PrimitiveType.TriangleFan, 0, 4);
             GL.Finish();
         }
 

@@ -121,7 +121,7 @@ namespace StreetDataInsight
                         DisplayDevice.Default,
                         4,
                         3,
-                        GraphicsContextFlags.Offscreen
+                        GraphicsContextFlags.Default
                     );
 
                     context.MakeCurrent();

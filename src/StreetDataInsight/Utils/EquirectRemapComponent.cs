@@ -151,7 +151,7 @@ namespace StreetDataInsight
                     GameWindowFlags.Default,
                     DisplayDevice.Default,
                     4, 3, // OpenGL version
-                    OpenTK.Graphics.GraphicsContextFlags.Offscreen);
+                    OpenTK.Graphics.GraphicsContextFlags.Default);
 
                 // MakeCurrent immediately after creation
                 contextWindow.MakeCurrent();

@@ -464,7 +464,7 @@ void main()
 
             // Draw
             GL.BindVertexArray(vao);
-            GL.DrawArrays(PrimitiveType.Quads, 0, 4);
+            GL.DrawArrays(PrimitiveType.TriangleFan, 0, 4);
 
             // Insure all GL commands are finished
             GL.Finish();

@@ -604,6 +604,9 @@ namespace StreetDataInsight
                 return Path.Combine(Path.GetTempPath(), $"{baseName}_{fileName}_remap_{camParams}_{timestamp}.png");
             }
 
+            if (Directory.Exists(savePath))
+                return Path.Combine(savePath, $"{Path.GetFileNameWithoutExtension(imgPath)}_{fileName}_remap_{camParams}_{timestamp}.png");
+
             // Without an extension, append .png
             if (!Path.HasExtension(savePath))
             {
@@ -628,7 +631,7 @@ namespace StreetDataInsight
             GL.Uniform1(GL.GetUniformLocation(shaderProgram, "roll"), (float)(rollDeg * System.Math.PI / 180.0));
 
             GL.BindVertexArray(vao);
-            GL.DrawArrays(PrimitiveType.Quads, 0, 4);
+            GL.DrawArrays(PrimitiveType.TriangleFan, 0, 4);
 
             // Ensure rendering completes before reading pixels
             GL.Finish();
