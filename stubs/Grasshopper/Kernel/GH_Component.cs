@@ -119,6 +119,9 @@ namespace Grasshopper.Kernel
         }
 
         public override string ToString() => $"{Name} ({NickName})";
+
+        /// <summary>Asks the canvas to redraw the object; the host draws the canvas only when asked for a PNG.</summary>
+        public void OnDisplayExpired(bool redraw) { }
     }
 
     public interface IGH_ActiveObject : IGH_DocumentObject

@@ -6,7 +6,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Display
 {
-    public enum PointStyle { X, Cross }
+    public enum PointStyle { X, Cross, ActivePoint, RoundSimple }
 
     /// <summary>Draws nothing; each Draw* call appends its method name to Drawn.</summary>
     public class DisplayPipeline
@@ -24,10 +24,14 @@ namespace Rhino.Display
         public void DrawPolyline(IEnumerable<Point3d> polyline, Color color, int thickness) => Drawn.Add("DrawPolyline");
         public void DrawCurve(Curve curve, Color color, int thickness) => Drawn.Add("DrawCurve");
         public void DrawConstructionPlane(ConstructionPlane constructionPlane) => Drawn.Add("DrawConstructionPlane");
+        public void DrawLine(Point3d from, Point3d to, Color color, int thickness) => Drawn.Add("DrawLine");
+        public void DrawDottedLine(Line line, Color color) => Drawn.Add("DrawDottedLine");
+        public void DrawArrow(Line line, Color color, double screenSize, double relativeSize) => Drawn.Add("DrawArrow");
+        public void DrawCircle(Circle circle, Color color, int thickness) => Drawn.Add("DrawCircle");
     }
 
     /// <summary>A viewport, as IGH_PreviewArgs.Viewport names it; none of its members are called by the files this stand-in was written from.</summary>
-    public class RhinoViewport
+    public partial class RhinoViewport
     {
     }
 }

@@ -137,5 +137,7 @@ namespace Rhino.Geometry
         {
             if (!Vertices.Items.Any(v => v.Location.DistanceTo(location) <= tolerance)) Vertices.Items.Add(new BrepVertex(location));
         }
+
+        public BrepEdgeList Edges => new BrepEdgeList(this);
     }
 }

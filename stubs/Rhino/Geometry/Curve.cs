@@ -318,6 +318,83 @@ namespace Rhino.Geometry
                     return tp[i] + (s - c[i]) / (c[i + 1] - c[i]) * (tp[i + 1] - tp[i]);
             return tp[tp.Length - 1];
         }
+
+        /// <summary>The part over a sub-interval of the domain: the nodes inside it between the points at its ends.</summary>
+        public Curve Trim(Interval domain)
+        {
+            var p = Nodes();
+            var tp = NodeParameters();
+            if (p.Length < 2) return null;
+            double a = Math.Max(domain.Min, tp[0]), b = Math.Min(domain.Max, tp[tp.Length - 1]);
+            if (!(b > a)) return null;
+            var pts = new List<Point3d> { PointAt(a) };
+            var ts = new List<double> { a };
+            for (int i = 0; i < p.Length; i++)
+                if (tp[i] > a && tp[i] < b) { pts.Add(p[i]); ts.Add(tp[i]); }
+            pts.Add(PointAt(b));
+            ts.Add(b);
+            return new NurbsCurve(1, pts.Select(q => new ControlPoint(q, 1)), ts.ToArray());
+        }
+
+        /// <summary>
+        /// Drops the interior nodes that lie within the tolerance of a straight run (lines rebuilt, collinear segments
+        /// merged). Null when no node could be dropped.
+        /// </summary>
+        public Curve Simplify(CurveSimplifyOptions options, double distanceTolerance, double angleToleranceRadians)
+        {
+            var p = Nodes();
+            if (p.Length < 3) return null;
+            var kept = new List<Point3d> { p[0] };
+            int anchor = 0;
+            for (int i = 1; i < p.Length - 1; i++)
+            {
+                for (int k = anchor + 1; k <= i; k++)
+                    if (DistanceToSegment(p[k], p[anchor], p[i + 1]) > distanceTolerance) { kept.Add(p[i]); anchor = i; break; }
+            }
+            kept.Add(p[p.Length - 1]);
+            if (kept.Count == p.Length) return null;
+            return kept.Count == 2 ? new LineCurve(kept[0], kept[1]) : (Curve)new PolylineCurve(kept);
+        }
+
+        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance) => JoinCurves(inputCurves, joinTolerance, false);
+
+        /// <summary>
+        /// Chains curves whose ends lie within the tolerance into polyline curves; with preserveDirection no piece is
+        /// reversed, so only an end meeting a start joins.
+        /// </summary>
+        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance, bool preserveDirection)
+        {
+            bool near(Point3d a, Point3d b) => a.DistanceTo(b) <= joinTolerance || Near(a, b);
+            var left = (inputCurves ?? Enumerable.Empty<Curve>()).Where(c => c != null && c.Nodes().Length >= 2)
+                .Select(c => c.Nodes().ToList()).ToList();
+            var result = new List<Curve>();
+            while (left.Count > 0)
+            {
+                var chain = left[0];
+                left.RemoveAt(0);
+                bool grew = true;
+                while (grew && !(chain.Count >= 4 && near(chain[0], chain[chain.Count - 1])))
+                {
+                    grew = false;
+                    for (int i = 0; i < left.Count && !grew; i++)
+                    {
+                        var piece = left[i];
+                        var reversed = Enumerable.Reverse(piece).ToList();
+                        if (near(chain[chain.Count - 1], piece[0])) chain.AddRange(piece.Skip(1));
+                        else if (near(chain[0], piece[piece.Count - 1])) chain.InsertRange(0, piece.Take(piece.Count - 1));
+                        else if (preserveDirection) continue;
+                        else if (near(chain[chain.Count - 1], piece[piece.Count - 1])) chain.AddRange(reversed.Skip(1));
+                        else if (near(chain[0], piece[0])) chain.InsertRange(0, reversed.Take(piece.Count - 1));
+                        else continue;
+                        left.RemoveAt(i);
+                        grew = true;
+                    }
+                }
+                if (chain.Count >= 4 && near(chain[0], chain[chain.Count - 1])) chain[chain.Count - 1] = chain[0];
+                result.Add(new PolylineCurve(chain));
+            }
+            return result.ToArray();
+        }
     }
 
     /// <summary>Area of a closed planar curve.</summary>

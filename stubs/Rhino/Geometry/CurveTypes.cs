@@ -30,6 +30,8 @@ namespace Rhino.Geometry
 
         public override bool Transform(Transform xform) => line.Transform(xform);
         public override GeometryBase Duplicate() => new LineCurve(line) { domain = domain };
+
+        public LineCurve(Point3d from, Point3d to) : this(new Line(from, to)) { }
     }
 
     /// <summary>A polyline; the parameter at vertex i is i.</summary>
@@ -61,6 +63,9 @@ namespace Rhino.Geometry
         }
 
         public override GeometryBase Duplicate() => new PolylineCurve(points) { parameters = (double[])parameters.Clone() };
+
+        public int PointCount => points.Length;
+        public Point3d Point(int index) => points[index];
     }
 
     /// <summary>
@@ -133,6 +138,25 @@ namespace Rhino.Geometry
         {
             polyline = null;
             return degree == 1 && base.TryGetPolyline(out polyline);
+        }
+
+        /// <summary>
+        /// The next parameter in (t0, t1) where the curve, evaluated as its control polygon, turns: a kink, which breaks
+        /// C1 continuity.
+        /// </summary>
+        public bool GetNextDiscontinuity(Continuity continuityType, double t0, double t1, out double t)
+        {
+            var p = Nodes();
+            var tp = NodeParameters();
+            t = RhinoMath.UnsetValue;
+            for (int i = 1; i < p.Length - 1; i++)
+            {
+                if (!(tp[i] > t0 && tp[i] < t1)) continue;
+                Vector3d a = p[i] - p[i - 1], b = p[i + 1] - p[i];
+                if (a.Length == 0 || b.Length == 0) continue;
+                if (Vector3d.VectorAngle(a, b) > 1e-6) { t = tp[i]; return true; }
+            }
+            return false;
         }
     }
 

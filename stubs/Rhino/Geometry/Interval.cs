@@ -18,5 +18,9 @@ namespace Rhino.Geometry
             RhinoMath.IsValidDouble(normalizedParameter) ? (1 - normalizedParameter) * T0 + normalizedParameter * T1 : RhinoMath.UnsetValue;
 
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1}", T0, T1);
+
+        public double Min => System.Math.Min(T0, T1);
+        public double Max => System.Math.Max(T0, T1);
+        public double Mid => 0.5 * (T0 + T1);
     }
 }

@@ -112,5 +112,7 @@ namespace Rhino.Geometry
             }
             return meshes.ToArray();
         }
+
+        public Rhino.Geometry.Collections.MeshTopologyEdgeList TopologyEdges => new Rhino.Geometry.Collections.MeshTopologyEdgeList(this);
     }
 }

@@ -15,6 +15,13 @@ namespace Rhino.Geometry
             y = new Interval(0, height);
         }
 
+        public Rectangle3d(Plane plane, Interval width, Interval height)
+        {
+            Plane = plane;
+            x = width;
+            y = height;
+        }
+
         public Plane Plane { get; set; }
         public double Width => Math.Abs(x.Length);
         public double Height => Math.Abs(y.Length);
@@ -38,5 +45,9 @@ namespace Rhino.Geometry
         /// <summary>The closed outline: five points, the first repeated at the end.</summary>
         public Polyline ToPolyline() => new Polyline(new[] { Corner(0), Corner(1), Corner(2), Corner(3), Corner(0) });
         public NurbsCurve ToNurbsCurve() => ToPolyline().ToNurbsCurve();
+
+        public Interval X => x;
+        public Interval Y => y;
+        public Point3d Center => Plane.PointAt(x.Mid, y.Mid);
     }
 }
