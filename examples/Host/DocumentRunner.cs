@@ -43,8 +43,22 @@ namespace StreetDataInsight.Host
             return server = Instances.ComponentServer;
         }
 
+        /// <summary>
+        /// What the host made, kept alive and never finalized: an OpenGL component's finalizer disposes its OpenTK window
+        /// (closing that window's X display) on the finalizer thread, and the next GL call on a thread whose current
+        /// context was that window's then crashes.
+        /// </summary>
+        private static readonly List<IGH_DocumentObject> made = new List<IGH_DocumentObject>();
+
+        private static IGH_DocumentObject Keep(IGH_DocumentObject obj)
+        {
+            lock (made) made.Add(obj);
+            GC.SuppressFinalize(obj);
+            return obj;
+        }
+
         public static GH_Component Create(string nameOrNick) =>
-            LoadPlugin().EmitObjects().OfType<GH_Component>().FirstOrDefault(c => c.Name == nameOrNick || c.NickName == nameOrNick)
+            LoadPlugin().EmitObjects().Select(Keep).OfType<GH_Component>().FirstOrDefault(c => c.Name == nameOrNick || c.NickName == nameOrNick)
             ?? throw new ArgumentException($"No component named '{nameOrNick}'.");
 
         private static IGH_Param Find(List<IGH_Param> list, string name) =>

@@ -17,7 +17,7 @@ namespace Rhino
 
     public static partial class RhinoApp
     {
-        /// <summary>Lets pending window messages run, as Rhino does while a command waits.</summary>
-        public static void Wait() => System.Windows.Forms.Application.DoEvents();
+        /// <summary>Rhino lets pending window messages run here; the stand-in's views have no windows, so there is nothing to wait for.</summary>
+        public static void Wait() { }
     }
 }
