@@ -58,13 +58,15 @@ namespace StreetDataInsight.Tests
             return runner;
         }
 
+        private static bool Near(Color c, Color expected) =>
+            Math.Abs(c.R - expected.R) <= 12 && Math.Abs(c.G - expected.G) <= 12 && Math.Abs(c.B - expected.B) <= 12 && c.A == 255;
+
         private static void AssertColour(Color expected, string image, int x, int y)
         {
             using (var b = new Bitmap(image))
             {
                 var c = b.GetPixel(x, y);
-                Assert.True(Math.Abs(c.R - expected.R) <= 12 && Math.Abs(c.G - expected.G) <= 12 && Math.Abs(c.B - expected.B) <= 12 && c.A == 255,
-                    $"pixel ({x},{y}) of {Path.GetFileName(image)} is {c}, expected {expected}");
+                Assert.True(Near(c, expected), $"pixel ({x},{y}) of {Path.GetFileName(image)} is {c}, expected {expected}");
             }
         }
 
@@ -73,7 +75,7 @@ namespace StreetDataInsight.Tests
         {
             string grid = Grid();
             var r = Run($"{{ 'components': [ {{ 'id': 'g', 'name': 'Projection | Custom Gnomonic', 'inputs': {{ 'Pano': '{grid}', 'FOV': 90,"
-                + $" 'Camera': '90,0,0', 'Width': 320, 'Height': 240, 'Dir': '{dir}', 'Run': true }} }} ] }}");
+                + $" 'Camera': '90,0,0', 'Width': 320, 'Height': 240, 'Dir': '{dir}', 'Run': true }}, 'png': '{Path.Combine(dir, "canvas.png")}' }} ] }}");
             string img = r.Output("g", "Img").Single();
             Assert.Equal(dir, Path.GetDirectoryName(img));
             using (var b = new Bitmap(img)) Assert.Equal(new Size(320, 240), b.Size);
@@ -81,7 +83,8 @@ namespace StreetDataInsight.Tests
             AssertColour(At(45), img, 10, 130);            // left edge: 45° to the left
             AssertColour(Light(At(90)), img, 150, 10);     // 36° up
             AssertColour(At(90), img, 150, 40);            // 26.6° up (33.7° if the height were stretched to the FOV)
-            Assert.NotNull(((CustomGnomonic)r.Components["g"]).GetPreviewBitmap());
+            using (var canvas = new Bitmap(Path.Combine(dir, "canvas.png")))   // the 180 px preview on the component: a yellow band
+                Assert.True(Enumerable.Range(0, canvas.Width * canvas.Height).Count(i => Near(canvas.GetPixel(i % canvas.Width, i / canvas.Width), At(90))) > 5000);
         }
 
         [Fact]

@@ -609,7 +609,7 @@ void main()
         protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
         {
             // Only render the preview in this channel
-            if (channel != GH_CanvasChannel.Wires)
+            if (channel != GH_CanvasChannel.Objects)
             {
                 base.Render(canvas, graphics, channel);
                 return;

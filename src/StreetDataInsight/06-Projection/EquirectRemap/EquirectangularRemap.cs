@@ -754,7 +754,7 @@ namespace StreetDataInsight
 
         protected override void Render(Grasshopper.GUI.Canvas.GH_Canvas canvas, Graphics graphics, Grasshopper.GUI.Canvas.GH_CanvasChannel channel)
         {
-            if (channel != Grasshopper.GUI.Canvas.GH_CanvasChannel.Wires)
+            if (channel != Grasshopper.GUI.Canvas.GH_CanvasChannel.Objects)
             {
                 // Use default rendering for other channels
                 base.Render(canvas, graphics, channel);
