@@ -216,7 +216,7 @@ namespace StreetDataInsight.Host
             old.Write(chunk);
             string xml = chunk.Serialize_Xml();
 
-            var copy = (IGH_DocumentObject)Activator.CreateInstance(old.GetType());
+            var copy = Keep((IGH_DocumentObject)Activator.CreateInstance(old.GetType()));
             copy.CreateAttributes();
             copy.Attributes.Pivot = old.Attributes.Pivot;
             var archive = new GH_LooseChunk("Object");

@@ -188,6 +188,22 @@ namespace StreetDataInsight.Tests
         }
 
         [Fact]
+        public void Make2D_waits_for_its_Compute_button_after_an_upstream_change_unless_automatic()
+        {
+            string Doc(string actions) => "{ 'components': [ { 'id': 'cam', 'name': 'Haversine | Location ↔ Local Switch', 'inputs': { 'Location': ['19.3557,-99.1900'] },"
+                + " 'actions': [ { 'menu': 'Switch to: Local → Location' } ] },"
+                + $" {{ 'id': 'm', 'name': 'Make2D | Equirectangular', 'inputs': {{ {Scene}, 'O': '=cam.Local' }}, 'actions': [ {actions} ] }} ] }}";
+            var waiting = Run(Doc(""));
+            Assert.Empty(waiting.Output("m", "Visible"));
+            Assert.Single(waiting.Output("m", "Bound"));
+            var clicked = Run(Doc("{ 'mouse': 'down', 'x': 40, 'y': 155 }, { 'mouse': 'up', 'x': 40, 'y': 155 }"));
+            Assert.NotEmpty(clicked.Output("m", "Visible"));
+            var automatic = Run($"{{ 'components': [ {{ 'id': 'm', 'name': 'Make2D | Equirectangular', 'inputs': {{ {Scene} }},"
+                + " 'actions': [ { 'menu': 'Automatic' }, { 'save': true } ] } ] }");
+            Assert.True(((Make2DEquirectangular)automatic.Components["m"]).AutoCompute);
+        }
+
+        [Fact]
         public void Make2DTinyPlanet_looking_down_draws_the_ground_as_a_planet_with_posts_outward()
         {
             const string down = "'Fwd': { 'vector': [0,0,-1] }, 'Up': { 'vector': [0,1,0] }, 'Rad': 4";

@@ -56,7 +56,7 @@ namespace Grasshopper.Kernel
             if (!expired.Add(obj) && obj is GH_Component) return;
             if (obj is GH_Component c)
                 foreach (var output in c.Params.Output)
-                    foreach (var r in output.Recipients) MarkExpired(r.Owner ?? r);
+                    foreach (var r in output.Recipients) (r.Owner ?? r).ExpireSolution(false);
         }
 
         public void NewSolution(bool expireAllObjects)
