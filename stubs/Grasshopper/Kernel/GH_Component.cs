@@ -121,6 +121,9 @@ namespace Grasshopper.Kernel
 
         public override string ToString() => $"{Name} ({NickName})";
 
+        /// <summary>Called when the document's context changes (opened, closed...).</summary>
+        public virtual void DocumentContextChanged(GH_Document document, GH_DocumentContext context) { }
+
         /// <summary>Asks the canvas to redraw the object; the host draws the canvas only when asked for a PNG.</summary>
         public void OnDisplayExpired(bool redraw) { }
     }

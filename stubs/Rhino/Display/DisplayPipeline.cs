@@ -6,7 +6,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Display
 {
-    public enum PointStyle { X, Cross, ActivePoint, RoundSimple }
+    public enum PointStyle { X, Cross, Simple, RoundSimple, RoundControlPoint, Asterisk, Tag, ActivePoint }
 
     /// <summary>Draws nothing; each Draw* call appends its method name to Drawn.</summary>
     public class DisplayPipeline
@@ -24,8 +24,15 @@ namespace Rhino.Display
         public void DrawPolyline(IEnumerable<Point3d> polyline, Color color, int thickness) => Drawn.Add("DrawPolyline");
         public void DrawCurve(Curve curve, Color color, int thickness) => Drawn.Add("DrawCurve");
         public void DrawConstructionPlane(ConstructionPlane constructionPlane) => Drawn.Add("DrawConstructionPlane");
-        public void DrawLine(Point3d from, Point3d to, Color color, int thickness) => Drawn.Add("DrawLine");
+        public void DrawDot(TextDot dot, Color fillColor, Color textColor, Color borderColor) => Drawn.Add("DrawDot");
         public void DrawDottedLine(Line line, Color color) => Drawn.Add("DrawDottedLine");
+
+        /// <summary>Raised after the objects of a viewport are drawn.</summary>
+        public static event System.EventHandler<DrawEventArgs> PostDrawObjects;
+
+        /// <summary>Draws a viewport's objects (none are kept here), then raises PostDrawObjects.</summary>
+        internal void DrawObjects(RhinoViewport viewport) => PostDrawObjects?.Invoke(this, new DrawEventArgs(this, viewport));
+        public void DrawLine(Point3d from, Point3d to, Color color, int thickness) => Drawn.Add("DrawLine");
         public void DrawArrow(Line line, Color color, double screenSize, double relativeSize) => Drawn.Add("DrawArrow");
         public void DrawCircle(Circle circle, Color color, int thickness) => Drawn.Add("DrawCircle");
     }

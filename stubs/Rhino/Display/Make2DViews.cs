@@ -1,145 +1,101 @@
-// Stand-in for RhinoCommon (Rhino 3D's API), written from StreetDataInsight's callers (the Make2D components): the
-// document's view table, views and the viewport camera they set up (location, target, up, 35 mm lens).
+// Stand-in for RhinoCommon (Rhino 3D's API), written from StreetDataInsight's callers (the Make2D components): views
+// opened, closed and restored on the document's view table, the perspective camera they set up (35 mm lens, target,
+// up), ViewportInfo/ViewInfo (the copies of a viewport's projection) and RhinoApp.Wait.
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 using System.Drawing;
-using Rhino.DocObjects;
+using System.Linq;
+using Rhino.Display;
 using Rhino.Geometry;
 
 namespace Rhino.Display
 {
     public enum DefinedViewportProjection { Perspective = 4 }
 
-    /// <summary>A perspective camera: where it stands, what it looks at, which way is up, and its lens.</summary>
     public partial class RhinoViewport
     {
-        private Vector3d cameraUp = Vector3d.ZAxis;
-
-        public Guid Id { get; } = Guid.NewGuid();
         public string Name { get; set; } = "Perspective";
-        public Size Size { get; set; } = new Size(1000, 600);
-        public Point3d CameraLocation { get; private set; } = new Point3d(-40, -60, 30);
-        public Point3d CameraTarget { get; private set; } = Point3d.Origin;
-        public Vector3d CameraDirection => CameraTarget - CameraLocation;
 
         /// <summary>35 mm equivalent focal length: tan(half view angle) of the frame's shorter side is 12 / lens.</summary>
         public double Camera35mmLensLength { get; set; } = 50;
 
-        /// <summary>The up direction as set, made perpendicular to the camera direction.</summary>
-        public Vector3d CameraUp
-        {
-            get
-            {
-                var d = CameraDirection;
-                d.Unitize();
-                var up = cameraUp - (cameraUp * d) * d;
-                if (!up.Unitize())
-                {
-                    up = Vector3d.CrossProduct(d, Math.Abs(d.Z) < 0.9 ? Vector3d.ZAxis : Vector3d.YAxis);
-                    up = Vector3d.CrossProduct(up, d);
-                    up.Unitize();
-                }
-                return up;
-            }
-            set => cameraUp = value;
-        }
-
-        public bool SetCameraLocations(Point3d targetLocation, Point3d cameraLocation)
-        {
-            if (!targetLocation.IsValid || !cameraLocation.IsValid || targetLocation == cameraLocation) return false;
-            CameraTarget = targetLocation;
-            CameraLocation = cameraLocation;
-            return true;
-        }
-
-        /// <summary>Takes over the camera of a projection (the target too: the stand-in keeps it with the camera).</summary>
-        public bool SetViewProjection(ViewportInfo projection, bool updateTargetLocation)
+        /// <summary>Takes over the camera (location, target, up, lens) and size of a projection.</summary>
+        public bool SetViewProjection(Rhino.DocObjects.ViewportInfo projection, bool updateTargetLocation)
         {
             if (projection == null) return false;
-            CameraLocation = projection.CameraLocation;
-            CameraTarget = projection.TargetPoint;
-            cameraUp = projection.CameraUp;
+            SetCameraLocations(projection.TargetPoint, projection.CameraLocation);
+            CameraUp = projection.CameraUp;
             Camera35mmLensLength = projection.Camera35mmLensLength;
             Size = projection.ScreenPortSize;
             return true;
         }
     }
 
-    /// <summary>A view window of the document, holding one viewport.</summary>
-    public class RhinoView
+    public partial class RhinoView
     {
-        private readonly ViewTable table;
+        internal Rhino.DocObjects.Tables.ViewTable Table;
 
-        internal RhinoView(ViewTable table, string title, Size size, bool floating)
-        {
-            this.table = table;
-            MainViewport = new RhinoViewport { Name = title, Size = size };
-            Floating = floating;
-        }
-
-        public RhinoViewport MainViewport { get; }
+        /// <summary>The view's viewport (a model view has one, also its active one).</summary>
+        public RhinoViewport MainViewport => ActiveViewport;
         public bool Maximized { get; set; }
         public bool Floating { get; set; }
-        public int RedrawCount { get; private set; }
 
         public Size Size
         {
-            get => MainViewport.Size;
-            set => MainViewport.Size = value;
+            get => ActiveViewport.Size;
+            set => ActiveViewport.Size = value;
         }
 
-        public void Redraw() => RedrawCount++;
-
-        /// <summary>Removes the view from the document.</summary>
-        public bool Close() => table.Remove(this);
+        /// <summary>Removes the view from its document.</summary>
+        public bool Close() => Table != null && Table.Remove(this);
     }
+}
 
-    /// <summary>The document's views; a new document has one perspective view, active.</summary>
-    public class ViewTable : IEnumerable<RhinoView>
+namespace Rhino
+{
+    public static partial class RhinoApp
     {
-        private readonly List<RhinoView> views = new List<RhinoView>();
-        private RhinoView active;
+        /// <summary>Rhino lets pending window messages through here; the stand-in's views have no windows to wait for.</summary>
+        public static void Wait() { }
+    }
+}
 
-        internal ViewTable()
-        {
-            active = new RhinoView(this, "Perspective", new Size(1000, 600), false);
-            views.Add(active);
-        }
+namespace Rhino.DocObjects.Tables
+{
+    public partial class ViewTable : IEnumerable<RhinoView>
+    {
+        private List<RhinoView> views;
 
-        public RhinoView ActiveView
-        {
-            get => active;
-            set { if (value != null && views.Contains(value)) active = value; }
-        }
+        /// <summary>The open views: the document's first view, then those added.</summary>
+        private List<RhinoView> Views => views ?? (views = new List<RhinoView> { ActiveView });
 
-        /// <summary>Opens a view with a perspective camera of the given window size; it becomes the active view.</summary>
+        /// <summary>Opens a view of the given window size (a perspective camera); it becomes the active view.</summary>
         public RhinoView Add(string title, DefinedViewportProjection projection, Rectangle position, bool floating)
         {
             if (position.Width <= 0 || position.Height <= 0) return null;
-            var view = new RhinoView(this, title, position.Size, floating);
-            views.Add(view);
-            active = view;
+            var view = new RhinoView { Table = this, Floating = floating };
+            view.ActiveViewport.Name = title;
+            view.ActiveViewport.Size = position.Size;
+            Views.Add(view);
+            ActiveView = view;
             return view;
         }
 
         internal bool Remove(RhinoView view)
         {
-            if (!views.Remove(view)) return false;
-            if (active == view) active = views.Count > 0 ? views[0] : null;
+            if (!Views.Remove(view)) return false;
+            if (ActiveView == view) ActiveView = Views.FirstOrDefault();
             return true;
         }
 
-        public IEnumerator<RhinoView> GetEnumerator() => views.ToList().GetEnumerator();
+        public IEnumerator<RhinoView> GetEnumerator() => Views.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }
 
 namespace Rhino.DocObjects
 {
-    using Rhino.Display;
-
     /// <summary>A copy of a viewport's projection: camera, target, up, lens and screen size.</summary>
     public class ViewportInfo
     {

@@ -13,7 +13,7 @@ namespace Rhino.Geometry
     /// Greville parameters). That is exact for lines, polylines and degree-1 NURBS; higher-degree NURBS are evaluated as
     /// their control polygon.
     /// </summary>
-    public abstract class Curve : GeometryBase
+    public abstract partial class Curve : GeometryBase
     {
         internal abstract Point3d[] Nodes();
         internal abstract double[] NodeParameters();
@@ -319,23 +319,6 @@ namespace Rhino.Geometry
             return tp[tp.Length - 1];
         }
 
-        /// <summary>The part over a sub-interval of the domain: the nodes inside it between the points at its ends.</summary>
-        public Curve Trim(Interval domain)
-        {
-            var p = Nodes();
-            var tp = NodeParameters();
-            if (p.Length < 2) return null;
-            double a = Math.Max(domain.Min, tp[0]), b = Math.Min(domain.Max, tp[tp.Length - 1]);
-            if (!(b > a)) return null;
-            var pts = new List<Point3d> { PointAt(a) };
-            var ts = new List<double> { a };
-            for (int i = 0; i < p.Length; i++)
-                if (tp[i] > a && tp[i] < b) { pts.Add(p[i]); ts.Add(tp[i]); }
-            pts.Add(PointAt(b));
-            ts.Add(b);
-            return new NurbsCurve(1, pts.Select(q => new ControlPoint(q, 1)), ts.ToArray());
-        }
-
         /// <summary>
         /// Drops the interior nodes that lie within the tolerance of a straight run (lines rebuilt, collinear segments
         /// merged). Null when no node could be dropped.
@@ -357,44 +340,6 @@ namespace Rhino.Geometry
         }
 
         public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance) => JoinCurves(inputCurves, joinTolerance, false);
-
-        /// <summary>
-        /// Chains curves whose ends lie within the tolerance into polyline curves; with preserveDirection no piece is
-        /// reversed, so only an end meeting a start joins.
-        /// </summary>
-        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance, bool preserveDirection)
-        {
-            bool near(Point3d a, Point3d b) => a.DistanceTo(b) <= joinTolerance || Near(a, b);
-            var left = (inputCurves ?? Enumerable.Empty<Curve>()).Where(c => c != null && c.Nodes().Length >= 2)
-                .Select(c => c.Nodes().ToList()).ToList();
-            var result = new List<Curve>();
-            while (left.Count > 0)
-            {
-                var chain = left[0];
-                left.RemoveAt(0);
-                bool grew = true;
-                while (grew && !(chain.Count >= 4 && near(chain[0], chain[chain.Count - 1])))
-                {
-                    grew = false;
-                    for (int i = 0; i < left.Count && !grew; i++)
-                    {
-                        var piece = left[i];
-                        var reversed = Enumerable.Reverse(piece).ToList();
-                        if (near(chain[chain.Count - 1], piece[0])) chain.AddRange(piece.Skip(1));
-                        else if (near(chain[0], piece[piece.Count - 1])) chain.InsertRange(0, piece.Take(piece.Count - 1));
-                        else if (preserveDirection) continue;
-                        else if (near(chain[chain.Count - 1], piece[piece.Count - 1])) chain.AddRange(reversed.Skip(1));
-                        else if (near(chain[0], piece[0])) chain.InsertRange(0, reversed.Take(piece.Count - 1));
-                        else continue;
-                        left.RemoveAt(i);
-                        grew = true;
-                    }
-                }
-                if (chain.Count >= 4 && near(chain[0], chain[chain.Count - 1])) chain[chain.Count - 1] = chain[0];
-                result.Add(new PolylineCurve(chain));
-            }
-            return result.ToArray();
-        }
     }
 
     /// <summary>Area of a closed planar curve.</summary>
@@ -417,7 +362,25 @@ namespace Rhino.Geometry
                 plane.ClosestParameter(p[i + 1], out double x1, out double y1);
                 twice += x0 * y1 - x1 * y0;
             }
-            return new AreaMassProperties(Math.Abs(twice) / 2);
+            return new AreaMassProperties(Math.Abs(twice) / 2) { Centroid = AreaCentroid(p, plane) };
+        }
+
+        /// <summary>Centre of the area enclosed by the curve.</summary>
+        public Point3d Centroid { get; private set; }
+
+        private static Point3d AreaCentroid(Point3d[] p, Plane plane)
+        {
+            double twice = 0, cx = 0, cy = 0;
+            for (int i = 0; i < p.Length - 1; i++)
+            {
+                plane.ClosestParameter(p[i], out double x0, out double y0);
+                plane.ClosestParameter(p[i + 1], out double x1, out double y1);
+                double cross = x0 * y1 - x1 * y0;
+                twice += cross;
+                cx += (x0 + x1) * cross;
+                cy += (y0 + y1) * cross;
+            }
+            return twice == 0 ? plane.Origin : plane.PointAt(cx / (3 * twice), cy / (3 * twice));
         }
     }
 }

@@ -85,9 +85,9 @@ namespace Rhino.Geometry
             var dir = vp.CameraDirection;
             double distance = dir.Length;
             if (!dir.Unitize()) return null;
-            var up = vp.CameraUp;
-            var right = Vector3d.CrossProduct(dir, up);
-            right.Unitize();
+            var right = Vector3d.CrossProduct(dir, vp.CameraUp);
+            if (!right.Unitize()) return null;
+            var up = Vector3d.CrossProduct(right, dir);
 
             // Half view angles: the shorter side of the screen gets atan(12 / lens), the longer one its share of the aspect.
             double tan = 12.0 / vp.Camera35mmLensLength;

@@ -1,5 +1,5 @@
 // Stand-in for RhinoCommon (Rhino 3D's API), written from StreetDataInsight's callers (the Make2D components). Holds
-// Circle, ArcCurve, PolyCurve, CurveSimplifyOptions, Continuity, BrepEdge and the Brep/mesh edge lists.
+// Circle, CurveSimplifyOptions, BrepEdge and the Brep/mesh edge lists.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -9,8 +9,6 @@ namespace Rhino.Geometry
 {
     [Flags]
     public enum CurveSimplifyOptions { None = 0, RebuildLines = 2, AdjustG1 = 16, Merge = 64 }
-
-    public enum Continuity { C1_locus_continuous = 11 }
 
     /// <summary>A circle: a plane (its centre at the origin) and a radius.</summary>
     public struct Circle
@@ -28,101 +26,6 @@ namespace Rhino.Geometry
         public static Circle Unset => new Circle(Plane.Unset, RhinoMath.UnsetValue);
 
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
-    }
-
-    /// <summary>A circle as a curve, evaluated through 64 nodes; the parameter is the angle (0..2π).</summary>
-    public class ArcCurve : Curve
-    {
-        private const int Segments = 64;
-        private Circle circle;
-
-        public ArcCurve(Circle circle) { this.circle = circle; }
-
-        internal override Point3d[] Nodes() => Enumerable.Range(0, Segments + 1).Select(i => circle.PointAt(2 * Math.PI * i / Segments)).ToArray();
-        internal override double[] NodeParameters() => Enumerable.Range(0, Segments + 1).Select(i => 2 * Math.PI * i / Segments).ToArray();
-        public override bool Reverse()
-        {
-            var plane = circle.Plane;
-            circle = new Circle(new Plane(plane.Origin, plane.XAxis, -plane.YAxis), circle.Radius);
-            return true;
-        }
-
-        public override bool Transform(Transform xform)
-        {
-            var plane = circle.Plane;
-            Point3d o = plane.Origin, x = o + plane.XAxis * circle.Radius, y = o + plane.YAxis * circle.Radius;
-            o.Transform(xform);
-            x.Transform(xform);
-            y.Transform(xform);
-            circle = new Circle(new Plane(o, x - o, y - o), (x - o).Length);
-            return true;
-        }
-
-        public override GeometryBase Duplicate() => new ArcCurve(circle);
-    }
-
-    /// <summary>A chain of curves, evaluated through its segments' nodes one after the other.</summary>
-    public class PolyCurve : Curve
-    {
-        private readonly List<Curve> segments = new List<Curve>();
-
-        public bool Append(Curve curve)
-        {
-            if (curve == null) return false;
-            segments.Add(curve.DuplicateCurve());
-            return true;
-        }
-
-        /// <summary>Copies of the segments.</summary>
-        public Curve[] Explode() => segments.Select(s => s.DuplicateCurve()).ToArray();
-
-        /// <summary>Replaces nested polycurves by their segments; true if any was nested.</summary>
-        public bool RemoveNesting()
-        {
-            bool nested = segments.Any(s => s is PolyCurve);
-            var flat = new List<Curve>();
-            foreach (var s in segments)
-            {
-                if (s is PolyCurve p) { p.RemoveNesting(); flat.AddRange(p.segments); }
-                else flat.Add(s);
-            }
-            segments.Clear();
-            segments.AddRange(flat);
-            return nested;
-        }
-
-        internal override Point3d[] Nodes() => segments.SelectMany((s, i) => s.Nodes().Skip(i == 0 ? 0 : 1)).ToArray();
-
-        internal override double[] NodeParameters()
-        {
-            var result = new List<double>();
-            double offset = 0;
-            foreach (var s in segments)
-            {
-                var t = s.NodeParameters();
-                if (t.Length == 0) continue;
-                double shift = offset - t[0];
-                result.AddRange(t.Skip(result.Count == 0 ? 0 : 1).Select(x => x + shift));
-                offset = t[t.Length - 1] + shift;
-            }
-            return result.ToArray();
-        }
-
-        public override bool Reverse()
-        {
-            segments.Reverse();
-            foreach (var s in segments) s.Reverse();
-            return true;
-        }
-
-        public override bool Transform(Transform xform) => segments.All(s => s.Transform(xform));
-
-        public override GeometryBase Duplicate()
-        {
-            var copy = new PolyCurve();
-            foreach (var s in segments) copy.Append(s);
-            return copy;
-        }
     }
 
     /// <summary>An edge of a Brep: a boundary side of one of its faces.</summary>

@@ -46,8 +46,8 @@ namespace Rhino.Geometry
         public Polyline ToPolyline() => new Polyline(new[] { Corner(0), Corner(1), Corner(2), Corner(3), Corner(0) });
         public NurbsCurve ToNurbsCurve() => ToPolyline().ToNurbsCurve();
 
+        public Point3d Center => Plane.PointAt(0.5 * (x.T0 + x.T1), 0.5 * (y.T0 + y.T1));
         public Interval X => x;
         public Interval Y => y;
-        public Point3d Center => Plane.PointAt(x.Mid, y.Mid);
     }
 }
