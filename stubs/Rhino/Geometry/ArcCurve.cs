@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Rhino.Geometry
 {
-    public class ArcCurve : Curve
+    public partial class ArcCurve : Curve
     {
         private Plane plane;
         private double radius, angle0, angle1;

@@ -318,32 +318,10 @@ namespace Rhino.Geometry
                     return tp[i] + (s - c[i]) / (c[i + 1] - c[i]) * (tp[i + 1] - tp[i]);
             return tp[tp.Length - 1];
         }
-
-        /// <summary>
-        /// Drops the interior nodes that lie within the tolerance of a straight run (lines rebuilt, collinear segments
-        /// merged). Null when no node could be dropped.
-        /// </summary>
-        public Curve Simplify(CurveSimplifyOptions options, double distanceTolerance, double angleToleranceRadians)
-        {
-            var p = Nodes();
-            if (p.Length < 3) return null;
-            var kept = new List<Point3d> { p[0] };
-            int anchor = 0;
-            for (int i = 1; i < p.Length - 1; i++)
-            {
-                for (int k = anchor + 1; k <= i; k++)
-                    if (DistanceToSegment(p[k], p[anchor], p[i + 1]) > distanceTolerance) { kept.Add(p[i]); anchor = i; break; }
-            }
-            kept.Add(p[p.Length - 1]);
-            if (kept.Count == p.Length) return null;
-            return kept.Count == 2 ? new LineCurve(kept[0], kept[1]) : (Curve)new PolylineCurve(kept);
-        }
-
-        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance) => JoinCurves(inputCurves, joinTolerance, false);
     }
 
     /// <summary>Area of a closed planar curve.</summary>
-    public sealed class AreaMassProperties
+    public sealed partial class AreaMassProperties
     {
         private AreaMassProperties(double area) { Area = area; }
 
@@ -362,7 +340,7 @@ namespace Rhino.Geometry
                 plane.ClosestParameter(p[i + 1], out double x1, out double y1);
                 twice += x0 * y1 - x1 * y0;
             }
-            return new AreaMassProperties(Math.Abs(twice) / 2) { Centroid = AreaCentroid(p, plane) };
+            return new AreaMassProperties(Math.Abs(twice) / 2) { Centroid = AreaCentroid(p, plane), AreaError = PolygonAreaError(plane, p) };
         }
 
         /// <summary>Centre of the area enclosed by the curve.</summary>

@@ -160,8 +160,9 @@ namespace Rhino.Geometry
                     yield return (c.Nodes(), SilhouetteType.None);
                     break;
                 case Brep brep:
-                    foreach (var e in brep.Edges)
-                        yield return (e.DuplicateCurve().Nodes(), e.FaceCount == 1 ? SilhouetteType.Boundary : SilhouetteType.Crease);
+                    var naked = brep.DuplicateEdgeCurves(true).Select(e => (e.PointAtStart, e.PointAtEnd)).ToList();
+                    foreach (var e in brep.DuplicateEdgeCurves(false))
+                        yield return (e.Nodes(), naked.Contains((e.PointAtStart, e.PointAtEnd)) ? SilhouetteType.Boundary : SilhouetteType.Crease);
                     break;
                 case Mesh mesh:
                     var edges = mesh.TopologyEdges;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Rhino.Geometry
 {
-    public class TextDot : GeometryBase
+    public partial class TextDot : GeometryBase
     {
         public TextDot(string text, Point3d location) { Text = text; Point = location; }
 
