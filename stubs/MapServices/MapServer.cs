@@ -75,7 +75,7 @@ namespace StreetDataInsight.Stubs.MapServices
             var server = new MapServer(args.Length > 1 ? args[1] : null);
             server.Start(port);
             Console.WriteLine("MapServices listening on " + server.BaseUrl + " (data: " + server.DataFolder + ")");
-            Console.WriteLine("  POST /api/interpreter   GET /search   GET /reverse   GET /streetside   (Enter stops)");
+            Console.WriteLine("  POST /api/interpreter   GET /search   GET /reverse   GET /mapcontrol/HumanScaleServices/GetBubbles.ashx   (Enter stops)");
             // Without a console (stdin closed, e.g. started in the background) run until killed.
             if (Console.ReadLine() == null) Thread.Sleep(Timeout.Infinite);
             server.Stop();
@@ -113,7 +113,7 @@ namespace StreetDataInsight.Stubs.MapServices
                     reply = _nominatim.Search(query);
                 else if (path == "/reverse" && request.HttpMethod == "GET")
                     reply = _nominatim.Reverse(query);
-                else if (path == "/streetside" && request.HttpMethod == "GET")
+                else if (path == StreetsideHandler.BubblesPath && request.HttpMethod == "GET")
                     reply = _streetside.Handle(query);
                 else
                     reply = Reply.Text(404, "Not found: " + request.HttpMethod + " " + request.Url.AbsolutePath);
