@@ -16,5 +16,6 @@ namespace Rhino
 
         /// <summary>Rhino's default angle tolerance (1 degree).</summary>
         public double ModelAngleToleranceRadians { get; set; } = RhinoMath.ToRadians(1.0);
+        public MaterialTable Materials { get; } = new MaterialTable();
     }
 }

@@ -348,6 +348,9 @@ namespace Grasshopper.Kernel
             public int AddRectangleParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Rectangle>(name, nickname, description, access, null);
             public int AddTransformParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Transform>(name, nickname, description, access, null);
             public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Colour>(name, nickname, description, access, null);
+            public int AddSurfaceParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Surface>(name, nickname, description, access, null);
+
+            public int AddIntervalParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Interval>(name, nickname, description, access, null);
         }
 
         public class GH_InputParamManager : GH_ParamManager
@@ -398,7 +401,11 @@ namespace Grasshopper.Kernel
 
         public event EventHandler<GH_ParamServerEventArgs> ParameterChanged;
 
-        public void OnParametersChanged() => ParameterChanged?.Invoke(this, new GH_ParamServerEventArgs(owner));
+        public void OnParametersChanged()
+        {
+            owner.m_attributes?.ExpireLayout();
+            ParameterChanged?.Invoke(this, new GH_ParamServerEventArgs(owner));
+        }
 
         /// <summary>Raised when the wires into a parameter change.</summary>
         public event EventHandler<GH_ParamServerEventArgs> ParameterSourcesChanged;

@@ -84,5 +84,6 @@ namespace Rhino.Geometry
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
 
         public bool IsZero => X == 0 && Y == 0 && Z == 0;
+        public Vector3d(Vector3d vector) : this(vector.X, vector.Y, vector.Z) { }
     }
 }
