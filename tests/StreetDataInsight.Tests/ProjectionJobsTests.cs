@@ -123,6 +123,25 @@ namespace StreetDataInsight.Tests
         }
 
         [Fact]
+        public void GnomonicBatch_projects_one_view_per_camera_and_summarises_them_in_JSON()
+        {
+            string grid = Grid();
+            var r = Run($"{{ 'components': [ {{ 'id': 'b', 'name': 'Projection | Gnomonic Batch', 'inputs': {{ 'Pano': ['{grid}', '{grid}', '{grid}'], 'FOV': 90,"
+                + $" 'Camera': ['0,0,0', '90,0,0', '180,-40,0'], 'Width': 320, 'Height': 180, 'Dir': '{dir}', 'Run': true }} }},"
+                + $" {{ 'id': 'd', 'name': 'Projection | Gnomonic Batch', 'inputs': {{ 'Pano': ['{grid}'], 'Width': 64, 'Height': 64, 'Dir': '{Path.Combine(dir, "d")}', 'Run': true }} }} ] }}");
+            var views = r.Output("b", "Img");
+            Assert.Equal(3, views.Count);
+            AssertColour(At(0), views[0], 150, 80);
+            AssertColour(At(90), views[1], 150, 80);
+            AssertColour(Dark(At(180)), views[2], 150, 80);
+            var json = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(r.Output("b", "JSON").Single()));
+            Assert.Equal(3, (int)json["ProjectionSummary"]["TotalProjections"]);
+            Assert.Equal(-40, (double)json["Projections"][2]["Configuration"]["Camera"]["Pitch"]);
+            Assert.Equal(views[1], (string)json["Projections"][1]["OutputImage"]);
+            AssertColour(At(90), r.Output("d", "Img").Single(), 30, 30);   // no camera: heading 90
+        }
+
+        [Fact]
         public void EquirectangularUVOffset_recentres_the_panorama_on_the_heading()
         {
             string grid = Grid();
