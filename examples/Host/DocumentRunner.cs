@@ -61,13 +61,27 @@ namespace StreetDataInsight.Host
             return server = Instances.ComponentServer;
         }
 
+        /// <summary>
+        /// What the host made, kept alive and never finalized: an OpenGL component's finalizer disposes its OpenTK window
+        /// (closing that window's X display) on the finalizer thread, and the next GL call on a thread whose current
+        /// context was that window's then crashes.
+        /// </summary>
+        private static readonly List<IGH_DocumentObject> made = new List<IGH_DocumentObject>();
+
+        private static IGH_DocumentObject Keep(IGH_DocumentObject obj)
+        {
+            lock (made) made.Add(obj);
+            GC.SuppressFinalize(obj);
+            return obj;
+        }
+
         public static GH_Component Create(string nameOrNick) =>
-            LoadPlugin().EmitObjects().OfType<GH_Component>().FirstOrDefault(c => c.Name == nameOrNick || c.NickName == nameOrNick)
+            LoadPlugin().EmitObjects().Select(Keep).OfType<GH_Component>().FirstOrDefault(c => c.Name == nameOrNick || c.NickName == nameOrNick)
             ?? throw new ArgumentException($"No component named '{nameOrNick}'.");
 
         /// <summary>A component, or a parameter placed on the canvas on its own.</summary>
         public static IGH_DocumentObject CreateObject(string nameOrNick) =>
-            LoadPlugin().EmitObjects().FirstOrDefault(o => (o is GH_Component || o is IGH_Param) && (o.Name == nameOrNick || o.NickName == nameOrNick))
+            LoadPlugin().EmitObjects().Select(Keep).FirstOrDefault(o => (o is GH_Component || o is IGH_Param) && (o.Name == nameOrNick || o.NickName == nameOrNick))
             ?? throw new ArgumentException($"No component or parameter named '{nameOrNick}'.");
 
         private IGH_DocumentObject Object(string id) =>

@@ -128,6 +128,9 @@ namespace Grasshopper.Kernel
 
         /// <summary>Shows another icon in place of the object's own until reset with null.</summary>
         public void SetIconOverride(Bitmap icon) => iconOverride = icon;
+
+        /// <summary>Asks the canvas to redraw the object; the host draws the canvas only when asked for a PNG.</summary>
+        public void OnDisplayExpired(bool redraw) { }
     }
 
     public interface IGH_ActiveObject : IGH_DocumentObject

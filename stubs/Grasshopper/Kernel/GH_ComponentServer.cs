@@ -35,7 +35,7 @@ namespace Grasshopper.Kernel
         }
 
         /// <summary>A new instance of each registered component and param type.</summary>
-        public IEnumerable<IGH_DocumentObject> EmitObjects() => objectTypes.Select(t => (IGH_DocumentObject)Activator.CreateInstance(t));
+        public IEnumerable<IGH_DocumentObject> EmitObjects() => objectTypes.Select(t => CurrentGLContext.Released((IGH_DocumentObject)Activator.CreateInstance(t)));
 
         public IGH_DocumentObject EmitObject(Guid componentGuid) => EmitObjects().FirstOrDefault(o => o.ComponentGuid == componentGuid);
 

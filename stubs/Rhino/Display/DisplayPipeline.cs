@@ -6,7 +6,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Display
 {
-    public enum PointStyle { X, Cross, Simple, RoundSimple, RoundControlPoint, Asterisk, Tag, Circle, RoundActivePoint }
+    public enum PointStyle { X, Cross, Simple, RoundSimple, RoundControlPoint, Asterisk, Tag, Circle, RoundActivePoint, ActivePoint }
 
     /// <summary>Draws nothing; each Draw* call appends its method name to Drawn.</summary>
     public partial class DisplayPipeline
@@ -35,6 +35,9 @@ namespace Rhino.Display
         internal void DrawObjects(RhinoViewport viewport) => PostDrawObjects?.Invoke(this, new DrawEventArgs(this, viewport));
 
         public void DrawGradientLines(IEnumerable<Line> lines, float strokeWidth, ColorStop[] stops, Point3d point1, Point3d point2, bool linearGradient, float repeat) => Drawn.Add("DrawGradientLines");
+        public void DrawLine(Point3d from, Point3d to, Color color, int thickness) => Drawn.Add("DrawLine");
+        public void DrawArrow(Line line, Color color, double screenSize, double relativeSize) => Drawn.Add("DrawArrow");
+        public void DrawCircle(Circle circle, Color color, int thickness) => Drawn.Add("DrawCircle");
     }
 
     /// <summary>A viewport, as IGH_PreviewArgs.Viewport names it; none of its members are called by the files this stand-in was written from.</summary>

@@ -8,7 +8,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Display
 {
-    public class RhinoView
+    public partial class RhinoView
     {
         public RhinoViewport ActiveViewport { get; } = new RhinoViewport();
 
@@ -28,7 +28,7 @@ namespace Rhino.Display
 
         public Point3d CameraLocation { get; private set; } = new Point3d(0, 0, 100);
         public Point3d CameraTarget { get; private set; } = Point3d.Origin;
-        public Vector3d CameraUp { get; private set; } = Vector3d.YAxis;
+        public Vector3d CameraUp { get; set; } = Vector3d.YAxis;
         public Vector3d CameraDirection => CameraTarget - CameraLocation;
         public bool IsParallelProjection => true;
 

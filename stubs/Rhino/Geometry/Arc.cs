@@ -57,6 +57,7 @@ namespace Rhino.Geometry
 
         public Plane Plane { get; }
         public double Radius { get; }
+        public static Circle Unset => new Circle(Plane.Unset, RhinoMath.UnsetValue);
     }
 
     public partial class ArcCurve

@@ -324,6 +324,7 @@ namespace Rhino.Geometry
         public Curve EdgeCurve { get; }
         public BrepVertex StartVertex { get; }
         public BrepVertex EndVertex { get; }
+        public Curve DuplicateCurve() => EdgeCurve.DuplicateCurve();
     }
 
     public class BrepTrim

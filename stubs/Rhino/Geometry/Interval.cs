@@ -21,5 +21,6 @@ namespace Rhino.Geometry
 
         public double Min => System.Math.Min(T0, T1);
         public double Max => System.Math.Max(T0, T1);
+        public double Mid => 0.5 * (T0 + T1);
     }
 }

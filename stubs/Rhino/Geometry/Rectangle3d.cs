@@ -15,6 +15,13 @@ namespace Rhino.Geometry
             y = new Interval(0, height);
         }
 
+        public Rectangle3d(Plane plane, Interval width, Interval height)
+        {
+            Plane = plane;
+            x = width;
+            y = height;
+        }
+
         public Plane Plane { get; set; }
         public double Width => Math.Abs(x.Length);
         public double Height => Math.Abs(y.Length);
@@ -50,12 +57,7 @@ namespace Rhino.Geometry
         }
 
         public Point3d Center => Plane.PointAt(0.5 * (x.T0 + x.T1), 0.5 * (y.T0 + y.T1));
-
-        public Rectangle3d(Plane plane, Interval width, Interval height)
-        {
-            Plane = plane;
-            x = width;
-            y = height;
-        }
+        public Interval X => x;
+        public Interval Y => y;
     }
 }

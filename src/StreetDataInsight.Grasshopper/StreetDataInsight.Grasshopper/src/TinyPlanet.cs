@@ -464,7 +464,7 @@ void main()
 
             // Draw
             GL.BindVertexArray(vao);
-            GL.DrawArrays(PrimitiveType.Quads, 0, 4);
+            GL.DrawArrays(PrimitiveType.TriangleFan, 0, 4);
 
             // Insure all GL commands are finished
             GL.Finish();
@@ -609,7 +609,7 @@ void main()
         protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
         {
             // Only render the preview in this channel
-            if (channel != GH_CanvasChannel.Wires)
+            if (channel != GH_CanvasChannel.Objects)
             {
                 base.Render(canvas, graphics, channel);
                 return;

@@ -604,6 +604,9 @@ namespace StreetDataInsight
                 return Path.Combine(Path.GetTempPath(), $"{baseName}_{fileName}_remap_{camParams}_{timestamp}.png");
             }
 
+            if (Directory.Exists(savePath))
+                return Path.Combine(savePath, $"{Path.GetFileNameWithoutExtension(imgPath)}_{fileName}_remap_{camParams}_{timestamp}.png");
+
             // Without an extension, append .png
             if (!Path.HasExtension(savePath))
             {
@@ -628,7 +631,7 @@ namespace StreetDataInsight
             GL.Uniform1(GL.GetUniformLocation(shaderProgram, "roll"), (float)(rollDeg * System.Math.PI / 180.0));
 
             GL.BindVertexArray(vao);
-            GL.DrawArrays(PrimitiveType.Quads, 0, 4);
+            GL.DrawArrays(PrimitiveType.TriangleFan, 0, 4);
 
             // Ensure rendering completes before reading pixels
             GL.Finish();
@@ -751,7 +754,7 @@ namespace StreetDataInsight
 
         protected override void Render(Grasshopper.GUI.Canvas.GH_Canvas canvas, Graphics graphics, Grasshopper.GUI.Canvas.GH_CanvasChannel channel)
         {
-            if (channel != Grasshopper.GUI.Canvas.GH_CanvasChannel.Wires)
+            if (channel != Grasshopper.GUI.Canvas.GH_CanvasChannel.Objects)
             {
                 // Use default rendering for other channels
                 base.Render(canvas, graphics, channel);

@@ -4,7 +4,7 @@ using Rhino.Display;
 
 namespace Rhino.DocObjects.Tables
 {
-    public class ViewTable
+    public partial class ViewTable
     {
         public RhinoView ActiveView { get; set; } = new RhinoView();
 
