@@ -75,14 +75,23 @@ namespace StreetDataInsight.Host
             return obj;
         }
 
+        /// <summary>Name, nickname and type of every object the plug-in offers (each created once, to read its names).</summary>
+        private static List<Tuple<string, string, Type>> catalog;
+
+        private static IEnumerable<Tuple<string, string, Type>> Catalog =>
+            catalog ?? (catalog = LoadPlugin().EmitObjects().Select(Keep).Where(o => o is GH_Component || o is IGH_Param)
+                .Select(o => Tuple.Create(o.Name, o.NickName, o.GetType())).ToList());
+
         public static GH_Component Create(string nameOrNick) =>
-            LoadPlugin().EmitObjects().Select(Keep).OfType<GH_Component>().FirstOrDefault(c => c.Name == nameOrNick || c.NickName == nameOrNick)
-            ?? throw new ArgumentException($"No component named '{nameOrNick}'.");
+            CreateObject(nameOrNick) as GH_Component ?? throw new ArgumentException($"No component named '{nameOrNick}'.");
 
         /// <summary>A component, or a parameter placed on the canvas on its own.</summary>
-        public static IGH_DocumentObject CreateObject(string nameOrNick) =>
-            LoadPlugin().EmitObjects().Select(Keep).FirstOrDefault(o => (o is GH_Component || o is IGH_Param) && (o.Name == nameOrNick || o.NickName == nameOrNick))
-            ?? throw new ArgumentException($"No component or parameter named '{nameOrNick}'.");
+        public static IGH_DocumentObject CreateObject(string nameOrNick)
+        {
+            var entry = Catalog.FirstOrDefault(e => e.Item1 == nameOrNick || e.Item2 == nameOrNick)
+                ?? throw new ArgumentException($"No component or parameter named '{nameOrNick}'.");
+            return Keep((IGH_DocumentObject)Activator.CreateInstance(entry.Item3));
+        }
 
         private IGH_DocumentObject Object(string id) =>
             Components.TryGetValue(id, out var c) ? c : (IGH_DocumentObject)FloatingParams[id];
