@@ -201,28 +201,35 @@ namespace StreetDataInsight.Tests
         }
 
         private const string Roofs = "{ 'id': 'roofs', 'name': 'Analysis | Orthogonalize', 'inputs': { 'UpAx': { 'vector': [0,1,0] }, 'B': [ " +
-            "{ 'polyline': [[0,0,10],[30,0,10],[30,20,10],[0,20,10]], 'closed': true }, { 'polyline': [[50,30,20],[80,30,20],[80,60,20],[50,60,20]], 'closed': true } ] } }";
+            "{ 'polyline': [[0,0,5],[30,0,5],[30,20,5],[0,20,5]], 'closed': true }, { 'polyline': [[40,10,12],[70,10,12],[70,40,12],[40,40,12]], 'closed': true } ] } }";
 
         [Fact]
         public void Drape_keeps_the_fragments_under_each_roof_for_any_projection_plane_and_warns_without_breps()
         {
-            var r = Run($"{{ 'components': [ {Roofs}, {{ 'id': 'd', 'name': 'Analysis | Drape', 'inputs': {{ 'B': '=roofs.B', 'UV': 10, 'Run': true }} }}, " +
+            // Planes from Orthogonalize: one turned 45 degrees about Z, one upright (normal +Y) to drape two walls along it.
+            var r = Run($"{{ 'components': [ {Roofs}, " +
+                        "{ 'id': 'turn', 'name': 'Analysis | Orthogonalize', 'inputs': { 'UpAx': { 'vector': [1,1,0] }, 'B': [ { 'polyline': [[0,0,0],[10,0,0],[10,10,0],[0,10,0]], 'closed': true } ] } }, " +
+                        "{ 'id': 'up', 'name': 'Analysis | Orthogonalize', 'inputs': { 'B': [ { 'polyline': [[0,0,0],[10,0,0],[10,0,10],[0,0,10]], 'closed': true } ] } }, " +
+                        "{ 'id': 'walls', 'name': 'Analysis | Orthogonalize', 'inputs': { 'B': [ { 'polyline': [[0,10,0],[30,10,0],[30,10,20],[0,10,20]], 'closed': true }, " +
+                        "{ 'polyline': [[40,25,0],[70,25,0],[70,25,30],[40,25,30]], 'closed': true } ] } }, " +
+                        "{ 'id': 'd', 'name': 'Analysis | Drape', 'inputs': { 'B': '=roofs.B', 'Pln': '=turn.Pln', 'UV': 10, 'Run': true } }, " +
+                        "{ 'id': 'w', 'name': 'Analysis | Drape', 'inputs': { 'B': '=walls.B', 'Pln': '=up.Pln', 'UV': 10, 'Run': true } }, " +
                         "{ 'id': 'n', 'name': 'Analysis | Drape', 'inputs': { 'B': [ { 'point': [1,2,3] } ], 'Run': true } } ] }");
-            Func<List<double>> roofs = () => Items<Brep>(r, "d", "Trim").Select(b => AreaMassProperties.Compute(b).Centroid.Z).OrderBy(z => z).ToList();
-            var flat = roofs();
-            Assert.Equal(10, flat[0], 6);
-            Assert.InRange(flat[1], 18, 20);
-            Assert.Equal(12.0943, AreaMassProperties.Compute(Items<Brep>(r, "d", "Untrim")[0]).Centroid.Z, 3);
+            Func<string, List<AreaMassProperties>> pieces = id => Items<Brep>(r, id, "Trim").Select(AreaMassProperties.Compute).OrderBy(a => a.Area).ToList();
+            // The roof on the lowest level is flat in the drape: cut out whole (600) although its corners touch the drape's edge.
+            var roofs = pieces("d");
+            Assert.Equal(2, roofs.Count);
+            Assert.Equal(600, roofs[0].Area, 3);
+            Assert.Equal(5, roofs[0].Centroid.Z, 6);
+            Assert.InRange(roofs[1].Centroid.Z, 10, 12);
+            Assert.True(roofs[1].Area < AreaMassProperties.Compute(Items<Brep>(r, "d", "Untrim")[0]).Area - 600);
+            var walls = pieces("w");
+            Assert.Empty(r.Messages("w", GH_RuntimeMessageLevel.Warning));
+            Assert.Equal(2, walls.Count);
+            Assert.Equal(600, walls[0].Area, 3);
+            Assert.Equal(10, walls[0].Centroid.Y, 6);
+            Assert.InRange(walls[1].Centroid.Y, 20, 25);
             Assert.Contains(r.Messages("n", GH_RuntimeMessageLevel.Warning), m => m.Contains("No valid Brep"));
-
-            // A plane moved and turned (its bounding box lies in plane coordinates) must drape the same roofs.
-            var moved = new Plane(new Point3d(100, 100, 0), new Vector3d(1, 1, 0), new Vector3d(-1, 1, 0));
-            ((GH_PersistentParam<GH_Plane>)r.Components["d"].Params.Input[1]).SetPersistentData(moved);
-            r.Components["d"].ExpireSolution(true);
-            var turned = roofs();
-            Assert.Empty(r.Messages("d", GH_RuntimeMessageLevel.Warning));
-            Assert.Equal(10, turned[0], 6);
-            Assert.InRange(turned[1], 15, 20);
         }
 
         private const string Site = "'B': [ { 'polyline': [[0,0,0],[40,0,0],[40,20,0],[0,20,0]], 'closed': true }, { 'polyline': [[20,4,0],[20,16,0],[20,16,6],[20,4,6]], 'closed': true }, " +

@@ -255,6 +255,30 @@ namespace Rhino.Geometry
             return hits;
         }
 
+        /// <summary>
+        /// The face point nearest the infinite line through origin along direction, when it lies within the tolerance of
+        /// the line (a line that grazes the face's boundary); empty otherwise.
+        /// </summary>
+        internal List<FaceHit> NearHits(Point3d origin, Vector3d direction, double tolerance)
+        {
+            var hits = new List<FaceHit>();
+            double best = tolerance;
+            foreach (var tri in Surface.Triangles())
+            {
+                var n = Vector3d.CrossProduct(tri.P1 - tri.P0, tri.P2 - tri.P0);
+                double d = n * direction;
+                if (!(Math.Abs(d) > 1e-14 * n.Length * direction.Length)) continue;
+                tri.Closest(origin + ((tri.P0 - origin) * n / d) * direction, out double b1, out double b2);
+                var uv = tri.UvAt(b1, b2);
+                var p = tri.At(b1, b2);
+                double miss = Vector3d.CrossProduct(p - origin, direction).Length / direction.Length;
+                if (miss > best || !InRegion(uv.X, uv.Y)) continue;
+                best = miss;
+                hits = new List<FaceHit> { new FaceHit { Point = p, T = (p - origin) * direction / (direction * direction), U = uv.X, V = uv.Y } };
+            }
+            return hits;
+        }
+
         /// <summary>The trimmed region cut by the surface's triangles: (area, centroid) of each non-empty piece.</summary>
         internal List<Tuple<double, Point3d>> Pieces()
         {

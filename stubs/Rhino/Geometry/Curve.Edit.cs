@@ -235,6 +235,7 @@ namespace Rhino.Geometry
                 foreach (var s in samples)
                 {
                     var hits = face.LineHits(s, direction);
+                    if (hits.Count == 0) hits = face.NearHits(s, direction, tolerance);
                     if (hits.Count > 0) run.Add(hits.OrderBy(h => h.Point.DistanceTo(s)).First().Point);
                     else if (run.Count > 0) { runs.Add(run); run = new List<Point3d>(); }
                 }
