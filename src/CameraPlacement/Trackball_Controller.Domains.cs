@@ -34,7 +34,10 @@ namespace StreetDataInsight
             SliderValue3 = Math.Max(RollDomain.Min, Math.Min(RollDomain.Max, SliderValue3));
 
             if (m_attributes is Trackball_Attributes attr)
+            {
                 attr.SyncSliders();
+                attr.ExpireLayout();
+            }
             ExpireSolution(true);
             Instances.RedrawCanvas();
         }

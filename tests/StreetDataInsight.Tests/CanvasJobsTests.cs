@@ -203,18 +203,21 @@ namespace StreetDataInsight.Tests
                              { 'mouse': 'down', 'x': 136, 'y': 16 }, { 'mouse': 'move', 'x': 150, 'y': 16 }, { 'mouse': 'up', 'x': 150, 'y': 16 },
                              { 'mouse': 'down', 'x': 201, 'y': 34 }, { 'mouse': 'up', 'x': 201, 'y': 34 },
                              { 'mouse': 'double', 'x': 20, 'y': 60 }, { 'dialog': 'OK', 'fields': { 'txtRollMin': '-30', 'txtRollMax': '30' } },
+                             { 'mouse': 'down', 'x': 112, 'y': 34 }, { 'mouse': 'move', 'x': 124, 'y': 34 }, { 'mouse': 'up', 'x': 124, 'y': 34 },
                              { 'save': true } ] } ] }");
             var tb = (Trackball_Controller)r.Components["tb"];
             Assert.InRange(tb.SliderValue1, 88, 90);
-            Assert.Equal(0, tb.SliderValue2);
+            Assert.InRange(tb.SliderValue2, 40, 50);
             Assert.Equal(30, tb.SliderValue3);
             Assert.True(tb.Radio1[0]);
             Assert.Equal(-30, tb.RollDomain.Min);
-            Assert.EndsWith(",0,30", r.Output("tb", "Camera").Single());
+            Assert.EndsWith(",30", r.Output("tb", "Camera").Single());
 
             r = Run(@"{ 'components': [ { 'id': 'tb', 'name': 'Camera | Trackball Controller',
-                'actions': [ { 'mouse': 'double', 'x': 80, 'y': 52 }, { 'keys': '500\n' } ] } ] }");
-            Assert.Equal("0,0,180", r.Output("tb", "Camera").Single());
+                'actions': [ { 'mouse': 'double', 'x': 80, 'y': 52 }, { 'keys': '500\n' },
+                             { 'mouse': 'down', 'x': 112, 'y': 16 }, { 'mouse': 'move', 'x': 150, 'y': 16 }, { 'mouse': 'up', 'x': 150, 'y': 16 } ] } ] }");
+            Assert.StartsWith("141.03", r.Output("tb", "Camera").Single());
+            Assert.EndsWith(",0,180", r.Output("tb", "Camera").Single());
         }
 
         [Fact]

@@ -60,6 +60,7 @@ namespace StreetDataInsight
                 case 2: _owner.SliderValue3 = value; break;
             }
             attr.SyncSliders();
+            attr.ExpireLayout();
             _owner.ExpireSolution(true);
         }
     }
