@@ -229,8 +229,8 @@ namespace StreetDataInsight.Host
             {
                 var before = (GH_Component)old;
                 Components[id] = c;
-                foreach (var input in (spec["inputs"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
-                    SetInput(Find(c.Params.Input, input.Name), input.Value);
+                for (int k = 0; k < before.Params.Input.Count && k < c.Params.Input.Count; k++)   // by position: a menu may have renamed them
+                    if (given.TryGetValue(before.Params.Input[k], out var value)) SetInput(c.Params.Input[k], value);
                 for (int k = 0; k < before.Params.Output.Count && k < c.Params.Output.Count; k++)
                     foreach (var r in before.Params.Output[k].Recipients.ToList())
                     {

@@ -29,6 +29,9 @@ namespace StreetDataInsight.Host
         /// <summary>Parameters placed on the canvas on their own (not inputs or outputs of a component).</summary>
         public Dictionary<string, IGH_Param> FloatingParams { get; } = new Dictionary<string, IGH_Param>();
 
+        /// <summary>What each parameter was given (a value or a wire), so a save can give it again to the same position.</summary>
+        private readonly Dictionary<IGH_Param, JToken> given = new Dictionary<IGH_Param, JToken>();
+
         /// <summary>
         /// Creates the Grasshopper window and its canvas on a UI thread of their own that runs the message loop; documents
         /// run there. WinForms must start before OpenCV's native library loads (see DESIGN.md).
@@ -185,6 +188,7 @@ namespace StreetDataInsight.Host
 
         private void SetInput(IGH_Param param, JToken value)
         {
+            given[param] = value;
             if (value.Type == JTokenType.String && ((string)value).StartsWith("="))
             {
                 var parts = ((string)value).Substring(1).Split(new[] { '.' }, 2);

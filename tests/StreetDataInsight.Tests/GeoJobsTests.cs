@@ -85,7 +85,7 @@ namespace StreetDataInsight.Tests
         }
 
         [Fact]
-        public void LocationLocalSwitch_gives_metres_about_the_mean_and_inverts_after_the_menu_switch()
+        public void LocationLocalSwitch_gives_metres_about_the_mean_and_inverts_after_the_menu_switch_and_a_save()
         {
             var r = RunExample("haversine-location-local-switch");
             var local = r.Output("toLocal", "Local").Select(Numbers).ToList();
@@ -93,6 +93,7 @@ namespace StreetDataInsight.Tests
             Assert.InRange(local[1][1] - local[0][1], 111.1, 111.3);   // 0.001° north
             Assert.InRange(local[2][0] - local[0][0], 104.8, 105.0);   // 0.001° east at 19.36°N
             Assert.Contains(r.Messages("toLocal", GH_RuntimeMessageLevel.Warning), m => m.Contains("empty string"));
+            Assert.Equal("Local", r.Components["toLocation"].Params.Input[0].Name);   // switched, then saved and read back
             Assert.Equal("Location", r.Components["toLocation"].Params.Output[0].Name);
             var back = r.Output("toLocation", "Location").Select(Numbers).ToList();
             Assert.InRange(back[1][0] - back[0][0], 0.00099, 0.00101);   // the same 0.001° of latitude
