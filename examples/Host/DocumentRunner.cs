@@ -192,7 +192,7 @@ namespace StreetDataInsight.Host
             if (value.Type == JTokenType.String && ((string)value).StartsWith("="))
             {
                 var parts = ((string)value).Substring(1).Split(new[] { '.' }, 2);
-                param.AddSource(Find(Components[parts[0]].Params.Output, parts[1]));
+                param.AddSource(parts.Length == 1 && FloatingParams.TryGetValue(parts[0], out var floating) ? floating : Find(Components[parts[0]].Params.Output, parts[1]));
                 return;
             }
             if (value is JObject o && o["tree"] is JObject tree)
