@@ -69,7 +69,7 @@ namespace StreetDataInsight
 
             for (int p = 0; p < URLTree.PathCount; p++)
             {
-                var path = new GH_Path(p);
+                var path = URLTree.Paths[p];
                 var branch = URLTree.Branches[p];
 
                 if (branch.Count == 0)
