@@ -735,7 +735,7 @@ namespace StreetDataInsight
         {
             tx = ty = 0;
 
-            if (lat < -85.0 || lat > 85.0 || lon < -180.0 || lon > 180.0 || zoom < 0 || zoom > 22)
+            if (lat < LAT_MIN || lat > LAT_MAX || lon < -180.0 || lon > 180.0 || zoom < 0 || zoom > 22)
                 return false;
 
             double latRad   = lat * DEG_TO_RAD;
