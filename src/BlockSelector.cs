@@ -67,6 +67,11 @@ namespace StreetDataInsight
 
             // Validate and calculate centroids
             List<Point3d> centroids;
+            if (blockCentroids.Count > 0 && blockCentroids.Count != blockPoly.Count)
+            {
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Block Centroids ({blockCentroids.Count}) and Block Polylines ({blockPoly.Count}) must match one to one.");
+                return;
+            }
             if (blockCentroids.Count > 0)
                 centroids = blockCentroids;
             else
