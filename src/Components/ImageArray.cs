@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Types;
@@ -354,7 +356,13 @@ namespace StreetDataInsight
                             int newHeight = (int)Math.Round(originalHeight * scale);
 
                             string file = Path.GetFileName(rutaOriginal);
-                            string tempPath = Path.Combine(this._tempDir, file);
+                            string key;
+                            using (var sha = SHA256.Create())
+                            {
+                                byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(Path.GetFullPath(rutaOriginal) + "|" + File.GetLastWriteTimeUtc(rutaOriginal).Ticks.ToString()));
+                                key = BitConverter.ToString(hash, 0, 8).Replace("-", "");
+                            }
+                            string tempPath = Path.Combine(this._tempDir, key + "_" + file);
 
                             if (!File.Exists(tempPath))
                             {

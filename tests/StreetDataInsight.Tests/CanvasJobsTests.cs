@@ -136,7 +136,8 @@ namespace StreetDataInsight.Tests
                 'inputs': {{ 'Image': ['{files[0]}', '{Json(Path.Combine(dir, "broken.png"))}', '{files[1]}'], 'Count': 3 }} }} ] }}");
             var outputs = r.Components["arr"].Params.Output;
             Assert.Equal(2, outputs.Count);
-            Assert.EndsWith("GH_ImageArray/tall.png", r.Output("arr", outputs[0].Name).Single());
+            Assert.EndsWith("_tall.png", r.Output("arr", outputs[0].Name).Single());
+            Assert.Contains("GH_ImageArray/", r.Output("arr", outputs[0].Name).Single());
             Assert.Equal(files[1], r.Output("arr", outputs[1].Name).Single());
             Assert.Contains(r.Messages("arr", GH_RuntimeMessageLevel.Warning), m => m.Contains("broken.png"));
             var shown = r.Document.Objects.OfType<IOComponents.ImageUriResource>().ToList();
