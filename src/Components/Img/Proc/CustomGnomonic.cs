@@ -494,6 +494,7 @@ namespace ProyeccionGnomonica
             uniform float heading;
             uniform float pitch;
             uniform float roll;
+            uniform float aspect;
             vec3 ApplyRotation(vec3 dir)
             {
                 float cR = cos(roll); float sR = sin(roll);
@@ -507,7 +508,7 @@ namespace ProyeccionGnomonica
             void main()
             {
                 float f = 1.0 / tan(fov/2.0);
-                vec3 dir = normalize(vec3(uv*2.0 - 1.0, f));
+                vec3 dir = normalize(vec3((uv*2.0 - 1.0) * vec2(1.0, 1.0/aspect), f));
                 dir = ApplyRotation(dir);
                 float theta = atan(dir.x, dir.z);
                 float phi = asin(dir.y);
@@ -618,6 +619,11 @@ namespace ProyeccionGnomonica
                 string instanceIdShort = instanceId.ToString("N").Substring(0, 8);
                 resultingPath = Path.Combine(Path.GetTempPath(), $"gnomonic_{instanceIdShort}_{DateTime.Now:yyyyMMdd_HHmmss}.png");
             }
+            else if (Directory.Exists(savePath))
+            {
+                string instanceIdShort = instanceId.ToString("N").Substring(0, 8);
+                resultingPath = Path.Combine(savePath, $"gnomonic_{instanceIdShort}_{DateTime.Now:yyyyMMdd_HHmmss}.png");
+            }
             else
             {
                 resultingPath = savePath;
@@ -656,6 +662,9 @@ namespace ProyeccionGnomonica
             GL.Uniform1(GL.GetUniformLocation(shaderProgram, "heading"), (float)(headingDeg * Math.PI / 180.0));
             GL.Uniform1(GL.GetUniformLocation(shaderProgram, "pitch"), (float)(pitchDeg * Math.PI / 180.0));
             GL.Uniform1(GL.GetUniformLocation(shaderProgram, "roll"), (float)(rollDeg * Math.PI / 180.0));
+            int[] viewport = new int[4];
+            GL.GetInteger(GetPName.Viewport, viewport);
+            GL.Uniform1(GL.GetUniformLocation(shaderProgram, "aspect"), (float)viewport[2] / viewport[3]);
             
             GL.BindVertexArray(vao);
             GL.DrawArrays(PrimitiveType.Quads, 0, 4);
