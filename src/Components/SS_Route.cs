@@ -195,7 +195,7 @@ namespace StreetDataInsight
                     userClosedForm = true;
                     browserInitialized = false;
                 }
-                else
+                else if (args.CloseReason == CloseReason.None)
                 {
                     // Si es una reasignación programática (Hide para reuse),
                     // cancelar el cierre
