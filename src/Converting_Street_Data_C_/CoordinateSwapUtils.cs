@@ -81,7 +81,7 @@ namespace StreetDataInsight
             while (start < token.Length && QuoteChars.Contains(token[start]))
                 start++;
             int end = token.Length - 1;
-            while (end >= start && QuoteChars.Contains(token[end]))
+            while (end >= start && QuoteChars.Contains(token[end]) && (token.Length - 1 - end < start || token.IndexOf('°') < 0))
                 end--;
             return (start > end) ? string.Empty : token.Substring(start, end - start + 1);
         }
@@ -140,7 +140,7 @@ namespace StreetDataInsight
 
                 if (hemiSuffix == "S" || hemiSuffix == "W")
                     decimalDeg = -decimalDeg;
-                else if (hemiSuffix == null && deg < 0)
+                else if (hemiSuffix == null && dmsMatch.Groups[1].Value.StartsWith("-"))
                     decimalDeg = -decimalDeg;
 
                 return decimalDeg;

@@ -103,7 +103,11 @@ namespace StreetDataInsight.Tests
         public void DisplaySwap_swaps_the_first_two_values_and_keeps_elevation_when_asked()
         {
             var r = RunExample("location-display-swap");
-            Assert.Equal(new[] { "-99.19, 19.3557", "-99.1332, 19.4326", "19.3557, -99.19", "" }, r.Output("swap", "Swap"));
+            var swapped = r.Output("swap", "Swap");
+            Assert.Equal(new[] { "-99.19, 19.3557", "-99.1332, 19.4326", "19.3557, -99.19", "" }, swapped.Take(4));
+            // Degrees-minutes-seconds closed by their own marks, and a minus with zero whole degrees.
+            Assert.StartsWith("-79.98222222", swapped[4]);
+            Assert.Equal("10, -0.5", swapped[5]);
             Assert.Contains(r.Messages("swap", GH_RuntimeMessageLevel.Warning), m => m.Contains("magnitude"));
             Assert.Equal("-99.19, 19.3557, 2240", r.Output("keepZ", "Swap").Single());
         }
