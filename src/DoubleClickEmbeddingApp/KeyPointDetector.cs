@@ -1026,7 +1026,7 @@ namespace StreetDataInsight
         private List<ImageNode> GetIsolatedNodes(List<List<int>> groups)
         {
             var connectedImages = new HashSet<int>();
-            foreach (var group in groups)
+            foreach (var group in groups.Where(g => g.Count > 1))
             {
                 foreach (var imgIdx in group)
                 {
