@@ -185,7 +185,7 @@ namespace StreetDataInsight
         {
             base.Render(canvas, graphics, channel);
 
-            if (channel != GH_CanvasChannel.Wires) return;
+            if (channel != GH_CanvasChannel.Objects) return;
 
             // Рендерим таблицу
             if (tableExpanded)
