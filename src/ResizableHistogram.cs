@@ -61,7 +61,7 @@ namespace StreetDataInsight
 
     protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
     {
-       if (channel != GH_CanvasChannel.Custom_Background)
+       if (channel != GH_CanvasChannel.Objects)
         {
             base.Render(canvas, graphics, channel);
             return;
@@ -431,6 +431,8 @@ namespace StreetDataInsight
     private ResizeMode GetResizeMode(PointF pt)
     {
         ResizeMode mode = ResizeMode.None;
+        if (!RectangleF.Inflate(Bounds, BORDER_SIZE, BORDER_SIZE).Contains(pt))
+            return mode;
         if (pt.X >= Bounds.Left - BORDER_SIZE && pt.X <= Bounds.Left + BORDER_SIZE)
             mode |= ResizeMode.Left;
         else if (pt.X >= Bounds.Right - BORDER_SIZE && pt.X <= Bounds.Right + BORDER_SIZE)
