@@ -933,7 +933,7 @@ namespace StreetDataInsight
         {
             HashSet<int> connectedImages = new HashSet<int>();
 
-            foreach (var group in groups)
+            foreach (var group in groups.Where(g => g.Count > 1))
             {
                 foreach (int imgIndex in group)
                     connectedImages.Add(imgIndex);
