@@ -499,7 +499,7 @@ namespace StreetDataInsight
                 {
                     foreach (var item in linesTree.Branch(b))
                     {
-                        if (item.Curve is PolylineCurve || item.Curve is LineCurve || item.Curve is NurbsCurve)
+                        if (item.Curve is PolylineCurve || item.Curve is LineCurve || item.Curve is NurbsCurve || item.Curve is PolyCurve)
                         {
                             allPreviewCurves.Add(item.Curve);
                             allPreviewNames.Add(item.Name);
