@@ -399,7 +399,7 @@ namespace StreetDataInsight
                     currentPattern.Add(point);
                     currentMousePos = e.CanvasLocation;
                     sender.Refresh();
-                    return GH_ObjectResponse.Handled;
+                    return GH_ObjectResponse.Capture;
                 }
                 return GH_ObjectResponse.Handled;
             }
@@ -442,6 +442,8 @@ namespace StreetDataInsight
                             gridBuilder.ExpireSolution(true);
                             gridBuilder.OnPingDocument()?.NewSolution(false);
                         }
+                        sender.Refresh();
+                        return GH_ObjectResponse.Release;
                     }
                 }
                 sender.Refresh();
@@ -470,7 +472,7 @@ namespace StreetDataInsight
             {
                 RestoreLastValidPattern();
                 sender.Refresh();
-                return GH_ObjectResponse.Handled;
+                return GH_ObjectResponse.Release;
             }
 
             var gridBuilder = Owner as GridBuilder;
@@ -483,7 +485,7 @@ namespace StreetDataInsight
             }
 
             sender.Refresh();
-            return GH_ObjectResponse.Handled;
+            return GH_ObjectResponse.Release;
         }
 
         private void RestoreLastValidPattern()
