@@ -142,6 +142,9 @@ namespace StreetDataInsight.Tests
             var urls = r.Output("url", "URL");
             Assert.Equal("https://maps.google.com/maps?layer=c&cbll=19.3557,-99.19&cbp=18,90,0,90,-10", urls[0]);
             Assert.Contains("cbll=19.3557,-99.189&", urls[1]);
+            // The single pitch serves every location, the single heading branch every location branch.
+            Assert.EndsWith("cbp=18,180,0,90,-10", urls[1]);
+            Assert.Equal("https://maps.google.com/maps?layer=c&cbll=19.4326,-99.1332&cbp=18,90,0,90,-10", urls[2]);
             Assert.Equal("<null>", urls[3]);
         }
 

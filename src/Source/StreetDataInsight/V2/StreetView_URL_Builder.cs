@@ -73,8 +73,8 @@ namespace StreetDataInsight
             {
                 var locSublist = (iBranch < locations.Count) ? locations[iBranch] : new List<string>();
                 var srfSublist = (iBranch < srfPoints.Count) ? srfPoints[iBranch] : new List<string>();
-                var hdgSublist = (iBranch < headings.Count) ? headings[iBranch] : new List<double?>();
-                var pchSublist = (iBranch < pitches.Count) ? pitches[iBranch] : new List<double?>();
+                var hdgSublist = (iBranch < headings.Count) ? headings[iBranch] : headings[headings.Count - 1];
+                var pchSublist = (iBranch < pitches.Count) ? pitches[iBranch] : pitches[pitches.Count - 1];
                 var fovSublist = (iBranch < fovs.Count) ? fovs[iBranch] : new List<double?>();
 
                 GH_Path branchPath = new GH_Path(iBranch);
@@ -88,8 +88,10 @@ namespace StreetDataInsight
 
                 for (int item = 0; item < count; item++)
                 {
-                    double heading = (item < hdgSublist.Count && hdgSublist[item].HasValue) ? hdgSublist[item].Value : DEFAULT_HEADING;
-                    double pitch = (item < pchSublist.Count && pchSublist[item].HasValue) ? pchSublist[item].Value : DEFAULT_PITCH;
+                    double? hdgValue = hdgSublist.Count > 0 ? hdgSublist[Math.Min(item, hdgSublist.Count - 1)] : null;
+                    double? pchValue = pchSublist.Count > 0 ? pchSublist[Math.Min(item, pchSublist.Count - 1)] : null;
+                    double heading = hdgValue.HasValue ? hdgValue.Value : DEFAULT_HEADING;
+                    double pitch = pchValue.HasValue ? pchValue.Value : DEFAULT_PITCH;
                     pitch = -pitch;
                     double fov = (item < fovSublist.Count && fovSublist[item].HasValue) ? fovSublist[item].Value : DEFAULT_FOV;
                     string url = null;
