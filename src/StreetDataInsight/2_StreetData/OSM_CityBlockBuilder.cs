@@ -326,6 +326,7 @@ namespace StreetDataInsight
                 var validCurves = new List<Curve>();
                 foreach (var pl in polylinesList)
                 {
+                    if (pl == null) continue;
                     Curve c = pl.ToPolylineCurve();
                     if (needsScaleHack)
                     {
