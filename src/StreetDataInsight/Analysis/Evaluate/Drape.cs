@@ -274,7 +274,7 @@ namespace StreetDataInsight
                 double targetDist = 1.1*refPt.DistanceTo(fartherBoundaryPoint);
 
                 // Build a long centerPoint ray
-                Line centerPoint = new Line(refPt, projDir * targetDist);
+                Line centerPoint = new Line(refPt, planeNormal * targetDist);
 
                 int closestIdx = -1;
                 double closestDist = double.MaxValue;
