@@ -36,7 +36,7 @@ namespace StreetDataInsight
         protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
         {
             base.Render(canvas, graphics, channel);
-            if (channel == GH_CanvasChannel.Wires)
+            if (channel == GH_CanvasChannel.Objects)
             {
                 GH_PaletteStyle impliedStyle = GH_CapsuleRenderEngine.GetImpliedStyle(GH_Palette.Black, base.Selected, base.Owner.Locked, true);
                 GH_Capsule gH_Capsule = GH_Capsule.CreateTextCapsule(this.buttonArea, this.textArea, GH_Palette.Black, "Open Directory", 2, 9);
