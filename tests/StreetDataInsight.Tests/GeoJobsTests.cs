@@ -117,9 +117,17 @@ namespace StreetDataInsight.Tests
         {
             var r = RunExample("helmert-system-transform");
             var ce = Numbers(r.Output("h", "Ce")[0]);
-            Assert.InRange(ce[0], 17.3, 17.7);
-            Assert.InRange(ce[1], 18.3, 18.7);
+            Assert.InRange(ce[0], 52.3, 52.7);   // half way between the anchors, not from the local origin
+            Assert.InRange(ce[1], 55.4, 55.8);
             Assert.StartsWith("Success: Scale=1.000", r.Output("h", "Stats").Single());
+            // Anchors drawn in kilometres and a target with its own origin: the offset shrinks to kilometres and the
+            // transform takes that origin to the same centroid.
+            var km = r.Components["km"];
+            var xform = ((GH_Transform)km.Params.Output[2].VolatileData.AllData(true).Cast<object>().Single()).Value;
+            var moved = new Rhino.Geometry.Point3d(1, 1, 0);
+            moved.Transform(xform);
+            Assert.Equal(new[] { 1.05246, 1.0556, 0 }, Numbers(r.Output("km", "Ce").Single()).Select(v => Math.Round(v, 5)));
+            Assert.True(moved.DistanceTo(((GH_Point)km.Params.Output[1].VolatileData.AllData(true).Cast<object>().Single()).Value) < 1e-9);
             Assert.Empty(r.Output("off", "Xform"));
         }
 

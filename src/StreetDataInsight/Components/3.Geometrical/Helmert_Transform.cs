@@ -89,6 +89,7 @@ namespace StreetDataInsight
                 double avgRefLat = refLocations.Average(p => p.X);
                 double avgRefLon = refLocations.Average(p => p.Y);
                 double avgRefElev = refLocations.Average(p => p.Z);
+                Vector3d avgRel = new Vector3d(refCentroids.Average(p => p.X), refCentroids.Average(p => p.Y), refCentroids.Average(p => p.Z));
 
                 // Calculate transformation parameters
                 var transformParams = CalculateTransformationParameters(
@@ -110,6 +111,7 @@ namespace StreetDataInsight
 
                 // Apply transformation to align with second system
                 worldOriginPoint2D.Transform(CreateTransform(scale, rotationRad));
+                worldOriginPoint2D += avgRel;
 
                 // Create the 2D reference plane aligned with North
                 var rotatedXAxis = new Vector3d(Math.Cos(rotationRad), Math.Sin(rotationRad), 0);
@@ -137,14 +139,15 @@ namespace StreetDataInsight
                     double tdy = distToTarget * Math.Cos(bearingToTarget);
                     double tdz = targetElev - avgRefElev;
 
-                    Point3d transformedPoint = new Point3d(origin.X + tdx, origin.Y + tdy, origin.Z + tdz);
-                    transformedPoint.Transform(CreateTransform(scale, rotationRad));
+                    Vector3d offset = new Vector3d(tdx, tdy, tdz);
+                    offset.Transform(CreateTransform(scale, rotationRad));
+                    Point3d transformedPoint = origin + avgRel + offset;
                     transformedCentroids.Add(transformedPoint);
 
                     // Create individual transformation matrix for this point
-                    var translationMatrix = Transform.Translation(tdx, tdy, tdz);
+                    var translationMatrix = Transform.Translation(transformedPoint - Point3d.Origin);
                     var transformMatrix = CreateTransform(scale, rotationRad);
-                    var combinedTransform = translationMatrix * transformMatrix;
+                    var combinedTransform = translationMatrix * transformMatrix * Transform.Translation(Point3d.Origin - origin);
                     transformations.Add(combinedTransform);
                 }
 
@@ -232,7 +235,7 @@ namespace StreetDataInsight
 
         private Transform CreateTransform(double scale, double rotationRad)
         {
-            return Transform.Scale(Point3d.Origin, scale) *
+            return Transform.Scale(Point3d.Origin, 1.0 / scale) *
                    Transform.Rotation(rotationRad, Vector3d.ZAxis, Point3d.Origin);
         }
 
