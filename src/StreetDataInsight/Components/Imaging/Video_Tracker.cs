@@ -187,7 +187,11 @@ namespace StreetDataInsight
                     capture.Set(VideoCaptureProperties.PosFrames, frameIndex);
                     Mat frame = new Mat();
 
-                    if (!capture.Read(frame) || frame.Empty()) break;
+                    if (!capture.Read(frame) || frame.Empty())
+                    {
+                        frame.Dispose();
+                        break;
+                    }
 
                     Cv2.Resize(frame, frame, new Size(scaledWidth, scaledHeight),
                                0, 0, InterpolationFlags.Linear);
@@ -236,11 +240,15 @@ namespace StreetDataInsight
                                 trackedFeatures.Add(new TrackedFeature(feature, frameIndex));
                             }
 
+                            previousFrame?.Dispose();
                             previousFrame = gray.Clone();
                             frameMotions.Add(0);
                             cumulativeDistances.Add(cumulativeDistance);
                             movingStatus.Add(false);
                             validFeatures.Add(trackedFeatures.Count);
+                            roi.Dispose();
+                            gray.Dispose();
+                            frame.Dispose();
                             continue;
                         }
 
@@ -370,6 +378,7 @@ namespace StreetDataInsight
 
                         Message = $"Processing Video:\nSample {frameIndex / skipFrames + 1}/{sampleFrames.Count} frames | Active Features: {trackedFeatures.Count}";
 
+                        previousFrame?.Dispose();
                         previousFrame = gray.Clone();
 
                         if (frameIndex % 30 == 0)
@@ -377,7 +386,13 @@ namespace StreetDataInsight
                             Application.DoEvents();
                         }
                     }
+
+                    roi.Dispose();
+                    gray.Dispose();
+                    frame.Dispose();
                 }
+
+                previousFrame?.Dispose();
 
                 var normalized = new List<double>();
                 double maxCumulative = cumulativeDistance > 0 ? cumulativeDistance : 1;
