@@ -39,7 +39,7 @@ public class MatchHistogramsComponentAttributes : GH_ComponentAttributes
     GH_CanvasChannel channel
   )
   {
-    if (channel != GH_CanvasChannel.Wires)
+    if (channel != GH_CanvasChannel.Objects)
     {
       base.Render(canvas, graphics, channel);
       return;
