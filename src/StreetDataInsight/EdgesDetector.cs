@@ -189,7 +189,11 @@ namespace StreetDataInsight
                 {
                     string imgPath = imageFiles[i];
                     if (string.IsNullOrEmpty(imgPath) || !File.Exists(imgPath))
+                    {
+                        for (int domainIdx = 0; domainIdx < thrDomains.Count; domainIdx++)
+                            _contoursByDomainAndImage[domainIdx].Add(new List<Polyline>());
                         continue;
+                    }
 
                     // Process each threshold domain separately for this image
                     for (int domainIdx = 0; domainIdx < thrDomains.Count; domainIdx++)

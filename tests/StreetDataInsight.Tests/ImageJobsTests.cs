@@ -112,6 +112,10 @@ namespace StreetDataInsight.Tests
             var preview = ((EdgesDetector)r.Components["cont"]).GetProcessedPreviewBitmap();
             Assert.Equal(new System.Drawing.Size(180, 135), preview.Size);         // fitted into the 180 x 180 box
             Assert.Contains("Image list and bounds list must have the same length.", r.Messages("mismatch", GH_RuntimeMessageLevel.Warning));
+            // A missing first image keeps the second one's contours on its own branch and bound.
+            var gap = r.Components["gap"].Params.Output[0].VolatileData;
+            Assert.Equal(new[] { "{0;1}" }, gap.Paths.Select(p => p.ToString()));
+            Assert.InRange(((GH_Curve)gap.get_Branch(0)[0]).Value.GetBoundingBox(true).Min.X, 200, 220);
         }
 
         [Fact]
