@@ -36,7 +36,7 @@ namespace StreetDataInsight
 
         protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
         {
-            if (channel == GH_CanvasChannel.Wires)
+            if (channel == GH_CanvasChannel.Objects)
             {
                 // Render the component base first
                 base.Render(canvas, graphics, channel);
