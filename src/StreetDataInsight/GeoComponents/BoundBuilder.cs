@@ -519,7 +519,7 @@ namespace StreetDataInsight
         private static bool LatLonToTile(double lat, double lon, int zoom, out int tx, out int ty)
         {
             tx = ty = 0;
-            if (lat < -85.0 || lat > 85.0 || lon < -180.0 || lon > 180.0 || zoom < 0 || zoom > 22)
+            if (lat < LAT_MIN || lat > LAT_MAX || lon < -180.0 || lon > 180.0 || zoom < 0 || zoom > 25)
                 return false;
 
             double latRad = lat * DEG_TO_RAD;
