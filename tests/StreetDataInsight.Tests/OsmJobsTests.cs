@@ -209,6 +209,9 @@ namespace StreetDataInsight.Tests
                     <Placemark><LineString><coordinates>-99.1894,19.3541,10 -99.1894,19.3563,30</coordinates></LineString></Placemark>
                     <Placemark><MultiGeometry><LineString><coordinates>-99.1918,19.3552 x,y -99.1882,19.3552</coordinates></LineString></MultiGeometry></Placemark>
                     <Placemark><Point><coordinates>-99.19,19.3557</coordinates></Point></Placemark></Document></kml>");
+            // A folder of the user's named like the KMZ stays as it was: the component unpacks in a temporary folder.
+            Directory.CreateDirectory(Path.Combine(dir, "route"));
+            File.WriteAllText(Path.Combine(dir, "route", "notes.txt"), "mine");
             var r = Run(@"{ 'components': [
                 { 'id': 'k', 'name': 'Google | KMZ Curve Decoder', 'inputs': { 'Kmz': '" + kmz.Replace("\\", "/") + @"' } },
                 { 'id': 'none', 'name': 'Google | KMZ Curve Decoder', 'inputs': { 'Kmz': '" + dir.Replace("\\", "/") + @"/missing.kmz' } } ] }");
@@ -216,6 +219,7 @@ namespace StreetDataInsight.Tests
             Assert.Equal(new Point3d(-99.1882, 19.3552, 0), Values<Curve>(r, "k", "Ply")[1].PointAtEnd);
             Assert.Contains(r.Messages("k", GH_RuntimeMessageLevel.Warning), m => m.Contains("could not be parsed"));
             Assert.Contains("El archivo File no existe.", r.Messages("none", GH_RuntimeMessageLevel.Error));
+            Assert.Equal(new[] { "notes.txt", "route.kmz" }, Directory.GetFileSystemEntries(dir, "*", SearchOption.AllDirectories).Where(File.Exists).Select(Path.GetFileName).OrderBy(f => f));
             Directory.Delete(dir, true);
         }
     }

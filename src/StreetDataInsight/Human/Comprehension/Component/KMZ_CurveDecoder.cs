@@ -73,14 +73,16 @@ namespace StreetDataInsight
             // Set working directories and file names
             string directory = Path.GetDirectoryName(kmzFilePath);
             string fileNameWithoutExt = Path.GetFileNameWithoutExtension(kmzFilePath);
-            string zipFilePath = Path.Combine(directory, fileNameWithoutExt + ".zip");
-            string extractedFolder = Path.Combine(directory, fileNameWithoutExt);
+            string workDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            string zipFilePath = Path.Combine(workDir, fileNameWithoutExt + ".zip");
+            string extractedFolder = Path.Combine(workDir, fileNameWithoutExt);
             string docKmlPath = Path.Combine(extractedFolder, "doc.kml");
 
             try
             {
                 // KMZ is actually a ZIP archive containing doc.kml
                 // Copy it with a .zip extension before extracting it
+                Directory.CreateDirectory(workDir);
                 File.Copy(kmzFilePath, zipFilePath, true);
 
                 // Delete previous extraction to prevent conflicting duplicates
@@ -174,6 +176,22 @@ namespace StreetDataInsight
             catch (Exception ex)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Error processing KMZ file: " + ex.Message);
+            }
+            finally
+            {
+                try
+                {
+                    if (Directory.Exists(workDir))
+                    {
+                        Directory.Delete(workDir, true);
+                    }
+                }
+                catch (IOException)
+                {
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
             }
 
             DA.SetDataList(0, resultLocation);
