@@ -61,7 +61,7 @@ namespace StreetDataInsight
         {
             base.Render(canvas, graphics, channel);
             
-            if (channel != GH_CanvasChannel.Wires) return;
+            if (channel != GH_CanvasChannel.Objects) return;
             
             var keypointDetector = Owner as KeypointDetector;
             if (keypointDetector == null) return;
