@@ -191,6 +191,7 @@ function ingestBubbles(list) {
 // ─── LEVEL 1: CubeMap Cache ───────────────────────────────────────────────────
 const cubeCache  = {};
 const inFlight   = {};
+const slotQueue  = [Promise.resolve(), Promise.resolve()];
 const MAX_CACHE  = 30;
 const cacheOrder = [];
 
@@ -285,7 +286,10 @@ async function getCubeMap(bubble, slot) {
   if (cubeCache[key]) return cubeCache[key];
   if (inFlight[key]) return inFlight[key];
 
-  const promise = stitchFaces(bubble, slot ?? (activeSlot ^= 1)).then(cm => {
+  const s = slot ?? (activeSlot ^= 1);
+  const run = slotQueue[s].then(() => stitchFaces(bubble, s));
+  slotQueue[s] = run.catch(() => {});
+  const promise = run.then(cm => {
     cachePut(key, cm);
     delete inFlight[key];
     return cm;
@@ -337,6 +341,7 @@ async function showPanorama(bubble, preserveYaw) {
   const slot = activeSlot;
   activeSlot ^= 1;
   const cubeMap = await getCubeMap(bubble, slot);
+  if (bubble.key !== currentKey) return;
 
   if (pannellumViewer) { try { pannellumViewer.destroy(); } catch(e) {} }
 
@@ -597,6 +602,7 @@ async function selectBubble(key, preserveYaw) {
   const b = bubbles[key];
 
   await showPanorama(b, preserveYaw || false);
+  if (currentKey !== key) return;
 
   if (leafletMap) leafletMap.panTo([b.lat, b.lon], { animate: true, duration: 0.4 });
   scheduleRedraw();
