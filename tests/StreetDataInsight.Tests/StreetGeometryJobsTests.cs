@@ -263,7 +263,15 @@ namespace StreetDataInsight.Tests
             var subs = Items<Mesh>(r, "m", "M");
             Assert.Equal(new[] { idx.Count(i => i == 0), idx.Count(i => i == 1) }, Items<int>(r, "m", "FaceCnt"));
             Assert.All(subs, s => Assert.Equal(s.Vertices.Count, s.TextureCoordinates.Count()));
-            Assert.All(subs.SelectMany(s => s.TextureCoordinates), uv => Assert.True(uv.X >= 0 && uv.X <= 1 && uv.Y >= 0 && uv.Y <= 1));
+            var faceUvs = subs.SelectMany(s => s.Faces.Select(f => new[] { f.A, f.B, f.C, f.D }.Select(k => s.TextureCoordinates.ElementAt(k)).ToList()));
+            foreach (var uv in faceUvs)
+            {
+                // A face within half a turn around the camera keeps that narrow span of U, even across the seam behind it.
+                var turns = uv.Select(t => t.X - Math.Floor(t.X)).OrderBy(u => u).ToList();
+                double widestGap = turns.Zip(turns.Skip(1), (a, b) => b - a).Concat(new[] { 1 - turns.Last() + turns[0] }).Max();
+                if (widestGap >= 0.5) Assert.InRange(uv.Max(t => t.X) - uv.Min(t => t.X), 0, 1 - widestGap + 1e-6);
+                Assert.All(uv, t => Assert.InRange(t.Y, 0, 1));
+            }
             Assert.Equal(idx.Count(i => i < 0), Items<Mesh>(r, "m", "OM")[0].Faces.Count);
             Assert.Equal(new[] { "west.jpg", "" }, Items<string>(r, "m", "ImgPath"));
             Assert.Contains(r.Messages("m", GH_RuntimeMessageLevel.Warning), m => m.Contains("1 rutas pero hay 2"));

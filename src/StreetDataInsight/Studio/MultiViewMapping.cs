@@ -253,6 +253,7 @@ namespace StreetDataInsight
                     sub.TextureCoordinates.Add(EquirectangularUV(p0, cameraOrigin, camInvRot));
                     sub.TextureCoordinates.Add(EquirectangularUV(p1, cameraOrigin, camInvRot));
                     sub.TextureCoordinates.Add(EquirectangularUV(p2, cameraOrigin, camInvRot));
+                    UnwrapSeam(sub, vc, 3);
                     sub.Faces.AddFace(vc, vc + 1, vc + 2);
                     continue;
                 }
@@ -272,6 +273,7 @@ namespace StreetDataInsight
                     sub.TextureCoordinates.Add(EquirectangularUV(p1, cameraOrigin, camInvRot));
                     sub.TextureCoordinates.Add(EquirectangularUV(p2, cameraOrigin, camInvRot));
                     sub.TextureCoordinates.Add(EquirectangularUV(p3, cameraOrigin, camInvRot));
+                    UnwrapSeam(sub, vc, 4);
                     sub.Faces.AddFace(vc, vc + 1, vc + 2, vc + 3);
                 }
             }
@@ -280,6 +282,21 @@ namespace StreetDataInsight
             sub.FaceNormals.ComputeFaceNormals();
 
             return sub;
+        }
+
+        /// <summary>
+        /// Keeps the U values of one face continuous when its corners lie on both
+        /// sides of the longitude seam, by moving each within half a turn of the first corner's.
+        /// </summary>
+        private static void UnwrapSeam(Mesh sub, int start, int count)
+        {
+            float firstU = sub.TextureCoordinates[start].X;
+            for (int k = start + 1; k < start + count; k++)
+            {
+                Point2f t = sub.TextureCoordinates[k];
+                if (t.X - firstU > 0.5f) sub.TextureCoordinates[k] = new Point2f(t.X - 1f, t.Y);
+                else if (firstU - t.X > 0.5f) sub.TextureCoordinates[k] = new Point2f(t.X + 1f, t.Y);
+            }
         }
 
         /// <summary>

@@ -182,6 +182,7 @@ namespace Rhino.Geometry.Collections
     {
         internal readonly List<Point2f> Items = new List<Point2f>();
         public int Add(Point2f tc) { Items.Add(tc); return Items.Count - 1; }
+        public Point2f this[int index] { get => Items[index]; set => Items[index] = value; }
         public IEnumerator<Point2f> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
