@@ -43,8 +43,8 @@ namespace ProyeccionGnomonica
         // Renders the component on the canvas.
         protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
         {
-            // Only render custom graphics on the wire layer.
-            if (channel != GH_CanvasChannel.Wires)
+            // Only render custom graphics on the object layer.
+            if (channel != GH_CanvasChannel.Objects)
             {
                 base.Render(canvas, graphics, channel);
                 return;
