@@ -249,6 +249,7 @@ namespace StreetDataInsight
             string savePath)
         {
             GnomonicProjectionProcessor processor = null;
+            List<ProjectionRecord> records = _projectionRecords;
             
             try
             {
@@ -293,7 +294,7 @@ namespace StreetDataInsight
                 
                 for (int imgIndex = 0; imgIndex < imageFiles.Count; imgIndex++)
                 {
-                    if (!_isProcessing) break;
+                    if (!_isProcessing || _processingThread != Thread.CurrentThread) break;
                     
                     string pathItem = imageFiles[imgIndex];
                     
@@ -334,7 +335,7 @@ namespace StreetDataInsight
                             branchPaths.Add(new GH_String(resultPath));
                             
                             // Record this for JSON
-                            _projectionRecords.Add(new ProjectionRecord
+                            records.Add(new ProjectionRecord
                             {
                                 SourceImage = pathItem,
                                 OutputImage = resultPath,
@@ -353,12 +354,13 @@ namespace StreetDataInsight
                 }
                 
                 allPaths.AppendRange(branchPaths, new GH_Path(new int[] { 0 }));
+                if (_processingThread != Thread.CurrentThread) return;
 
                 
                 // Create JSON file with all projections
-                if (_projectionRecords.Count > 0)
+                if (records.Count > 0)
                 {
-                    CreateJsonFile(jsonOutputPath, _projectionRecords);
+                    CreateJsonFile(jsonOutputPath, records);
                 }
                 
                 // Calculate total time
@@ -370,7 +372,7 @@ namespace StreetDataInsight
                 _resultTimeMessage = $"Elapsed time: {totalTime.TotalSeconds:F2} seconds";
                 
                 // Update UI message
-                int totalProcessed = _projectionRecords.Count;
+                int totalProcessed = records.Count;
                 UpdateMessage($"Projection Completed:\n{totalProcessed} Rectilinear View{(totalProcessed == 1 ? "" : "s")} Generated");
             }
             catch (Exception ex)
@@ -391,8 +393,11 @@ namespace StreetDataInsight
                     }
                 }
                 
-                _isProcessing = false;
-                _iconAnimator.Stop();
+                if (_processingThread == Thread.CurrentThread)
+                {
+                    _isProcessing = false;
+                    _iconAnimator.Stop();
+                }
                 
                 // Request final solution to return results
                 GH_Document doc = OnPingDocument();
