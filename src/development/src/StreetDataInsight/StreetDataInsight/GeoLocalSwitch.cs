@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using Grasshopper.Kernel;
 using Rhino.Geometry;
 using Grasshopper.Kernel.Types;
@@ -260,9 +261,9 @@ namespace StreetDataInsight
             if (parts.Length < 2)
                 throw new ArgumentException("Invalid coordinate format. Expected: x,y or x,y,z");
 
-            double x = double.Parse(parts[0].Trim());
-            double y = double.Parse(parts[1].Trim());
-            double z = parts.Length > 2 ? double.Parse(parts[2].Trim()) : 0;
+            double x = double.Parse(parts[0].Trim(), CultureInfo.InvariantCulture);
+            double y = double.Parse(parts[1].Trim(), CultureInfo.InvariantCulture);
+            double z = parts.Length > 2 ? double.Parse(parts[2].Trim(), CultureInfo.InvariantCulture) : 0;
 
             return (x, y, z);
         }
@@ -322,7 +323,7 @@ namespace StreetDataInsight
             var (x, y, z) = ParseLocalCoordinates(coordString);
             var localPt = new Point3d(x, y, z);
             var geoPt = ConvertPointLocalToGeo(localPt, refX, refY, refZ, originLat, originLon, originElev);
-            return $"{geoPt.X},{geoPt.Y},{geoPt.Z}";
+            return string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", geoPt.X, geoPt.Y, geoPt.Z);
         }
 
         private Point3d ConvertPointLocalToGeo(Point3d localPt, double refX, double refY, double refZ, double originLat, double originLon, double originElev)
@@ -598,7 +599,7 @@ namespace StreetDataInsight
             var (lat, lon, elev) = ParseCoordinates(coordString);
             var pt = new Point3d(lat, lon, elev);
             var localPt = ConvertPoint(pt, refLat, refLon, refElev);
-            return $"{localPt.X},{localPt.Y},{localPt.Z}";
+            return string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", localPt.X, localPt.Y, localPt.Z);
         }
 
         private Point3d ConvertPoint(Point3d geoPt, double refLat, double refLon, double refElev)
@@ -741,9 +742,9 @@ namespace StreetDataInsight
             if (parts.Length < 2)
                 throw new ArgumentException("Invalid coordinate format. Expected: lat,lon or lat,lon,elev");
 
-            double lat = double.Parse(parts[0].Trim());
-            double lon = double.Parse(parts[1].Trim());
-            double elev = parts.Length > 2 ? double.Parse(parts[2].Trim()) : 0;
+            double lat = double.Parse(parts[0].Trim(), CultureInfo.InvariantCulture);
+            double lon = double.Parse(parts[1].Trim(), CultureInfo.InvariantCulture);
+            double elev = parts.Length > 2 ? double.Parse(parts[2].Trim(), CultureInfo.InvariantCulture) : 0;
 
             return (lat, lon, elev);
         }
