@@ -206,6 +206,12 @@ namespace StreetDataInsight
 
             StopAllThreads();
 
+            if (_processingThread != null && _processingThread.IsAlive)
+            {
+                OnPingDocument()?.ScheduleSolution(100, _ => { });
+                return;
+            }
+
             _isProcessing = true;
             _startTime = DateTime.Now;
             _resultStatus = null;
@@ -387,6 +393,13 @@ namespace StreetDataInsight
             }
             finally
             {
+                if (!_isProcessing)
+                {
+                    _resultStatus = null;
+                    _resultLayerInfo = null;
+                    _resultFileSizeMB = 0;
+                    _resultTimeMessage = null;
+                }
                 _isProcessing = false;
                 _iconAnimator.Stop();
 
