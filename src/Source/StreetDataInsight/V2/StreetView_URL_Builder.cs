@@ -77,7 +77,7 @@ namespace StreetDataInsight
                 var pchSublist = (iBranch < pitches.Count) ? pitches[iBranch] : pitches[pitches.Count - 1];
                 var fovSublist = (iBranch < fovs.Count) ? fovs[iBranch] : new List<double?>();
 
-                GH_Path branchPath = new GH_Path(iBranch);
+                GH_Path branchPath = iBranch < locationTree.PathCount ? locationTree.Paths[iBranch] : new GH_Path(iBranch);
 
                 int count = new[] { locSublist.Count, srfSublist.Count, hdgSublist.Count, pchSublist.Count, fovSublist.Count }.Max();
                 if (count == 0)
