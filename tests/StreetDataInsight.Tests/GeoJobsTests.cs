@@ -103,7 +103,11 @@ namespace StreetDataInsight.Tests
         public void DisplaySwap_swaps_the_first_two_values_and_keeps_elevation_when_asked()
         {
             var r = RunExample("location-display-swap");
-            Assert.Equal(new[] { "-99.19, 19.3557", "-99.1332, 19.4326", "19.3557, -99.19", "" }, r.Output("swap", "Swap"));
+            var swapped = r.Output("swap", "Swap");
+            Assert.Equal(new[] { "-99.19, 19.3557", "-99.1332, 19.4326", "19.3557, -99.19", "" }, swapped.Take(4));
+            // Degrees-minutes-seconds closed by their own marks, and a minus with zero whole degrees.
+            Assert.StartsWith("-79.98222222", swapped[4]);
+            Assert.Equal("10, -0.5", swapped[5]);
             Assert.Contains(r.Messages("swap", GH_RuntimeMessageLevel.Warning), m => m.Contains("magnitude"));
             Assert.Equal("-99.19, 19.3557, 2240", r.Output("keepZ", "Swap").Single());
         }
@@ -113,9 +117,17 @@ namespace StreetDataInsight.Tests
         {
             var r = RunExample("helmert-system-transform");
             var ce = Numbers(r.Output("h", "Ce")[0]);
-            Assert.InRange(ce[0], 17.3, 17.7);
-            Assert.InRange(ce[1], 18.3, 18.7);
+            Assert.InRange(ce[0], 52.3, 52.7);   // half way between the anchors, not from the local origin
+            Assert.InRange(ce[1], 55.4, 55.8);
             Assert.StartsWith("Success: Scale=1.000", r.Output("h", "Stats").Single());
+            // Anchors drawn in kilometres and a target with its own origin: the offset shrinks to kilometres and the
+            // transform takes that origin to the same centroid.
+            var km = r.Components["km"];
+            var xform = ((GH_Transform)km.Params.Output[2].VolatileData.AllData(true).Cast<object>().Single()).Value;
+            var moved = new Rhino.Geometry.Point3d(1, 1, 0);
+            moved.Transform(xform);
+            Assert.Equal(new[] { 1.05246, 1.0556, 0 }, Numbers(r.Output("km", "Ce").Single()).Select(v => Math.Round(v, 5)));
+            Assert.True(moved.DistanceTo(((GH_Point)km.Params.Output[1].VolatileData.AllData(true).Cast<object>().Single()).Value) < 1e-9);
             Assert.Empty(r.Output("off", "Xform"));
         }
 
@@ -138,6 +150,9 @@ namespace StreetDataInsight.Tests
             var urls = r.Output("url", "URL");
             Assert.Equal("https://maps.google.com/maps?layer=c&cbll=19.3557,-99.19&cbp=18,90,0,90,-10", urls[0]);
             Assert.Contains("cbll=19.3557,-99.189&", urls[1]);
+            // The single pitch serves every location, the single heading branch every location branch.
+            Assert.EndsWith("cbp=18,180,0,90,-10", urls[1]);
+            Assert.Equal("https://maps.google.com/maps?layer=c&cbll=19.4326,-99.1332&cbp=18,90,0,90,-10", urls[2]);
             Assert.Equal("<null>", urls[3]);
         }
 
