@@ -71,7 +71,6 @@ namespace StreetDataInsight
             }
 
             // Set working directories and file names
-            string directory = Path.GetDirectoryName(kmzFilePath);
             string fileNameWithoutExt = Path.GetFileNameWithoutExtension(kmzFilePath);
             string workDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             string zipFilePath = Path.Combine(workDir, fileNameWithoutExt + ".zip");
