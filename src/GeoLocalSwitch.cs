@@ -12,6 +12,7 @@ namespace StreetDataInsight
     public class GeoLocalSwitch : GH_Component
     {
         private bool isLocationToLocal = true;
+        private Point3d? reference; // lat, lon, elev about which the last Location → Local conversion measured
 
         public GeoLocalSwitch()
           : base("Haversine | Location ↔ Local Switch", "Location ↔ Local Switch",
@@ -143,6 +144,7 @@ namespace StreetDataInsight
             double refLat = allPoints.Average(p => p.X);
             double refLon = allPoints.Average(p => p.Y);
             double refElev = allPoints.Average(p => p.Z);
+            reference = new Point3d(refLat, refLon, refElev);
 
             var results = new List<object>();
 
@@ -170,13 +172,16 @@ namespace StreetDataInsight
             if (localPoints.Count == 0)
                 return new List<object>();
 
-            double refX = localPoints.Average(p => p.X);
-            double refY = localPoints.Average(p => p.Y);
-            double refZ = localPoints.Average(p => p.Z);
+            // Local coordinates made upstream by a Location → Local switch are metres about its reference; others are
+            // taken about their own mean, placed at 0,0,0.
+            Point3d? origin = FindUpstreamReference(Params.Input[0]);
+            double refX = origin.HasValue ? 0 : localPoints.Average(p => p.X);
+            double refY = origin.HasValue ? 0 : localPoints.Average(p => p.Y);
+            double refZ = origin.HasValue ? 0 : localPoints.Average(p => p.Z);
 
-            double originLat = 0;
-            double originLon = 0;
-            double originElev = 0;
+            double originLat = origin?.X ?? 0;
+            double originLon = origin?.Y ?? 0;
+            double originElev = origin?.Z ?? 0;
 
             var results = new List<object>();
 
@@ -195,6 +200,18 @@ namespace StreetDataInsight
             }
 
             return results;
+        }
+
+        private static Point3d? FindUpstreamReference(IGH_Param param)
+        {
+            foreach (var source in param.Sources)
+            {
+                Point3d? found = source.Owner is GeoLocalSwitch sw && sw.isLocationToLocal ? sw.reference
+                    : source.Owner is GH_Component c ? c.Params.Input.Select(FindUpstreamReference).FirstOrDefault(r => r.HasValue)
+                    : FindUpstreamReference(source);
+                if (found.HasValue) return found;
+            }
+            return null;
         }
 
         private List<Point3d> ExtractAllPointsLocal(List<object> inputs)

@@ -223,8 +223,6 @@ namespace StreetDataInsight.Host
             archive.Deserialize_Xml(xml);
             copy.Read(archive);
 
-            Document.RemoveObject(old, false);
-            Document.AddObject(copy, false);
             if (copy is GH_Component c)
             {
                 var before = (GH_Component)old;
@@ -242,7 +240,15 @@ namespace StreetDataInsight.Host
             {
                 FloatingParams[id] = (IGH_Param)copy;
                 if (spec["source"] != null) SetInput((IGH_Param)copy, spec["source"]);
+                foreach (var r in ((IGH_Param)old).Recipients.ToList())
+                {
+                    r.RemoveSource((IGH_Param)old);
+                    r.AddSource((IGH_Param)copy);
+                }
             }
+            // The wires move to the copy before the old object goes, as removing it drops its wires.
+            Document.RemoveObject(old, false);
+            Document.AddObject(copy, false);
             Document.NewSolution(false);
             return $"{id}> saved ({chunk.ItemCount} items, {xml.Length} characters of XML), read into a new instance\n";
         }
@@ -253,6 +259,7 @@ namespace StreetDataInsight.Host
             Document.RemoveObject(Object(id), false);
             Components.Remove(id);
             FloatingParams.Remove(id);
+            Document.NewSolution(false);
             return $"{id}> removed from the document\n";
         }
     }

@@ -115,13 +115,16 @@ namespace StreetDataInsight.Tests
                 { 'id': 'd', 'name': 'Haversine | GeoDistance', 'inputs': { 'LocA': '19.4326,-99.1332', 'LocB': '19.44,-99.14' } },
                 { 'id': 'int', 'name': 'Script Variable', 'source': '=d.Dist', 'actions': [ { 'menu': 'Type Hints > int' } ] },
                 { 'id': 'path', 'name': 'Script Variable', 'source': '=d.Dist', 'actions': [ { 'menu': 'Type Hints > File Path' } ] },
-                { 'id': 'pt', 'name': 'Script Variable', 'source': '=d.Dist', 'actions': [ { 'menu': 'Type Hints > Point3d' } ] } ] }");
+                { 'id': 'pt', 'name': 'Script Variable', 'source': '=d.Dist', 'actions': [ { 'menu': 'Type Hints > Point3d' } ] },
+                { 'id': 'saved', 'name': 'Script Variable', 'source': '=d.Dist', 'actions': [ { 'save': true } ] },
+                { 'id': 'm', 'name': 'Haversine | Distance to Measure', 'inputs': { 'Dist': '=saved' } } ] }");
             double d = double.Parse(r.Output("d", "Dist").Single(), System.Globalization.CultureInfo.InvariantCulture);
             Assert.Equal(new[] { Math.Round(d).ToString() }, r.Output("int", null));
             Assert.IsType<Grasshopper.Kernel.Types.GH_Integer>(r.FloatingParams["int"].VolatileData.AllData(true).Cast<object>().Single());
             Assert.IsType<Grasshopper.Kernel.Types.GH_String>(r.FloatingParams["path"].VolatileData.AllData(true).Cast<object>().Single());
             Assert.Equal(new[] { "<null>" }, r.Output("pt", null));
             Assert.Contains(r.FloatingParams["pt"].RuntimeMessages(GH_RuntimeMessageLevel.Error), m => m.Contains("to Point3d"));
+            Assert.Single(r.Output("m", "Ms"));   // still fed by the saved variable
         }
 
         [Fact]
@@ -231,6 +234,10 @@ namespace StreetDataInsight.Tests
             Assert.StartsWith("rhino: viewport background 30,60,90", printed);
             Assert.Contains("vc> removed from the document", printed);
             Assert.Equal(before, Rhino.ApplicationSettings.AppearanceSettings.ViewportBackgroundColor);
+            // Its wires go with it: what a removed component fed gets nothing more from it.
+            var cut = Run(@"{ 'components': [ { 'id': 'l', 'name': 'Haversine | Location ↔ Local Switch', 'inputs': { 'Location': '19.4326,-99.1332' }, 'actions': [ { 'remove': true } ] },
+                { 'id': 'g', 'name': 'Haversine | Location ↔ Local Switch', 'inputs': { 'Location': '=l.Local' } } ] }");
+            Assert.Empty(cut.Output("g", "Local"));
         }
     }
 }

@@ -97,6 +97,8 @@ namespace StreetDataInsight.Tests
             Assert.Equal("Location", r.Components["toLocation"].Params.Output[0].Name);
             var back = r.Output("toLocation", "Location").Select(Numbers).ToList();
             Assert.InRange(back[1][0] - back[0][0], 0.00099, 0.00101);   // the same 0.001° of latitude
+            // Back at the real places, still wired after the first switch is saved too.
+            Assert.Equal(new[] { 19.3567, -99.19, 10 }, back[1].Select(v => Math.Round(v, 7)));
         }
 
         [Fact]

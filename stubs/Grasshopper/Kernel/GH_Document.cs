@@ -38,6 +38,17 @@ namespace Grasshopper.Kernel
         {
             objects.Remove(obj);
             expired.Remove(obj);
+            // Its wires go with it, as on the canvas, and what it fed solves again.
+            var own = obj is GH_Component c ? c.Params.Input.Concat(c.Params.Output) : new[] { obj as IGH_Param };
+            foreach (var param in own.Where(p => p != null).ToList())
+            {
+                param.RemoveAllSources();
+                foreach (var r in param.Recipients.ToList())
+                {
+                    r.RemoveSource(param);
+                    (r.Owner ?? r).ExpireSolution(false);
+                }
+            }
             if (obj is GH_DocumentObject d) d.RemovedFromDocument(this);
         }
 
